@@ -1,0 +1,6 @@
+namespace SimsService.Package.Events
+{
+    public class PackageStopEvent
+    {
+    }
+}

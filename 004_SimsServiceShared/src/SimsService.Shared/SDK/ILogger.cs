@@ -1,0 +1,10 @@
+namespace SimsService.Shared.SDK
+{
+    public enum LogLevel
+    {
+        Debug,
+        Information,
+        Warning,
+        Error
+    }
+}

@@ -1,0 +1,9 @@
+using SimsService.Shared.Implementation;
+
+namespace SimsService.Shared.SDK
+{
+    public interface IProxySetter
+    {
+        void ConfigureWebProxy(ProxySettings proxySettings);
+    }
+}

@@ -1,0 +1,7 @@
+namespace SimsServiceHost.InternalServices
+{
+    internal interface IActivationService
+    {
+        bool IsActive(string fullyQualifiedName);
+    }
+}

@@ -1,0 +1,10 @@
+using SimsServiceHost.Loader.Models;
+using SimsService.Package.Configuration.Models;
+
+namespace SimsServiceHost.InternalServices
+{
+    internal interface IAppSettingsMigration
+    {
+        void MigrateSettings(PackageManifest fullyQualifiedName, SchoolsConfigModel schoolsConfigModel, string configurationPath);
+    }
+}

@@ -1,0 +1,7 @@
+namespace SimsServiceHost.InternalServices
+{
+    internal interface IAutoInstallAndUpdater
+    {
+        void AutoInstallAndUpdate(IHost host);
+    }
+}

@@ -1,0 +1,11 @@
+namespace SimsServiceHost.InternalServices
+{
+    internal interface IAutoInstallAndUpdaterManager
+    {
+        void Start(IHost host);
+
+        void Stop();
+
+        void AutoInstallOrUpdateOnScheduledTime(IHost host);
+    }
+}

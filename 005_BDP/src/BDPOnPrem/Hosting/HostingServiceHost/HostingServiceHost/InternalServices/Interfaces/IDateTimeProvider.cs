@@ -1,0 +1,9 @@
+using System;
+
+namespace SimsServiceHost.InternalServices
+{
+    public interface IDateTimeProvider
+    {
+        DateTime Now();
+    }
+}

@@ -1,0 +1,8 @@
+using SimsServiceHost.Common.Enums;
+namespace SimsServiceHost.InternalServices
+{
+    internal interface ISettingsFileValidator
+    {
+        SettingsFileStatus FileStatusCheck();
+    }
+}

@@ -1,0 +1,9 @@
+using SimsServiceHost.Common;
+
+namespace SimsServiceHost.InternalServices
+{
+    internal interface ISimsSqlServerVersionFetcher
+    {
+        Version GetVersion();
+    }
+}

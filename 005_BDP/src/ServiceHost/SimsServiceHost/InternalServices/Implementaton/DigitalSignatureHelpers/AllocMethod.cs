@@ -1,0 +1,8 @@
+namespace SimsServiceHost.InternalServices.Implementaton.DigitalSignatureHelpers
+{
+    internal enum AllocMethod
+    {
+        HGlobal,
+        CoTaskMem,
+    }
+}

@@ -1,0 +1,8 @@
+namespace SimsServiceHost.InternalServices.Implementaton.DigitalSignatureHelpers
+{
+    internal enum RevocationCheckFlags
+    {
+        None,
+        WholeChain,
+    }
+}

@@ -1,0 +1,11 @@
+namespace SimsServiceHost.InternalServices.Implementaton.DigitalSignatureHelpers
+{
+    internal enum StateAction
+    {
+        Ignore,
+        Verify,
+        Close,
+        AutoCache,
+        AutoCacheFlush,
+    }
+}

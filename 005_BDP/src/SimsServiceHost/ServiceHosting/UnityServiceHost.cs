@@ -1,0 +1,20 @@
+using System;
+using System.ServiceModel;
+using CuttingEdge.Conditions;
+using Microsoft.Practices.Unity;
+
+namespace SimsServiceHost.ServiceHosting
+{
+    internal class UnityServiceHost : ServiceHost
+    {
+        public UnityServiceHost(IUnityContainer container, Type serviceType, params Uri[] baseAddresses) : base(serviceType, baseAddresses)
+        {
+            Condition.Requires(container).IsNotNull();
+
+            foreach (var cd in ImplementedContracts.Values)
+            {
+                cd.Behaviors.Add(new UnityInstanceProvider(container));
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace SimsServiceHost.Enums
+{
+    internal enum LicenseType
+    {
+        NotLicensed,
+        LicensedWithIncorrectSimsVersion,
+        LicensedWithCorrectSimsVersion
+    }
+}

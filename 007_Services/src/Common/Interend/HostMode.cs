@@ -1,0 +1,7 @@
+namespace SimsServiceHost.Common
+{
+    public enum HostMode
+    {
+        Inactive, Running, Installing, Uninstalling
+    }
+}

@@ -1,0 +1,10 @@
+namespace SimsServiceHost.Common.Enums
+{
+    public enum SettingsFileStatus
+    {
+        NoErrors,
+        FileMissing,
+        FileWriteError,
+        SchemaValidationCheckError
+    }
+}

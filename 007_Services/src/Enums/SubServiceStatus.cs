@@ -1,0 +1,10 @@
+namespace SimsServiceHost.Common.Enums
+{
+    public enum SubServiceStatus
+    {
+        Transitioning, // 0
+        Installed, // 1
+        Started, // 2
+        Stopped // 3
+    }
+}

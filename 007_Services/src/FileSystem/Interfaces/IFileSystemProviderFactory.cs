@@ -1,0 +1,7 @@
+namespace SimsServiceHost.Common.FileSystem.Interfaces
+{
+    public interface IFileSystemProviderFactory
+    {
+        IFileSystemProvider GetLocalDataPathProvider();
+    }
+}

@@ -1,0 +1,31 @@
+using System;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.Xml;
+
+namespace SimsServiceHost.Common.Services
+{
+    public static class BindingFactory
+    {
+        public static Binding CreateNetNamedPipeBinding()
+        {
+            var quotas = new XmlDictionaryReaderQuotas
+            {
+                MaxArrayLength = Int32.MaxValue,
+                MaxBytesPerRead = Int32.MaxValue,
+                MaxDepth = Int32.MaxValue,
+                MaxNameTableCharCount = Int32.MaxValue,
+                MaxStringContentLength = Int32.MaxValue
+            };
+
+            return new NetNamedPipeBinding(NetNamedPipeSecurityMode.Transport)
+            {
+                MaxBufferPoolSize = 2147483647,
+                MaxBufferSize = 2147483647,
+                MaxReceivedMessageSize = 2147483647,
+                ReaderQuotas = quotas,
+                SendTimeout = TimeSpan.FromSeconds(120)
+            };
+        }
+    }
+}

@@ -1,0 +1,58 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Diagnostics;
+using System.Web.Mvc;
+using CuttingEdge.Conditions;
+using SimsServiceHost.Domain;
+using SimsServiceHost.ManagementConsole.Web.Controllers.Abstraction;
+using SimsServiceHost.ManagementConsole.Web.Log;
+using SimsServiceHost.ManagementConsole.Web.Models.Configuration.Multiview;
+
+namespace SimsServiceHost.ManagementConsole.Web.Controllers
+{
+    public partial class MultiviewConfigurationController : ManagementConsoleDatabaseControllerBase
+    {
+        public virtual ActionResult LoadMultiview(Guid schoolId)
+        {
+            return View();
+        }
+
+        public virtual ActionResult ManageMultiviewConfiguration(ManageSIM8Connection model)
+        {
+            Condition.Requires(model).IsNotNull();
+
+            if (ModelState.IsValid)
+            {
+                ServicesConfigurationService.UpdateSim8Settings(model.SchoolIdentifier, model.Sim8ClientKey.Trim(), model.Sim8ClientSecret.Trim());
+                TempData.Add(@"SuccessMessage", @"Multiview settings updated.");
+            }
+
+            return View(model);
+        }
+    }
+
+    [GeneratedCode("T4MVC", "2.0")]
+    [DebuggerNonUserCode]
+    public class T4MVC_MultiviewConfigurationController : MultiviewConfigurationController
+    {
+        public T4MVC_MultiviewConfigurationController() : base(T4MVC.Dummy.Instance)
+        {
+        }
+
+        [NonAction]
+        public override ActionResult LoadMultiview(Guid schoolId)
+        {
+            var callInfo = new T4MVC_System_Web_Mvc_ActionResult(Area, Name, ActionNames.LoadMultiview, null);
+            ModelUnbinderHelpers.AddRouteValues(callInfo.RouteValueDictionary, "schoolId", schoolId);
+            return callInfo;
+        }
+
+        [NonAction]
+        public override ActionResult ManageMultiviewConfiguration(ManageSIM8Connection model)
+        {
+            var callInfo = new T4MVC_System_Web_Mvc_ActionResult(Area, Name, ActionNames.ManageMultiviewConfiguration, null);
+            ModelUnbinderHelpers.AddRouteValues(callInfo.RouteValueDictionary, "model", model);
+            return callInfo;
+        }
+    }
+}

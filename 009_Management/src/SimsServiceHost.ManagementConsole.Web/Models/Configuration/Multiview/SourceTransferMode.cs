@@ -1,0 +1,8 @@
+namespace SimsServiceHost.ManagementConsole.Web.Models.Configuration.Multiview
+{
+    public enum SourceTransferMode
+    {
+        local,
+        Online
+    }
+}
