@@ -5,6 +5,12 @@ namespace SimsServiceHost.Common.Enums
         Transitioning, // 0
         Installed, // 1
         Started, // 2
-        Stopped // 3
+        Stopped, // 3
+        Unloaded,
+        Loading,
+        Starting,
+        Stopping,
+        Unloading,
+        NotReadySchoolNotLicensedForPackage
     }
 }

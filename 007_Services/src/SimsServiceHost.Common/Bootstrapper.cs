@@ -1,4 +1,5 @@
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Lifetime;
 using SimsServiceHost.Common.Configuration;
 using SimsServiceHost.Common.Configuration.Interfaces;
 using SimsServiceHost.Common.Services;

@@ -2,6 +2,6 @@ namespace SimsServiceHost.Common
 {
     public enum HostMode
     {
-        Inactive, Running, Installing, Uninstalling
+        Inactive, Running, Installing, Uninstalling, NotRunning
     }
 }

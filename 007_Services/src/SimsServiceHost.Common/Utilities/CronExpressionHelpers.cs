@@ -1,4 +1,3 @@
-using SimsServiceHost.Common.Exceptions;
 using System;
 
 namespace SimsServiceHost.Common.Utilities

@@ -61,6 +61,16 @@ namespace SimsServiceHost.Common
             return new Version(majorVersion, majorVersionRevision, minorVersion, minorVersionRevision);
         }
 
+        public static bool TryParse(string version, out Version result)
+        {
+            var versionSegments = (version ?? string.Empty).Split('.');
+            UInt16 segment;
+            result = versionSegments.Length == 4 && Array.TrueForAll(versionSegments, s => UInt16.TryParse(s, out segment))
+                ? Parse(version)
+                : null;
+            return !ReferenceEquals(result, null);
+        }
+
         private static UInt16 ParseVersionSegment(IList<string> versionSegments, int index)
         {
             UInt16 value;
