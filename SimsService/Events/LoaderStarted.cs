@@ -1,0 +1,6 @@
+namespace SimsService.Events
+{
+    public class LoaderStarted
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace SimsService.Events
+{
+    public class ServiceStarted
+    {
+        public string ActivatorTypeName { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace SimsService.Messaging.Interfaces
+{
+    public interface IListener<T>
+    {
+        void Receive(T message);
+    }
+}
