@@ -59,7 +59,7 @@ namespace SimsService.Package.Configuration.Models
         {
             SingleConfigModel configModel = Get();
 
-            Obscure.RestoreUnmodifiedObsecuredFields(configModel, config);
+            Obscure.RestoreUnmodifiedObsecuredFields(configModel.Config, ((SingleConfigModel)config).Config);
 
             File.WriteAllText(ConfigLocation, JsonConvert.SerializeObject(config, Formatting.Indented));
         }
