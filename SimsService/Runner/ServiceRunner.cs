@@ -120,7 +120,11 @@ namespace SimsService.Runner
 
                 try
                 {
-                    _agent?.Stop();
+                    // no ?. on a remote object: it calls without callvirt, which Mono runs on the proxy itself
+                    if (_agent != null)
+                    {
+                        _agent.Stop();
+                    }
                 }
                 catch (Exception e)
                 {
