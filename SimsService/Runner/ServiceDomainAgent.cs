@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
@@ -79,10 +80,10 @@ namespace SimsService.Runner
         private static Type FindLoaderType(string path)
         {
             var marked = AssemblyFinder.AssembliesFromPath(path, a => a.GetCustomAttributes(typeof(ServiceAttribute), false).Any());
-            return LoaderTypes(marked).Concat(LoaderTypes(AssemblyFinder.AssembliesFromPath(path, a => true))).FirstOrDefault();
+            return LoaderTypes(marked).FirstOrDefault() ?? LoaderTypes(AssemblyFinder.AssembliesFromPath(path, a => true)).FirstOrDefault();
         }
 
-        private static System.Collections.Generic.IEnumerable<Type> LoaderTypes(System.Collections.Generic.IEnumerable<Assembly> assemblies)
+        private static IEnumerable<Type> LoaderTypes(IEnumerable<Assembly> assemblies)
         {
             foreach (var assembly in assemblies)
             {

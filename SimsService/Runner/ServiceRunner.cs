@@ -13,7 +13,8 @@ namespace SimsService.Runner
     /// <summary>
     /// Runs the <see cref="IApplicationLoader"/> found in a folder in a child AppDomain of its own, and carries
     /// messages both ways: <see cref="SendRemotely"/> to the child's <see cref="EventAggregator"/>, and the child's
-    /// <see cref="EventAggregator.SendMessage"/> to <see cref="Messaging"/>. Listeners run on the sender's thread.
+    /// <see cref="EventAggregator.SendMessage"/> to <see cref="Messaging"/>. Listeners run on the sender's thread,
+    /// so a listener that disposes its own runner (a restart) must do so on another thread.
     /// </summary>
     public class ServiceRunner : IDisposable
     {
