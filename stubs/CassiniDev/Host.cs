@@ -2,7 +2,9 @@
 // each request through System.Web, and the request/response record passed between the domains.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Web;
+using System.Web.Configuration;
 
 namespace CassiniDev
 {
@@ -27,6 +29,16 @@ namespace CassiniDev
 
     public class Host : MarshalByRefObject
     {
+        public Host()
+        {
+            // ASP.NET on Windows creates the compilation tempDirectory the site names; Mono's does not.
+            var compilation = (CompilationSection)WebConfigurationManager.GetSection("system.web/compilation");
+            if (!string.IsNullOrEmpty(compilation.TempDirectory))
+            {
+                Directory.CreateDirectory(compilation.TempDirectory);
+            }
+        }
+
         public override object InitializeLifetimeService()
         {
             return null;

@@ -136,6 +136,20 @@ namespace CassiniDev
             _responseBody.Write(buffer, 0, read);
         }
 
+        // ASP.NET ends a request with EndOfRequest, and one it fails early with a final flush and CloseConnection.
+        public override void FlushResponse(bool finalFlush)
+        {
+            if (finalFlush)
+            {
+                EndOfRequest();
+            }
+        }
+
+        public override void CloseConnection()
+        {
+            EndOfRequest();
+        }
+
         public override void EndOfRequest()
         {
             _exchange.ResponseBody = _responseBody.ToArray();
