@@ -15,7 +15,8 @@ namespace SimsService.Package.Configuration.Host.Modules
         {
             Get["/"] = parameters =>
             {
-                var config = Obscure.Obj<SingleConfigModel>(configuration.Get());
+                var config = configuration.Get();
+                Obscure.Obj<object>(config.Config);
 
                 return View["Master", config];
             };
