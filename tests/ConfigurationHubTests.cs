@@ -19,8 +19,15 @@ namespace SimsServicesManager.Tests
             return port;
         }
 
+        /// <summary>Awaits a task for at most 20 seconds.</summary>
+        internal static async Task Within(Task task)
+        {
+            Assert.Same(task, await Task.WhenAny(task, Task.Delay(20000)));
+            await task;
+        }
+
         [Fact]
-        public void SavedIsBroadcastAsAddMessageToConnectedClients()
+        public async Task SavedIsBroadcastAsAddMessageToConnectedClients()
         {
             var port = FreePort();
             using (WebApp.Start<SignalRHubStartup>($"http://+:{port}/MessageHub"))
@@ -28,17 +35,17 @@ namespace SimsServicesManager.Tests
             {
                 var received = new TaskCompletionSource<string>();
                 console.CreateHubProxy("ConfigurationHub").On<string>("addMessage", name => received.TrySetResult(name));
-                Assert.True(console.Start().Wait(20000));
+                await Within(console.Start());
 
                 using (var package = new HubConnection($"http://localhost:{port}/MessageHub"))
                 {
                     var hub = package.CreateHubProxy("ConfigurationHub");
-                    Assert.True(package.Start().Wait(20000));
-                    Assert.True(hub.Invoke("saved", "Test.Package").Wait(20000));
+                    await Within(package.Start());
+                    await Within(hub.Invoke("saved", "Test.Package"));
                 }
 
-                Assert.True(received.Task.Wait(20000));
-                Assert.Equal("Test.Package", received.Task.Result);
+                await Within(received.Task);
+                Assert.Equal("Test.Package", await received.Task);
             }
         }
     }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Threading.Tasks;
 using Microsoft.AspNet.SignalR.Client;
 using Microsoft.CSharp;
 using Microsoft.Owin.Hosting;
@@ -195,14 +196,14 @@ public class TestConfig : ConfigModel
         }
 
         [Fact]
-        public void HubAndSiteShareOnePort()
+        public async Task HubAndSiteShareOnePort()
         {
             using (WebApp.Start<SignalRHubStartup>($"http://+:{_site.Port}/MessageHub"))
             using (var connection = new HubConnection($"http://localhost:{_site.Port}/MessageHub"))
             {
                 var hub = connection.CreateHubProxy("ConfigurationHub");
-                Assert.True(connection.Start().Wait(20000));
-                Assert.True(hub.Invoke("saved", "Test.Package").Wait(20000));
+                await ConfigurationHubTests.Within(connection.Start());
+                await ConfigurationHubTests.Within(hub.Invoke("saved", "Test.Package"));
                 Assert.Equal(HttpStatusCode.OK, ConfigurationSiteFixture.Request(_site.Url + "Download/readme.txt").Item1);
             }
         }
