@@ -1,4 +1,4 @@
-using Microsoft.Practices.Unity;
+using Unity;
 using SimsService.Shared.SDK;
 using SimsServiceHost.Common.Configuration;
 using SimsServiceHost.Common.Configuration.Interfaces;

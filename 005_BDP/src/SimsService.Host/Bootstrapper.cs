@@ -21,7 +21,8 @@ namespace SimsServiceHost
     using Loader.Certificates;
     using Loader.Logging;
     using Microsoft.Owin.Hosting;
-    using Microsoft.Practices.Unity;
+    using Unity;
+    using Unity.Lifetime;
     using Owin;
     using Packages.Discovery;
     using Packages.Discovery.Interfaces;
@@ -35,18 +36,13 @@ namespace SimsServiceHost
     using Patches.Implementation;
     using ServiceHosting;
     using Services.Implementation;
-    using Services.Packages.Aggregate;
     using Services.Packages.AgoraFmsClient;
     using Services.Packages.AgoraFmsClient.Implementation;
-    using Services.Packages.Hrp.Configuration.Core;
-    using Services.Packages.HrpClient.Configuration.Core;
     using Services.Packages.Multiview;
     using Services.Packages.PartnerHrpClient;
     using Services.Packages.PartnerHrpClient.Implementation;
     using Services.Packages.TeacherAppServices;
     using Services.Packages.TeacherAppServices.Implementation;
-    using Settings.Interfaces;
-    using Settings.Metadata;
     using SimsService.Shared.SDK;
 
     /// <summary>
@@ -79,7 +75,7 @@ namespace SimsServiceHost
             container.RegisterType<IFileSystemProvider, FileSystemProvider>();
             container.RegisterType<IPackageAutoInstallAndUpdateProvider, PackageAutoInstallAndUpdateProvider>();
             container.RegisterType<IProxyProvider, ProxyProvider>();
-            container.RegisterType<IAutoInstallAndUpdaterManager, AutoInstallAndUpdaterManager>();
+            container.RegisterType<IAutoInstallAndUpdaterManager, AutoInstallAndUpdaterManager>(new ContainerControlledLifetimeManager());
             container.RegisterType<ISettingsResourceDownloader, SettingsResourceDownloader>();
             container.RegisterType<IFileManager, FileManager>();
             container.RegisterType<ICryptoProvider, CryptoProvider>();
@@ -105,7 +101,7 @@ namespace SimsServiceHost
             container.RegisterType<IPackageUnpacker, ServicePackageUnpacker>("ServicePackageUnpacker");
             container.RegisterType<IPackageUnpacker, ToolPackageUnpacker>("ToolPackageUnpacker");
             container.RegisterType<IPackageUnpacker, HostServicePackageUnpacker>("HostServicePackageUnpacker");
-            container.RegisterType<IAutoInstallAndUpdaterManager, AutoInstallAndUpdaterManager>();
+            container.RegisterType<IAutoInstallAndUpdaterManager, AutoInstallAndUpdaterManager>(new ContainerControlledLifetimeManager());
             container.RegisterType<IAutoInstallAndUpdater, AutoInstallAndUpdater>();
             container.RegisterType<IAutoInstallFeedbackTracker, AutoInstallFeedbackTracker>(new ContainerControlledLifetimeManager());
             container.RegisterType<IConnectionStringFactory, SqlConnectionStringFactory>();

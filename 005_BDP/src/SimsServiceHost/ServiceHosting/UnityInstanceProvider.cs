@@ -1,7 +1,7 @@
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
 using CuttingEdge.Conditions;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace SimsServiceHost.ServiceHosting
 {

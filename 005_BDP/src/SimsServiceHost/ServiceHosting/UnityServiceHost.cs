@@ -1,7 +1,7 @@
 using System;
 using System.ServiceModel;
 using CuttingEdge.Conditions;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace SimsServiceHost.ServiceHosting
 {

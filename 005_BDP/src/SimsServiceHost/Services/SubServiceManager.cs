@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using CuttingEdge.Conditions;
-using Microsoft.Practices.ObjectBuilder2;
 using SimsService.Events;
 using SimsService.Messaging;
 using SimsService.Shared.Implementation;
@@ -288,11 +287,10 @@ namespace SimsServiceHost.Services
                 }
                 else
                 {
-                    subServices.Where(service => service.ConfigurationFileName == modifiedService.ConfigurationFileName)
-                        .ForEach(service =>
+                    foreach (var service in subServices.Where(service => service.ConfigurationFileName == modifiedService.ConfigurationFileName))
                         {
                             RestartService(service, validationErrors);
-                        });
+                        }
                 }
 
                 return new ValidationResult(validationErrors);

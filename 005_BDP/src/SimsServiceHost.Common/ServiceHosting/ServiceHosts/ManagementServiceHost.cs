@@ -4,7 +4,7 @@ using System.Reflection;
 using System.Security.Principal;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
-using Microsoft.Practices.Unity;
+using Unity;
 using SimsServiceHost.Common.Configuration.Interfaces;
 using SimsServiceHost.Common.Services;
 using SimsServiceHost.Common.Services.Packages.AgoraFmsClient;

@@ -77,7 +77,7 @@ namespace SimsServiceHost.Packages.Discovery
                 //and thus the lookup above is done without version.
                 if (packages.All(x => x.Manifest.FullyQualifiedName != AppDomain.CurrentDomain.FriendlyName))
                 {
-                    DirectoryInfo debugInstall = new DirectoryInfo((Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), AppDomain.CurrentDomain.FriendlyName)));
+                    DirectoryInfo debugInstall = new DirectoryInfo((Path.Combine(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)), AppDomain.CurrentDomain.FriendlyName)));
                     InstalledPackage package = GetInstalledPackageFromDirectory(debugInstall);
                     if (package != null)
                     {
@@ -124,7 +124,7 @@ namespace SimsServiceHost.Packages.Discovery
             if (installedPackage == null && fullyQualifiedName == AppDomain.CurrentDomain.FriendlyName)
             {
                 //Cover the case where the machine doesn't have any installation folders for the package but the service host is ran directly
-                DirectoryInfo debugInstall = new DirectoryInfo((Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), AppDomain.CurrentDomain.FriendlyName)));
+                DirectoryInfo debugInstall = new DirectoryInfo((Path.Combine(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)), AppDomain.CurrentDomain.FriendlyName)));
                 return GetInstalledPackageFromDirectory(debugInstall);
             }
 

@@ -9,7 +9,6 @@ using SimsServiceHost.Common.FileSystem.Interfaces;
 using SimsServiceHost.Common.Models;
 using SimsServiceHost.Common.Proxy;
 using SimsServiceHost.Common.Services.Model;
-using SimsServiceHost.Constants;
 using SimsServiceHost.InternalServices;
 using SimsServiceHost.Loader;
 using SimsServiceHost.Loader.AppDomain.Interfaces;
@@ -17,7 +16,6 @@ using SimsServiceHost.Loader.Models;
 using SimsServiceHost.Packages.Executers.Interfaces;
 using SimsService.Shared.Implementation;
 using SimsService.Shared.SDK;
-using SimsServiceHost.Helpers;
 
 namespace SimsServiceHost.Packages.Executers
 {

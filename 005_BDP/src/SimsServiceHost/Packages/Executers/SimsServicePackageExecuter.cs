@@ -22,8 +22,6 @@ using SimsServiceHost.Common.Enums;
 using SimsServiceHost.Common.Models;
 using SimsServiceHost.Common.Proxy;
 using SimsServiceHost.Common.Services.Model;
-using SimsServiceHost.Constants;
-using SimsServiceHost.Helpers;
 using SimsServiceHost.InternalServices;
 using SimsServiceHost.Loader.Models;
 using SimsServiceHost.Packages.Executers.Interfaces;
@@ -156,7 +154,7 @@ namespace SimsServiceHost.Packages.Executers
                         if (licensedSims.Any())
                         {
                             var proxySettings = _proxyProvider.Get();
-                            var proxyPackageSettings = new ProxySettings()
+                            var proxyPackageSettings = new SimsService.Package.Proxy.Models.ProxySettings()
                             {
                                 ProxyPassword = proxySettings.ProxyPassword,
                                 ProxyPort = proxySettings.ProxyPort,

@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using Microsoft.Practices.Unity;
+using Unity;
 using Newtonsoft.Json;
 using SimsServiceHost.CassiniWebAdapter;
 using SimsServiceHost.Common;
@@ -39,7 +39,7 @@ namespace SimsServiceHost
             _logger.Information(string.Format("Data Store Location: {0}", dataStoreLocation));
             SetWebApplicationConfiguration(dataStoreLocation);
 
-            var settings = new SimsSettings();
+            var settings = new SimsSettings { DataStoreLocation = dataStoreLocation };
             settings.PopulateSchoolName();
 
             _host = container.Resolve<IHost>();

@@ -14,7 +14,6 @@ using SimsServiceHost.Common.Services.Model;
 using SimsServiceHost.Domain.Data;
 using SimsService.Shared.Implementation;
 using SimsService.Shared.SDK;
-using SimsService.Shared.SDK.Interface;
 
 namespace SimsServiceHost.InternalServices.Implementaton
 {

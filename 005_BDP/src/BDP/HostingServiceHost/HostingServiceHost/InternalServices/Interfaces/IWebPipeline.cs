@@ -6,7 +6,6 @@ namespace SimsServiceHost.InternalServices
     /// <summary>
     ///     Interface over SimsServiceHost.ServiceHosting.WebPipeline
     /// </summary>
-    [ExcludeFromCodeCoverage]
     public interface IWebPipeline : IDisposable
     {
         /// <summary>

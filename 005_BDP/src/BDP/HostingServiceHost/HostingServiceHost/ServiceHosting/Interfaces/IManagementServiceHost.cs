@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace SimsServiceHost.ServiceHosting
 {
-    [ExcludeFromCodeCoverage]
     internal interface IManagementServiceHost
     {
         /// <summary>

@@ -305,7 +305,7 @@ namespace SimsServiceHost.InternalServices.Implementaton
                 string[] strArray = zipFilePath.Split(new char[] { Convert.ToChar("\\") });
 
                 var SSMPackageModuleBlobServiceEndpoint = new Uri(_configurationSettings[SSMPackageModuleBlobServiceEndpointKey]);
-                var apiUrl = $"{SSMPackageModuleBlobServiceEndpoint}{_configurationSettings[PackageDownloadKey]}?packageName={strArray[5]}&blobName={_packageDownloadBlobContainer}";
+                var apiUrl = $"{SSMPackageModuleBlobServiceEndpoint}{_configurationSettings[PackageDownloadKey]}?packageName={Path.GetFileName(zipFilePath)}&blobName={_packageDownloadBlobContainer}";
 
                 HttpRequestMessage req = new HttpRequestMessage(HttpMethod.Get, new Uri(apiUrl));
 

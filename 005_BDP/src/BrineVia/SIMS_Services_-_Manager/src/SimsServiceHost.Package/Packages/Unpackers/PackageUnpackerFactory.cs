@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using CuttingEdge.Conditions;
 using Ionic.Zip;
-using Microsoft.Practices.Unity;
+using Unity;
 using SimsServiceHost.InternalServices;
 using SimsServiceHost.InternalServices.Exceptions;
 using SimsServiceHost.Loader.Models;

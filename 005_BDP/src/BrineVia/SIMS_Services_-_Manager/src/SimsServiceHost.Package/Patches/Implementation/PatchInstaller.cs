@@ -6,7 +6,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
 using Ionic.Zip;
-using Microsoft.Practices.Unity;
+using Unity;
 using SimsService.Shared.SDK;
 using SimsServiceHost.Common.DatabaseUpdate;
 using SimsServiceHost.Common.FileSystem.Interfaces;
