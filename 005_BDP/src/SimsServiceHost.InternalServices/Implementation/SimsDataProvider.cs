@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using SimsServiceHost.Common;
+using Version = SimsServiceHost.Common.Version;
 
 namespace SimsServiceHost.InternalServices.Implementaton
 {
