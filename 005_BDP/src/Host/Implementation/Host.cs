@@ -149,7 +149,8 @@ namespace SimsServiceHost
             _mode = HostMode.Installing;
             try
             {
-                var fullyQualifiedName = string.Join(".", versionQualifiedName.Split('.').Reverse().Skip(4).Reverse());
+                var parts = versionQualifiedName.Split('.');
+                var fullyQualifiedName = string.Join(".", parts.Take(parts.Length - 4));
                 var executer = Find(fullyQualifiedName);
                 var downloadLocation = _installManager.Download(versionQualifiedName, executer != null);
                 if (executer != null)
