@@ -18,6 +18,18 @@ namespace SimsServiceHost.Common.Services
                 MaxStringContentLength = Int32.MaxValue
             };
 
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                return new NetTcpBinding(SecurityMode.None)
+                {
+                    MaxBufferPoolSize = 2147483647,
+                    MaxBufferSize = 2147483647,
+                    MaxReceivedMessageSize = 2147483647,
+                    ReaderQuotas = quotas,
+                    SendTimeout = TimeSpan.FromSeconds(120)
+                };
+            }
+
             return new NetNamedPipeBinding(NetNamedPipeSecurityMode.Transport)
             {
                 MaxBufferPoolSize = 2147483647,

@@ -178,7 +178,11 @@ namespace SimsServiceHost.Common.Services.Client
             ContractDescription cd = ContractDescription.GetContract(typeof(T));
 
             foreach (OperationDescription op in cd.Operations)
+            {
+                if (op.Behaviors.Find<DataContractSerializerOperationBehavior>() == null)
+                    op.Behaviors.Add(new DataContractSerializerOperationBehavior(op));
                 op.Behaviors.Find<DataContractSerializerOperationBehavior>().MaxItemsInObjectGraph = int.MaxValue;
+            }
 
             return cd;
         }
