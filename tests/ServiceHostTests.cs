@@ -1,0 +1,166 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Xml.Linq;
+using SimsServiceHost.Common.Enums;
+using SimsServiceHost.Common.Services;
+using SimsServiceHost.Service;
+using Unity;
+using Xunit;
+
+namespace SimsServicesManager.Tests
+{
+    /// <summary>
+    /// The service program started on a copy of the laid-out host folder (out/SimsServiceHost) with free ports and a temporary data store.
+    /// </summary>
+    public class ServiceHostTests : IDisposable
+    {
+        private static readonly string[] AddressKeys =
+        {
+            "serviceBaseAddress", "schoolServiceBaseAddress", "agoraFmsClientServiceBaseAddress",
+            "partnerHrpClientServiceBaseAddress", "teacherAppClientServiceBaseAddress", "csrAgentServiceBaseAddress"
+        };
+
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "ssm-service-" + Guid.NewGuid().ToString("N"));
+        private readonly string _dataStore;
+        private readonly string _hostConfig;
+        private readonly int[] _servicePorts;
+
+        public ServiceHostTests()
+        {
+            _dataStore = Path.Combine(_root, "data");
+            var hostFolder = Path.Combine(_root, "install", "SimsServiceHost");
+            Directory.CreateDirectory(Path.Combine(hostFolder, "ManagementSite"));
+            foreach (var file in Directory.GetFiles(Path.Combine(RepositoryRoot(), "out", "SimsServiceHost")))
+            {
+                File.Copy(file, Path.Combine(hostFolder, Path.GetFileName(file)));
+            }
+
+            _servicePorts = AddressKeys.Select(x => FreePort()).ToArray();
+            _hostConfig = Path.Combine(hostFolder, "SimsServiceHost.config");
+            var config = XDocument.Load(_hostConfig);
+            var appSettings = config.Root.Element("appSettings").Elements("add").ToDictionary(x => (string)x.Attribute("key"));
+            for (var i = 0; i < AddressKeys.Length; i++)
+            {
+                appSettings[AddressKeys[i]].SetAttributeValue("value", string.Format("net.tcp://localhost:{0}/SimsServiceHost/{1}", _servicePorts[i], AddressKeys[i]));
+            }
+
+            appSettings["webInterfacePort"].SetAttributeValue("value", FreePort());
+            appSettings["webConfigurationInterfacePort"].SetAttributeValue("value", FreePort());
+            config.Save(_hostConfig);
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                Directory.Delete(_root, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+
+        [Fact]
+        public void ServiceStartsTheHostWhoseServicesAnswerTheConsoleClientAndStopsThem()
+        {
+            var service = new SimsServicesManagerService(Path.Combine(_root, "install"), _dataStore);
+            service.StartService();
+            try
+            {
+                var log = Path.Combine(_dataStore, "Logs", "servicehost.log");
+                Assert.True(SpinWait.SpinUntil(() => File.Exists(log) && ReadShared(log).Contains("Starting sub-services"), 120000));
+                Assert.True(File.Exists(Path.Combine(_dataStore, "Settings.xml")));
+                Assert.All(_servicePorts, port => Assert.True(Accepts(port)));
+
+                var domain = AppDomain.CreateDomain("console", null, new AppDomainSetup
+                {
+                    ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,
+                    ConfigurationFile = _hostConfig
+                });
+                try
+                {
+                    var client = (ConsoleClient)domain.CreateInstanceAndUnwrap(typeof(ConsoleClient).Assembly.FullName, typeof(ConsoleClient).FullName);
+                    Assert.Equal(new[] { "0", "1.4.8.1", SettingsFileStatus.NoErrors.ToString() }, client.Call(_dataStore));
+                }
+                finally
+                {
+                    AppDomain.Unload(domain);
+                }
+            }
+            finally
+            {
+                service.StopService();
+            }
+
+            Assert.All(_servicePorts, port => Assert.False(Accepts(port)));
+        }
+
+        private static string RepositoryRoot()
+        {
+            var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(folder.FullName, "SimsServicesManager.slnx")))
+            {
+                folder = folder.Parent;
+            }
+
+            return folder.FullName;
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static bool Accepts(int port)
+        {
+            try
+            {
+                using (var client = new TcpClient())
+                {
+                    client.Connect(IPAddress.Loopback, port);
+                    return true;
+                }
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        private static string ReadShared(string path)
+        {
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var reader = new StreamReader(stream))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
+        /// <summary>
+        /// The console's side: 007's clients built by its Bootstrapper, in a domain configured with the host's addresses.
+        /// </summary>
+        public class ConsoleClient : MarshalByRefObject
+        {
+            public string[] Call(string dataStore)
+            {
+                var container = new UnityContainer();
+                SimsServiceHost.Common.Bootstrapper.RegisterDependencies(container, dataStore);
+                var subServiceManager = container.Resolve<ISubServiceManager>();
+                return new[]
+                {
+                    subServiceManager.GetServices().Count().ToString(),
+                    subServiceManager.AssemblyVersion(),
+                    subServiceManager.FileStatusCheck().ToString()
+                };
+            }
+        }
+    }
+}
