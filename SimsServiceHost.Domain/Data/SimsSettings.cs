@@ -21,7 +21,7 @@ namespace SimsServiceHost.Domain.Data
     {
         public const string RegisteredSchoolNameQuery = "SELECT TOP 1 school_name FROM sims.db_school";
         private const string ProxyProbeAddress = "http://www.example.com/";
-        private const int ConnectTimeout = 15;
+        private const int ConnectTimeout = 5;
         private readonly CryptoProvider _cryptoProvider = new CryptoProvider();
 
         public SimsSettings()
