@@ -72,7 +72,6 @@ namespace SimsServiceHost
             _fileSystemProvider.CreateIfNotExists();
             _fileSystemProvider.CreatePackageRootFolderIfNotExists();
             _fileSystemProvider.CreateLogFolderIfNotExists();
-            _logger.Information(string.Format("Data store: {0}", _configurationSettings.DataStoreLocation));
 
             _proxySetter.ConfigureWebProxy(_proxyProvider.Get());
             var settingsFileStatus = _settingsFileValidator.FileStatusCheck();
