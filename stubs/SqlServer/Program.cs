@@ -31,7 +31,7 @@ namespace SqlServerStandIn
                 }
             }
 
-            var data = ServerData.Load(dataPath);
+            var data = new ServerData(dataPath);
             var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Console.WriteLine("SQL Server stand-in listening on 127.0.0.1,{0} with data {1}", port, dataPath);

@@ -1,9 +1,10 @@
-// Stand-in for a school's SQL Server (see README, "Stand-ins"): the catalogue views, role checks
+// Stand-in for a school's SQL Server (see README, "Stand-ins"): tables, catalogue views, role checks
 // and security procedures, computed from (and recorded in) the logins and databases of the data file.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Xml.Linq;
 
 namespace SqlServerStandIn
 {
@@ -12,10 +13,10 @@ namespace SqlServerStandIn
         private const int FirstUserId = 5;
         private const int FirstRoleId = 16384;
 
-        private static string Normalise(string name, SqlDatabase database)
+        private string Normalise(string name)
         {
             var parts = name.ToLowerInvariant().Split('.').Where(p => p.Length > 0).ToList();
-            if (parts.Count > 1 && (parts[0] == "master" || string.Equals(parts[0], database.Name, StringComparison.OrdinalIgnoreCase)))
+            if (parts.Count > 1 && (parts[0] == "master" || string.Equals(parts[0], ServerData.NameOf(_session.Database), StringComparison.OrdinalIgnoreCase)))
             {
                 parts.RemoveAt(0);
             }
@@ -31,39 +32,42 @@ namespace SqlServerStandIn
         private Relation ReadTable(string name, string alias)
         {
             var database = _session.Database;
-            var logins = _session.Data.Logins;
-            switch (Normalise(name, database))
+            var users = database.Elements("User").ToList();
+            var roles = database.Elements("Role").ToList();
+            switch (Normalise(name))
             {
                 case "syslogins":
                 case "sys.syslogins":
-                    return Relation.Of(alias, new[] { "sid", "name", "sysadmin" }, logins.Select(l => new object[] { Sid(l.Name), l.Name, l.Sysadmin ? 1 : 0 }));
+                    return Relation.Of(alias, new[] { "sid", "name", "sysadmin" }, _session.Data.Root.Elements("Login").Select(l => new object[] { Sid(ServerData.NameOf(l)), ServerData.NameOf(l), ServerData.Flag(l, "sysadmin") ? 1 : 0 }));
                 case "sysusers":
                 case "sys.sysusers":
-                    return Relation.Of(alias, new[] { "uid", "name", "sid" }, Principals(database).Select(p => new[] { p[0], p[1], p[2] }));
+                    return Relation.Of(alias, new[] { "uid", "name", "sid" }, Principals(database, users, roles).Select(p => new[] { p[0], p[1], p[2] }));
                 case "sys.database_principals":
-                    return Relation.Of(alias, new[] { "principal_id", "name", "sid", "type" }, Principals(database));
+                    return Relation.Of(alias, new[] { "principal_id", "name", "sid", "type" }, Principals(database, users, roles));
                 case "sys.database_role_members":
-                    return Relation.Of(alias, new[] { "role_principal_id", "member_principal_id" }, database.Roles.SelectMany((r, i) => r.Members
-                        .Select(m => database.Users.FindIndex(u => string.Equals(u.Name, m, StringComparison.OrdinalIgnoreCase)))
+                    return Relation.Of(alias, new[] { "role_principal_id", "member_principal_id" }, roles.SelectMany((r, i) => r.Elements("Member")
+                        .Select(m => users.FindIndex(u => string.Equals(ServerData.NameOf(u), ServerData.NameOf(m), StringComparison.OrdinalIgnoreCase)))
                         .Where(u => u >= 0)
                         .Select(u => new object[] { FirstRoleId + i, FirstUserId + u })));
             }
 
             var table = FindTable(name);
-            return Relation.Of(alias, table.Columns.Select(c => c.Name).ToList(), table.Rows);
+            var columns = table.Elements("Column").ToList();
+            return Relation.Of(alias, columns.Select(ServerData.NameOf).ToList(), table.Elements("Row")
+                .Select(r => columns.Select(c => ServerData.Parse((string)c.Attribute("type"), (string)r.Attribute(ServerData.NameOf(c)))).ToArray()));
         }
 
-        private static IEnumerable<object[]> Principals(SqlDatabase database)
+        private static IEnumerable<object[]> Principals(XElement database, List<XElement> users, List<XElement> roles)
         {
-            yield return new object[] { 1, "dbo", Sid(database.Owner), "S" };
-            for (var i = 0; i < database.Users.Count; i++)
+            yield return new object[] { 1, "dbo", Sid((string)database.Attribute("owner") ?? "sa"), "S" };
+            for (var i = 0; i < users.Count; i++)
             {
-                yield return new object[] { FirstUserId + i, database.Users[i].Name, Sid(database.Users[i].Login), "S" };
+                yield return new object[] { FirstUserId + i, ServerData.NameOf(users[i]), Sid((string)users[i].Attribute("login")), "S" };
             }
 
-            for (var i = 0; i < database.Roles.Count; i++)
+            for (var i = 0; i < roles.Count; i++)
             {
-                yield return new object[] { FirstRoleId + i, database.Roles[i].Name, null, "R" };
+                yield return new object[] { FirstRoleId + i, ServerData.NameOf(roles[i]), null, "R" };
             }
         }
 
@@ -72,10 +76,9 @@ namespace SqlServerStandIn
             return login == null ? null : "0x" + string.Concat(login.ToLowerInvariant().Select(c => ((int)c).ToString("X4", CultureInfo.InvariantCulture)));
         }
 
-        private SqlTable FindTable(string name)
+        private XElement FindTable(string name)
         {
-            var normalised = Normalise(name, _session.Database);
-            var table = _session.Database.Tables.FirstOrDefault(t => Normalise(t.Name, _session.Database) == normalised);
+            var table = _session.Database.Elements("Table").FirstOrDefault(t => Normalise(ServerData.NameOf(t)) == Normalise(name));
             if (table == null)
             {
                 throw new SqlError(208, 16, "Invalid object name '" + name + "'.");
@@ -86,75 +89,72 @@ namespace SqlServerStandIn
 
         private object IsRoleMember(string roleName, string principal)
         {
-            var database = _session.Database;
-            var role = database.FindRole(roleName);
+            var role = ServerData.Find(_session.Database, "Role", roleName);
             if (role == null)
             {
                 return null;
             }
 
-            if (principal == null)
-            {
-                var user = database.FindUserForLogin(_session.Login.Name);
-                principal = user == null ? "dbo" : user.Name;
-            }
-
-            return role.Members.Any(m => string.Equals(m, principal, StringComparison.OrdinalIgnoreCase)) ? 1 : 0;
+            var user = ServerData.Find(_session.Database, "User", ServerData.NameOf(_session.Login), "login");
+            principal = principal ?? (user == null ? "dbo" : ServerData.NameOf(user));
+            return ServerData.Find(role, "Member", principal) == null ? 0 : 1;
         }
 
         private void CallProcedure(string name, List<object> arguments)
         {
             var database = _session.Database;
             var argument = new Func<int, string>(i => i < arguments.Count ? Convert.ToString(arguments[i], CultureInfo.InvariantCulture) : null);
-            switch (Normalise(name, database))
+            var system = Normalise(name);
+            if (system.StartsWith("sp_", StringComparison.Ordinal) && !ServerData.Flag(_session.Login, "sysadmin"))
+            {
+                throw new SqlError(15247, 16, "User does not have permission to perform this action.");
+            }
+
+            switch (system)
             {
                 case "sp_grantlogin":
-                    RequireSysadmin();
-                    if (_session.Data.FindLogin(argument(0)) == null)
+                    if (ServerData.Find(_session.Data.Root, "Login", argument(0)) == null)
                     {
-                        _session.Data.Logins.Add(new SqlLogin { Name = argument(0), Windows = true });
+                        _session.Data.Root.Add(new XElement("Login", new XAttribute("name", argument(0)), new XAttribute("windows", "true")));
                         _session.Changed = true;
                     }
 
                     return;
                 case "sp_grantdbaccess":
                     {
-                        RequireSysadmin();
-                        var login = _session.Data.FindLogin(argument(0));
+                        var login = ServerData.Find(_session.Data.Root, "Login", argument(0));
                         if (login == null)
                         {
                             throw new SqlError(15007, 16, "'" + argument(0) + "' is not a valid login or you do not have permission.");
                         }
 
-                        var userName = argument(1) ?? login.Name;
-                        if (database.FindUser(userName) != null || database.FindRole(userName) != null)
+                        var userName = argument(1) ?? ServerData.NameOf(login);
+                        if (ServerData.Find(database, "User", userName) != null || ServerData.Find(database, "Role", userName) != null)
                         {
                             throw new SqlError(15023, 16, "User, group, or role '" + userName + "' already exists in the current database.");
                         }
 
-                        database.Users.Add(new SqlUser { Name = userName, Login = login.Name });
+                        database.Add(new XElement("User", new XAttribute("name", userName), new XAttribute("login", ServerData.NameOf(login))));
                         _session.Changed = true;
                         return;
                     }
 
                 case "sp_addrolemember":
                     {
-                        RequireSysadmin();
-                        var role = database.FindRole(argument(0));
+                        var role = ServerData.Find(database, "Role", argument(0));
                         if (role == null)
                         {
                             throw new SqlError(15151, 16, "Cannot alter the role '" + argument(0) + "', because it does not exist or you do not have permission.");
                         }
 
-                        var user = database.FindUser(argument(1));
-                        if (user == null)
+                        if (ServerData.Find(database, "User", argument(1)) == null)
                         {
                             throw new SqlError(15410, 11, "User or role '" + argument(1) + "' does not exist in this database.");
                         }
 
-                        if (!role.Members.Contains(user.Name, StringComparer.OrdinalIgnoreCase))
+                        if (ServerData.Find(role, "Member", argument(1)) == null)
                         {
-                            role.Members.Add(user.Name);
+                            role.Add(new XElement("Member", new XAttribute("name", argument(1))));
                             _session.Changed = true;
                         }
 
@@ -162,21 +162,13 @@ namespace SqlServerStandIn
                     }
             }
 
-            var procedure = database.Procedures.FirstOrDefault(p => Normalise(p.Name, database) == Normalise(name, database));
+            var procedure = database.Elements("Procedure").FirstOrDefault(p => Normalise(ServerData.NameOf(p)) == system);
             if (procedure == null)
             {
                 throw new SqlError(2812, 16, "Could not find stored procedure '" + name + "'.");
             }
 
-            Execute(_session, procedure.Body, null, _results);
-        }
-
-        private void RequireSysadmin()
-        {
-            if (!_session.Login.Sysadmin)
-            {
-                throw new SqlError(15247, 16, "User does not have permission to perform this action.");
-            }
+            Execute(_session, procedure.Value, null, _results);
         }
     }
 }

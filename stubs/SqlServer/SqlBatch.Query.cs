@@ -1,14 +1,17 @@
-// Stand-in for a school's SQL Server (see README, "Stand-ins"): expressions, SELECT with joins,
-// INSERT / UPDATE / DELETE over the data file's tables, and the procedures the project calls.
+// Stand-in for a school's SQL Server (see README, "Stand-ins"): expressions, SELECT with joins
+// and INSERT over the data file's tables.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Xml.Linq;
 
 namespace SqlServerStandIn
 {
     internal sealed partial class SqlBatch
     {
+        private const string CountKey = "\0count";
+
         private Func<Row, object> ParseExpression()
         {
             var left = ParseAnd();
@@ -16,12 +19,7 @@ namespace SqlServerStandIn
             {
                 var l = left;
                 var right = ParseAnd();
-                left = r =>
-                {
-                    var a = l(r);
-                    var b = right(r);
-                    return Truth(a) || Truth(b) ? true : a == null || b == null ? (object)null : false;
-                };
+                left = r => Truth(l(r)) || Truth(right(r));
             }
 
             return left;
@@ -29,128 +27,33 @@ namespace SqlServerStandIn
 
         private Func<Row, object> ParseAnd()
         {
-            var left = ParseNot();
+            var left = ParseComparison();
             while (Accept("AND"))
             {
                 var l = left;
-                var right = ParseNot();
-                left = r =>
-                {
-                    var a = l(r);
-                    var b = right(r);
-                    return a is bool && !(bool)a || b is bool && !(bool)b ? false : a == null || b == null ? (object)null : true;
-                };
+                var right = ParseComparison();
+                left = r => Truth(l(r)) && Truth(right(r));
             }
 
             return left;
         }
 
-        private Func<Row, object> ParseNot()
-        {
-            if (Accept("NOT"))
-            {
-                var operand = ParseNot();
-                return r =>
-                {
-                    var value = operand(r);
-                    return value == null ? null : (object)!Truth(value);
-                };
-            }
-
-            return ParseComparison();
-        }
-
         private Func<Row, object> ParseComparison()
         {
-            var left = ParseAdditive();
-            if (Accept("IS"))
-            {
-                var negate = Accept("NOT");
-                Expect("NULL");
-                return r => (left(r) == null) != negate;
-            }
-
-            var negated = IsWord("NOT") && IsWord("IN", 1) && Accept("NOT");
-            if (Accept("IN"))
-            {
-                Expect("(");
-                var items = new List<Func<Row, object>>();
-                do
-                {
-                    items.Add(ParseExpression());
-                }
-                while (Accept(","));
-
-                Expect(")");
-                return r =>
-                {
-                    var value = left(r);
-                    return value == null ? null : (object)(items.Any(i => Compare(value, i(r)) == 0) != negated);
-                };
-            }
-
+            var left = ParsePrimary();
             var op = Peek.Kind == Kind.Symbol ? Peek.Value : null;
-            if (op != "=" && op != "<>" && op != "!=" && op != "<" && op != ">" && op != "<=" && op != ">=")
+            if (op != "=" && op != "<>" && op != "!=" && op != "<" && op != ">")
             {
                 return left;
             }
 
             Next();
-            var right = ParseAdditive();
+            var right = ParsePrimary();
             return r =>
             {
                 var order = Compare(left(r), right(r));
-                if (order == null)
-                {
-                    return null;
-                }
-
-                switch (op)
-                {
-                    case "=":
-                        return order == 0;
-                    case "<":
-                        return order < 0;
-                    case ">":
-                        return order > 0;
-                    case "<=":
-                        return order <= 0;
-                    case ">=":
-                        return order >= 0;
-                    default:
-                        return order != 0;
-                }
+                return order != null && (op == "=" ? order == 0 : op == "<" ? order < 0 : op == ">" ? order > 0 : order != 0);
             };
-        }
-
-        private Func<Row, object> ParseAdditive()
-        {
-            var left = ParsePrimary();
-            while (Peek.Kind == Kind.Symbol && (Peek.Value == "+" || Peek.Value == "-"))
-            {
-                var plus = Next().Value == "+";
-                var l = left;
-                var right = ParsePrimary();
-                left = r =>
-                {
-                    var a = l(r);
-                    var b = right(r);
-                    if (a == null || b == null)
-                    {
-                        return null;
-                    }
-
-                    if (plus && (a is string || b is string))
-                    {
-                        return Convert.ToString(a, CultureInfo.InvariantCulture) + Convert.ToString(b, CultureInfo.InvariantCulture);
-                    }
-
-                    var sum = Convert.ToInt64(a, CultureInfo.InvariantCulture) + (plus ? 1 : -1) * Convert.ToInt64(b, CultureInfo.InvariantCulture);
-                    return a is long || b is long ? sum : (object)(int)sum;
-                };
-            }
-
-            return left;
         }
 
         private Func<Row, object> ParsePrimary()
@@ -161,14 +64,13 @@ namespace SqlServerStandIn
                 case Kind.Number:
                     {
                         Next();
-                        long number;
-                        if (!long.TryParse(token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out number))
+                        int number;
+                        if (!int.TryParse(token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out number))
                         {
                             throw SqlError.Syntax(token.Value);
                         }
 
-                        object value = number <= int.MaxValue ? (object)(int)number : number;
-                        return r => value;
+                        return r => number;
                     }
 
                 case Kind.Text:
@@ -187,16 +89,6 @@ namespace SqlServerStandIn
                         return value;
                     };
                 case Kind.Symbol:
-                    if (Accept("-"))
-                    {
-                        var operand = ParsePrimary();
-                        return r =>
-                        {
-                            var value = operand(r);
-                            return value == null ? null : value is long ? -(long)value : (object)-Convert.ToInt32(value, CultureInfo.InvariantCulture);
-                        };
-                    }
-
                     Expect("(");
                     if (Accept("SELECT"))
                     {
@@ -276,54 +168,23 @@ namespace SqlServerStandIn
                 return ColumnReference(name);
             }
 
-            return ParseFunction(name.ToUpperInvariant());
-        }
-
-        private Func<Row, object> ParseFunction(string name)
-        {
-            if (name == "COUNT" || name == "MAX" || name == "MIN")
+            if (name.Equals("COUNT", StringComparison.OrdinalIgnoreCase) && _counted.HasValue)
             {
-                if (_aggregates == null)
-                {
-                    throw SqlError.Syntax(name);
-                }
-
-                var aggregate = new Aggregate { Function = name, Key = "\0" + _aggregates.Count };
-                if (!(name == "COUNT" && Accept("*")))
-                {
-                    aggregate.Argument = ParseExpression();
-                }
-
+                Expect("*");
                 Expect(")");
-                _aggregates.Add(aggregate);
-                return r => r[aggregate.Key];
+                _counted = true;
+                return r => r[CountKey];
             }
 
-            var arguments = new List<Func<Row, object>>();
-            if (!Accept(")"))
+            if (!name.Equals("IS_ROLEMEMBER", StringComparison.OrdinalIgnoreCase))
             {
-                do
-                {
-                    arguments.Add(ParseExpression());
-                }
-                while (Accept(","));
-
-                Expect(")");
+                throw new SqlError(195, 15, "'" + name + "' is not a recognized built-in function name.");
             }
 
-            switch (name)
-            {
-                case "IS_ROLEMEMBER":
-                    return r => IsRoleMember(Convert.ToString(arguments[0](r), CultureInfo.InvariantCulture), arguments.Count > 1 ? Convert.ToString(arguments[1](r), CultureInfo.InvariantCulture) : null);
-                case "ISNULL":
-                    return r => arguments[0](r) ?? arguments[1](r);
-                case "DB_NAME":
-                    return r => _session.Database.Name;
-                case "SUSER_SNAME":
-                    return r => _session.Login.Name;
-                default:
-                    throw new SqlError(195, 15, "'" + name + "' is not a recognized built-in function name.");
-            }
+            var role = ParseExpression();
+            var principal = Accept(",") ? ParseExpression() : r => null;
+            Expect(")");
+            return r => IsRoleMember(role(r) as string, principal(r) as string);
         }
 
         private static Func<Row, object> ColumnReference(string name)
@@ -366,8 +227,8 @@ namespace SqlServerStandIn
 
         private Func<QueryResult> ParseSelect()
         {
-            var outerAggregates = _aggregates;
-            _aggregates = new List<Aggregate>();
+            var outerCounted = _counted;
+            _counted = false;
             int? top = null;
             if (Accept("TOP"))
             {
@@ -410,43 +271,15 @@ namespace SqlServerStandIn
 
             var source = Accept("FROM") ? ParseSource() : () => new Relation { Rows = { new Row() } };
             var filter = Accept("WHERE") ? ParseExpression() : null;
-            var orderings = new List<KeyValuePair<Func<Row, object>, bool>>();
-            if (Accept("ORDER"))
-            {
-                Expect("BY");
-                do
-                {
-                    var key = ParseExpression();
-                    var descending = Accept("DESC");
-                    Accept("ASC");
-                    orderings.Add(new KeyValuePair<Func<Row, object>, bool>(key, descending));
-                }
-                while (Accept(","));
-            }
-
-            var aggregates = _aggregates;
-            _aggregates = outerAggregates;
+            var counted = _counted.Value;
+            _counted = outerCounted;
             return () =>
             {
                 var relation = source();
                 var rows = filter == null ? relation.Rows : relation.Rows.Where(r => Truth(filter(r))).ToList();
-                if (aggregates.Count > 0)
+                if (counted)
                 {
-                    var single = new Row(rows.Count > 0 ? rows[0] : new Row());
-                    foreach (var aggregate in aggregates)
-                    {
-                        var values = aggregate.Argument == null ? rows.Select(r => (object)1) : rows.Select(r => aggregate.Argument(r)).Where(v => v != null);
-                        var sorted = values.OrderBy(v => v, Comparer<object>.Create((x, y) => Compare(x, y).Value)).ToList();
-                        single[aggregate.Key] = aggregate.Function == "COUNT" ? sorted.Count : sorted.Count == 0 ? null : aggregate.Function == "MAX" ? sorted.Last() : sorted[0];
-                    }
-
-                    rows = new List<Row> { single };
-                }
-
-                foreach (var ordering in Enumerable.Reverse(orderings))
-                {
-                    var comparer = Comparer<object>.Create((x, y) => (Compare(x, y) ?? (x == null ? (y == null ? 0 : -1) : 1)) * (ordering.Value ? -1 : 1));
-                    rows = rows.OrderBy(r => ordering.Key(r), comparer).ToList();
+                    rows = new List<Row> { new Row(rows.Count > 0 ? rows[0] : new Row()) { [CountKey] = rows.Count } };
                 }
 
                 var result = new QueryResult { IsRowSet = true };
@@ -582,104 +415,26 @@ namespace SqlServerStandIn
             return () =>
             {
                 var table = FindTable(name);
-                var targets = columns.Count == 0 ? table.Columns : columns.Select(c => FindColumn(table, c)).ToList();
+                var targets = columns.Count == 0 ? table.Elements("Column").ToList() : columns.Select(c => ServerData.Find(table, "Column", c.Split('.').Last())).ToList();
+                if (targets.Contains(null))
+                {
+                    throw new SqlError(207, 16, "Invalid column name '" + columns[targets.IndexOf(null)] + "'.");
+                }
+
                 foreach (var values in rows)
                 {
                     if (values.Count != targets.Count)
                     {
-                        throw new SqlError(110, 15, "There are fewer columns in the INSERT statement than values specified in the VALUES clause.");
+                        throw new SqlError(110, 15, "The number of columns in the INSERT statement does not match the values in the VALUES clause.");
                     }
 
-                    var row = new object[table.Columns.Count];
-                    for (var i = 0; i < targets.Count; i++)
-                    {
-                        row[table.Columns.IndexOf(targets[i])] = Coerce(values[i](null), targets[i].Type);
-                    }
-
-                    table.Rows.Add(row);
+                    table.Add(new XElement("Row", targets.Select((c, i) => Coerce(values[i](null), (string)c.Attribute("type")))
+                        .Select((v, i) => v == null ? null : new XAttribute(ServerData.NameOf(targets[i]), Convert.ToString(v is bool ? ((bool)v ? 1 : 0) : v, CultureInfo.InvariantCulture)))));
                 }
 
-                Changed(rows.Count);
+                _session.Changed = true;
+                _results.Add(new QueryResult { Count = rows.Count });
             };
-        }
-
-        private Action ParseUpdate()
-        {
-            var name = ExpectName();
-            Expect("SET");
-            var assignments = new List<KeyValuePair<string, Func<Row, object>>>();
-            do
-            {
-                var column = ExpectName();
-                Expect("=");
-                assignments.Add(new KeyValuePair<string, Func<Row, object>>(column, ParseExpression()));
-            }
-            while (Accept(","));
-
-            var filter = Accept("WHERE") ? ParseExpression() : null;
-            return () =>
-            {
-                var table = FindTable(name);
-                var matching = Matching(table, name, filter);
-                foreach (var match in matching)
-                {
-                    foreach (var assignment in assignments)
-                    {
-                        var column = FindColumn(table, assignment.Key);
-                        match.Key[table.Columns.IndexOf(column)] = Coerce(assignment.Value(match.Value), column.Type);
-                    }
-                }
-
-                Changed(matching.Count);
-            };
-        }
-
-        private Action ParseDelete()
-        {
-            Accept("FROM");
-            var name = ExpectName();
-            var filter = Accept("WHERE") ? ParseExpression() : null;
-            return () =>
-            {
-                var table = FindTable(name);
-                var matching = Matching(table, name, filter);
-                matching.ForEach(m => table.Rows.Remove(m.Key));
-                Changed(matching.Count);
-            };
-        }
-
-        private List<KeyValuePair<object[], Row>> Matching(SqlTable table, string name, Func<Row, object> filter)
-        {
-            var alias = name.Split('.').Last();
-            return table.Rows.Select(r => new KeyValuePair<object[], Row>(r, Relation.RowOf(alias, table.Columns.Select(c => c.Name).ToList(), r)))
-                .Where(m => filter == null || Truth(filter(m.Value)))
-                .ToList();
-        }
-
-        private void Changed(int count)
-        {
-            _session.Changed = true;
-            _results.Add(new QueryResult { Count = count });
-        }
-
-        private static SqlColumn FindColumn(SqlTable table, string name)
-        {
-            var column = table.Columns.FirstOrDefault(c => string.Equals(c.Name, name.Split('.').Last(), StringComparison.OrdinalIgnoreCase));
-            if (column == null)
-            {
-                throw new SqlError(207, 16, "Invalid column name '" + name + "'.");
-            }
-
-            return column;
-        }
-
-        private sealed class Aggregate
-        {
-            public string Function { get; set; }
-
-            public string Key { get; set; }
-
-            public Func<Row, object> Argument { get; set; }
         }
 
         private sealed class Row : Dictionary<string, object>

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Xml.Linq;
 
 namespace SqlServerStandIn
 {
@@ -49,9 +50,9 @@ namespace SqlServerStandIn
     {
         public ServerData Data { get; set; }
 
-        public SqlLogin Login { get; set; }
+        public XElement Login { get; set; }
 
-        public SqlDatabase Database { get; set; }
+        public XElement Database { get; set; }
 
         public bool Changed { get; set; }
     }
@@ -60,7 +61,7 @@ namespace SqlServerStandIn
     {
         private static readonly HashSet<string> StatementWords = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            "SELECT", "SET", "DECLARE", "IF", "ELSE", "BEGIN", "END", "EXEC", "EXECUTE", "INSERT", "UPDATE", "DELETE", "RETURN"
+            "SELECT", "SET", "DECLARE", "IF", "ELSE", "BEGIN", "END", "EXEC", "EXECUTE", "INSERT"
         };
 
         private static readonly HashSet<string> ClauseWords = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
@@ -73,7 +74,7 @@ namespace SqlServerStandIn
         private readonly List<QueryResult> _results;
         private readonly List<Token> _tokens;
         private int _position;
-        private List<Aggregate> _aggregates;
+        private bool? _counted;
 
         private SqlBatch(SqlSession session, string sql, IDictionary<string, object> parameters, List<QueryResult> results)
         {
@@ -279,10 +280,6 @@ namespace SqlServerStandIn
 
                 case "INSERT":
                     return ParseInsert();
-                case "UPDATE":
-                    return ParseUpdate();
-                case "DELETE":
-                    return ParseDelete();
                 default:
                     throw SqlError.Syntax(token.Value);
             }
@@ -338,11 +335,7 @@ namespace SqlServerStandIn
                 case "bit":
                     return value is string ? ServerData.Parse("bit", (string)value) : Convert.ToBoolean(value, CultureInfo.InvariantCulture);
                 case "int":
-                case "smallint":
-                case "tinyint":
                     return Convert.ToInt32(value, CultureInfo.InvariantCulture);
-                case "bigint":
-                    return Convert.ToInt64(value, CultureInfo.InvariantCulture);
                 default:
                     return value is bool ? ((bool)value ? "1" : "0") : Convert.ToString(value, CultureInfo.InvariantCulture);
             }

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Xml.Linq;
 
 namespace SqlServerStandIn
 {
@@ -71,8 +72,9 @@ namespace SqlServerStandIn
                     }
                 }
             }
-            catch (IOException)
+            catch (Exception e)
             {
+                Console.Error.WriteLine("Connection closed: " + e.Message);
             }
             finally
             {
@@ -177,15 +179,15 @@ namespace SqlServerStandIn
             var reply = new TokenWriter();
             lock (_session.Data)
             {
-                var login = _session.Data.FindLogin(userName);
-                if ((message[25] & 0x80) != 0 || login == null || login.Windows || login.Password != password)
+                var login = ServerData.Find(_session.Data.Root, "Login", userName);
+                if ((message[25] & 0x80) != 0 || login == null || (string)login.Attribute("password") != password)
                 {
                     Send(Error(reply, new SqlError(18456, 14, "Login failed for user '" + userName + "'.")).Done(0xFD, DoneError));
                     return false;
                 }
 
-                var database = _session.Data.FindDatabase(catalog) ?? (catalog.Equals("master", StringComparison.OrdinalIgnoreCase) ? new SqlDatabase { Name = "master", Owner = "sa" } : null);
-                if (database == null || (!login.Sysadmin && database.FindUserForLogin(login.Name) == null))
+                var database = ServerData.Find(_session.Data.Root, "Database", catalog) ?? (catalog.Equals("master", StringComparison.OrdinalIgnoreCase) ? new XElement("Database", new XAttribute("name", "master")) : null);
+                if (database == null || (!ServerData.Flag(login, "sysadmin") && ServerData.Find(database, "User", userName, "login") == null))
                 {
                     Error(reply, new SqlError(4060, 11, "Cannot open database \"" + catalog + "\" requested by the login. The login failed."));
                     Send(Error(reply, new SqlError(18456, 14, "Login failed for user '" + userName + "'.")).Done(0xFD, DoneError));
@@ -196,7 +198,7 @@ namespace SqlServerStandIn
                 _session.Database = database;
             }
 
-            reply.Byte(0xE3).Length(w => w.Byte(1).BVarChar(_session.Database.Name).BVarChar("master"));
+            reply.Byte(0xE3).Length(w => w.Byte(1).BVarChar(ServerData.NameOf(_session.Database)).BVarChar("master"));
             reply.Byte(0xE3).Length(w => w.Byte(7).Byte((byte)Collation.Length).Bytes(Collation).Byte(0));
             reply.Byte(0xE3).Length(w => w.Byte(4).BVarChar(PacketSize.ToString()).BVarChar(PacketSize.ToString()));
             reply.Byte(0xAD).Length(w => w.Byte(1).Bytes(new byte[] { 0x74, 0, 0, 0x04 }).BVarChar("SQL Server stand-in").Bytes(new byte[] { 13, 0, 0x07, 0xD0 }));
@@ -206,50 +208,14 @@ namespace SqlServerStandIn
 
         private void Execute(bool rpc, byte[] message)
         {
-            var reader = new BinaryReader(new MemoryStream(message), Encoding.Unicode);
-            reader.BaseStream.Position = reader.ReadUInt32();
-            string sql;
-            var parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-            if (rpc)
-            {
-                var nameLength = reader.ReadUInt16();
-                var name = nameLength == 0xFFFF ? (reader.ReadUInt16() == 10 ? "sp_executesql" : null) : new string(reader.ReadChars(nameLength));
-                reader.ReadUInt16();
-                var values = new List<KeyValuePair<string, object>>();
-                while (reader.BaseStream.Position < message.Length && message[reader.BaseStream.Position] != 0xFF && message[reader.BaseStream.Position] != 0x80)
-                {
-                    var parameterName = new string(reader.ReadChars(reader.ReadByte()));
-                    reader.ReadByte();
-                    values.Add(new KeyValuePair<string, object>(parameterName, ReadValue(reader)));
-                }
-
-                if (name == "sp_executesql")
-                {
-                    sql = values.Count > 0 ? (string)values[0].Value : string.Empty;
-                    values = values.Skip(2).ToList();
-                }
-                else
-                {
-                    sql = "EXEC " + (name ?? "sp_unknown");
-                }
-
-                foreach (var value in values)
-                {
-                    parameters[value.Key] = value.Value;
-                }
-            }
-            else
-            {
-                sql = new string(reader.ReadChars((int)((message.Length - reader.BaseStream.Position) / 2)));
-            }
-
             var results = new List<QueryResult>();
             SqlError error = null;
             lock (_session.Data)
             {
                 try
                 {
-                    SqlBatch.Execute(_session, sql, parameters, results);
+                    var parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                    SqlBatch.Execute(_session, ReadRequest(rpc, message, parameters), parameters, results);
                 }
                 catch (SqlError e)
                 {
@@ -260,7 +226,7 @@ namespace SqlServerStandIn
                     error = new SqlError(50000, 16, e.Message);
                 }
 
-                if (_session.Changed && _session.Data.Databases.Contains(_session.Database))
+                if (_session.Changed && _session.Database.Parent != null)
                 {
                     _session.Data.Save();
                 }
@@ -293,6 +259,34 @@ namespace SqlServerStandIn
             Send(Done(reply, rpc ? (byte)0xFE : (byte)0xFD, error == null ? (ushort)0 : DoneError, 0, 0));
         }
 
+        private static string ReadRequest(bool rpc, byte[] message, Dictionary<string, object> parameters)
+        {
+            var reader = new BinaryReader(new MemoryStream(message), Encoding.Unicode);
+            reader.BaseStream.Position = reader.ReadUInt32();
+            if (!rpc)
+            {
+                return new string(reader.ReadChars((int)((message.Length - reader.BaseStream.Position) / 2)));
+            }
+
+            var nameLength = reader.ReadUInt16();
+            var name = nameLength == 0xFFFF ? "#" + reader.ReadUInt16() : new string(reader.ReadChars(nameLength));
+            reader.ReadUInt16();
+            var values = new List<KeyValuePair<string, object>>();
+            while (reader.BaseStream.Position < message.Length && message[reader.BaseStream.Position] != 0xFF && message[reader.BaseStream.Position] != 0x80)
+            {
+                var parameterName = new string(reader.ReadChars(reader.ReadByte()));
+                reader.ReadByte();
+                values.Add(new KeyValuePair<string, object>(parameterName, ReadValue(reader)));
+            }
+
+            foreach (var value in values.Skip(name == "#10" ? 2 : 0))
+            {
+                parameters[value.Key] = value.Value;
+            }
+
+            return name == "#10" ? (string)values[0].Value : "EXEC " + name;
+        }
+
         private static object ReadValue(BinaryReader reader)
         {
             var type = reader.ReadByte();
@@ -314,13 +308,10 @@ namespace SqlServerStandIn
                             return bytes[0] != 0;
                         }
 
-                        return length == 8 ? BitConverter.ToInt64(bytes, 0) : length == 4 ? BitConverter.ToInt32(bytes, 0) : length == 2 ? BitConverter.ToInt16(bytes, 0) : (object)(int)bytes[0];
+                        return length == 4 ? BitConverter.ToInt32(bytes, 0) : (int)BitConverter.ToInt64(bytes.Concat(new byte[8]).ToArray(), 0);
                     }
 
                 case 0xE7:
-                case 0xEF:
-                case 0xA7:
-                case 0xAF:
                     {
                         var maximum = reader.ReadUInt16();
                         reader.ReadBytes(5);
@@ -351,13 +342,12 @@ namespace SqlServerStandIn
                             bytes = reader.ReadBytes(length);
                         }
 
-                        return (type == 0xE7 || type == 0xEF ? Encoding.Unicode : Encoding.GetEncoding("iso-8859-1")).GetString(bytes);
+                        return Encoding.Unicode.GetString(bytes);
                     }
 
                 case 0x63:
                     {
-                        reader.ReadInt32();
-                        reader.ReadBytes(5);
+                        reader.ReadBytes(9);
                         var length = reader.ReadInt32();
                         return length < 0 ? null : Encoding.Unicode.GetString(reader.ReadBytes(length));
                     }
@@ -372,7 +362,7 @@ namespace SqlServerStandIn
             var types = result.Names.Select((n, i) =>
             {
                 var values = result.Rows.Select(r => r[i]).Where(v => v != null).ToList();
-                return values.Count > 0 && values.All(v => v is bool) ? 'b' : values.Count > 0 && values.All(v => v is int) ? 'i' : values.Count > 0 && values.All(v => v is int || v is long) ? 'l' : 's';
+                return values.Count > 0 && values.All(v => v is bool) ? 'b' : values.Count > 0 && values.All(v => v is int) ? 'i' : 's';
             }).ToList();
 
             reply.Byte(0x81).UShort((ushort)types.Count);
@@ -386,9 +376,6 @@ namespace SqlServerStandIn
                         break;
                     case 'i':
                         reply.Byte(0x26).Byte(4);
-                        break;
-                    case 'l':
-                        reply.Byte(0x26).Byte(8);
                         break;
                     default:
                         reply.Byte(0xE7).UShort(8000).Bytes(Collation);
@@ -417,13 +404,9 @@ namespace SqlServerStandIn
                     {
                         reply.Byte(1).Byte((bool)value ? (byte)1 : (byte)0);
                     }
-                    else if (types[i] == 'i')
-                    {
-                        reply.Byte(4).Int((int)value);
-                    }
                     else
                     {
-                        reply.Byte(8).Bytes(BitConverter.GetBytes(Convert.ToInt64(value)));
+                        reply.Byte(4).Int((int)value);
                     }
                 }
             }
