@@ -31,15 +31,9 @@ namespace SqlServerStandIn
 
     internal sealed class QueryResult
     {
-        public QueryResult()
-        {
-            Names = new List<string>();
-            Rows = new List<object[]>();
-        }
+        public List<string> Names { get; } = new List<string>();
 
-        public List<string> Names { get; private set; }
-
-        public List<object[]> Rows { get; private set; }
+        public List<object[]> Rows { get; } = new List<object[]>();
 
         public int Count { get; set; }
 
@@ -66,7 +60,7 @@ namespace SqlServerStandIn
 
         private static readonly HashSet<string> ClauseWords = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            "FROM", "WHERE", "ORDER", "JOIN", "INNER", "LEFT", "RIGHT", "FULL", "OUTER", "ON", "AND", "OR", "THEN", "ELSE", "END", "WHEN", "AS", "VALUES"
+            "FROM", "WHERE", "JOIN", "INNER", "LEFT", "RIGHT", "FULL", "ON", "AND", "OR", "THEN", "ELSE", "END", "WHEN", "AS"
         };
 
         private readonly SqlSession _session;
@@ -80,14 +74,7 @@ namespace SqlServerStandIn
         {
             _session = session;
             _results = results;
-            _variables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-            if (parameters != null)
-            {
-                foreach (var parameter in parameters)
-                {
-                    _variables[parameter.Key] = parameter.Value;
-                }
-            }
+            _variables = new Dictionary<string, object>(parameters ?? new Dictionary<string, object>(), StringComparer.OrdinalIgnoreCase);
 
             _tokens = Tokenize(sql);
         }
@@ -104,20 +91,7 @@ namespace SqlServerStandIn
 
         public static void Execute(SqlSession session, string sql, IDictionary<string, object> parameters, List<QueryResult> results)
         {
-            var batch = new SqlBatch(session, sql, parameters, results);
-            var statements = new List<Action>();
-            while (batch.Peek.Kind != Kind.End)
-            {
-                if (!batch.Accept(";"))
-                {
-                    statements.Add(batch.ParseStatement());
-                }
-            }
-
-            foreach (var statement in statements)
-            {
-                statement();
-            }
+            new SqlBatch(session, sql, parameters, results).ParseBlock(null)();
         }
 
         private Token Peek
@@ -136,9 +110,9 @@ namespace SqlServerStandIn
             return token;
         }
 
-        private bool IsWord(string word, int ahead = 0)
+        private bool IsWord(string word)
         {
-            var token = _tokens[Math.Min(_position + ahead, _tokens.Count - 1)];
+            var token = Peek;
             return token.Kind == Kind.Word && !token.Quoted && string.Equals(token.Value, word, StringComparison.OrdinalIgnoreCase);
         }
 
@@ -243,24 +217,7 @@ namespace SqlServerStandIn
                     }
 
                 case "BEGIN":
-                    {
-                        var block = new List<Action>();
-                        while (!Accept("END"))
-                        {
-                            if (Peek.Kind == Kind.End)
-                            {
-                                throw SqlError.Syntax("BEGIN");
-                            }
-
-                            if (!Accept(";"))
-                            {
-                                block.Add(ParseStatement());
-                            }
-                        }
-
-                        return () => block.ForEach(s => s());
-                    }
-
+                    return ParseBlock("END");
                 case "EXEC":
                 case "EXECUTE":
                     {
@@ -283,6 +240,25 @@ namespace SqlServerStandIn
                 default:
                     throw SqlError.Syntax(token.Value);
             }
+        }
+
+        private Action ParseBlock(string end)
+        {
+            var block = new List<Action>();
+            while (end == null ? Peek.Kind != Kind.End : !Accept(end))
+            {
+                if (Peek.Kind == Kind.End)
+                {
+                    throw SqlError.Syntax(Peek.Value);
+                }
+
+                if (!Accept(";"))
+                {
+                    block.Add(ParseStatement());
+                }
+            }
+
+            return () => block.ForEach(s => s());
         }
 
         private Action ParseDeclare()
