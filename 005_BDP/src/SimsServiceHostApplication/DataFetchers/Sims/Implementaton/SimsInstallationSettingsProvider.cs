@@ -303,11 +303,8 @@ namespace SimsServiceHost.InternalServices.Implementaton
                 {
                     return new ValidationResult(new List<ValidationError>() { new ValidationError(ValidationMessageSettingsFileInvalid) });
                 }
-                if (xSchools.Elements("School").Count() > 1)
-                {
-                    xSchools.Elements("School").Where(x => (Guid.Parse(x.Attribute("uid").Value) == id)).Remove();
-                }
-                else
+                xSchools.Elements("School").Where(x => (Guid.Parse(x.Attribute("uid").Value) == id)).Remove();
+                if (!xSchools.Elements("School").Any())
                 {
                     xSchools.Remove();
                 }
