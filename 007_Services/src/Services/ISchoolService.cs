@@ -31,7 +31,7 @@ namespace SimsServiceHost.Common.Services
         bool DoesSchoolConnect(Guid uid);
 
         [OperationContract]
-        ValidationResult GrantPermission(string serverName, string databaseName, bool isWindowsAuthentication, string adminUserName, string adminPassword, string serviceAccount);
+        ValidationResult GrantPermission(string serverName, string databaseName, bool windowsAuthentication, string adminUsername, string adminPassword, string username);
 
         [System.ServiceModel.OperationContract]
         bool CheckDatabaseConnection(string serverName, string databaseName, bool isWindowsAuthentication, string username, string password);

@@ -83,7 +83,7 @@ namespace SimsServiceHost.Common.Services
         void LogInfo(string info);
 
         [OperationContract]
-        void SetRestartServicesFlag(bool value);
+        void SetRestartServicesFlag(bool restartServices);
 
         [OperationContract]
         bool GetRestartServicesFlag();

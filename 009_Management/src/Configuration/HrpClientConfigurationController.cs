@@ -4,35 +4,10 @@ using System.Diagnostics;
 using System.Web.Mvc;
 using CuttingEdge.Conditions;
 using SimsServiceHost.Domain;
-using SimsServiceHost.ManagementConsole.Web.Controllers.Abstraction;
-using SimsServiceHost.ManagementConsole.Web.Log;
 using SimsServiceHost.ManagementConsole.Web.Models.Configuration.HrpClient;
 
 namespace SimsServiceHost.ManagementConsole.Web.Controllers
 {
-    public partial class HrpClientConfigurationController : ManagementConsoleDatabaseControllerBase
-    {
-        public virtual ActionResult HrpClientForPartner(Guid schoolId)
-        {
-            return View();
-        }
-
-        public virtual ActionResult ManageHrpClient(ManageHrpSetting model, string compoundTime)
-        {
-            Condition.Requires(model).IsNotNull();
-
-            if (ModelState.IsValid)
-            {
-                ServicesConfigurationService.UpdatePayrollSettings(model.SchoolIdentifier, model.DayOfWeekPayrollRuns, model.TimeFirstPayrollRuns, model.TimeSecondPayrollRuns,
-                    model.ActivationProductKey,model.SupportUrl.ToString());
-
-                TempData.Add(@"SuccessMessage", @"HRP settings updated.");
-            }
-
-            return View();
-        }
-    }
-
     [GeneratedCode("T4MVC", "2.0")]
     [DebuggerNonUserCode]
     public class T4MVC_HrpClientConfigurationController : HrpClientConfigurationController

@@ -4,33 +4,10 @@ using System.Diagnostics;
 using System.Web.Mvc;
 using CuttingEdge.Conditions;
 using SimsServiceHost.Domain;
-using SimsServiceHost.ManagementConsole.Web.Controllers.Abstraction;
-using SimsServiceHost.ManagementConsole.Web.Log;
 using SimsServiceHost.ManagementConsole.Web.Models.Configuration.Multiview;
 
 namespace SimsServiceHost.ManagementConsole.Web.Controllers
 {
-    public partial class MultiviewConfigurationController : ManagementConsoleDatabaseControllerBase
-    {
-        public virtual ActionResult LoadMultiview(Guid schoolId)
-        {
-            return View();
-        }
-
-        public virtual ActionResult ManageMultiviewConfiguration(ManageSIM8Connection model)
-        {
-            Condition.Requires(model).IsNotNull();
-
-            if (ModelState.IsValid)
-            {
-                ServicesConfigurationService.UpdateSim8Settings(model.SchoolIdentifier, model.Sim8ClientKey.Trim(), model.Sim8ClientSecret.Trim());
-                TempData.Add(@"SuccessMessage", @"Multiview settings updated.");
-            }
-
-            return View(model);
-        }
-    }
-
     [GeneratedCode("T4MVC", "2.0")]
     [DebuggerNonUserCode]
     public class T4MVC_MultiviewConfigurationController : MultiviewConfigurationController

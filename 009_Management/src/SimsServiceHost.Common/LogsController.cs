@@ -1,3 +1,4 @@
+using SimsServiceHost.ManagementConsole.Web.Helpers;
 using SimsServiceHost.ManagementConsole.Web.Models.Logs;
 using System.CodeDom.Compiler;
 using System.Diagnostics;
@@ -39,7 +40,7 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
             var performanceProblem = _subServiceManager.GetLog(logFileName, logDate);
             var fixedPerformanceProblem = performanceProblem.Select(x => Server.HtmlEncode(x));
 
-            return new JsonResult {Data = fixedPerformanceProblem, MaxJsonLength = int.MaxValue, JsonRequestBehavior = JsonRequestBehavior.AllowGet};
+            return new MaxJsonResult {Data = fixedPerformanceProblem, MaxJsonLength = int.MaxValue, JsonRequestBehavior = JsonRequestBehavior.AllowGet};
         }
 
         [GeneratedCode("T4MVC", "2.0")]

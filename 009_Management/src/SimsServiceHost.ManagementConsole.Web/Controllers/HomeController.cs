@@ -49,7 +49,7 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
         public virtual ActionResult Index()
         {
             var x = _subServiceManager.FileStatusCheck();
-            if (x != SettingsFileStatus.Ok)
+            if (x != SettingsFileStatus.NoErrors)
             {
                 var udpate = new SettingsFileError { SettingFileError = x };
                 return View("SettingsFileErrorPage", udpate);

@@ -8,7 +8,6 @@ using System.Web.Routing;
 using System.Web.Mvc;
 using System.Web.Mvc.Ajax;
 using System.Web.Mvc.Html;
-using System.Web.Optimization;
 using T4MVC;
 #pragma warning disable 1591
 
@@ -38,7 +37,6 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
 #pragma warning disable 1591, 3008, 3009
 #pragma warning disable 168, 219, 414
 
-namespace T4MVC {
     [GeneratedCodeAttribute("T4MVC", "2.0"), DebuggerNonUserCodeAttribute()]
     internal class T4MVC_System_Web_Mvc_JsonResult: System.Web.Mvc.JsonResult, IT4MVCActionResult {
         public T4MVC_System_Web_Mvc_JsonResult (string area, string controller, string action, string protocol = null) {
@@ -62,7 +60,6 @@ namespace T4MVC {
         public string Protocol { get; set; }
         public System.Web.Routing.RouteValueDictionary RouteValueDictionary { get; set; }
     }
-}
 
 #pragma warning restore 1591, 3008, 3009
 #pragma warning restore 168, 219, 414

@@ -168,7 +168,7 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
             {
                 string settingsPath = ConfigurationManager.AppSettings["dataStoreLocation"] + settingsConfigPath;
                 XmlDocument xmldoc = new XmlDocument();
-                if (File.Exists(settingsPath))
+                if (System.IO.File.Exists(settingsPath))
                 {
                     xmldoc.Load(settingsPath);
                     XmlNodeList schoolList = xmldoc.GetElementsByTagName(NameConst);
