@@ -1,0 +1,1 @@
+<%@ Application Inherits="SimsServiceHost.ManagementConsole.Web.MvcApplication" Language="C#" %>
