@@ -25,14 +25,7 @@ namespace SimsServiceHost.ManagementConsole.Web
                 return null;
             }
 
-            try
-            {
-                return _container.Resolve(serviceType);
-            }
-            catch (ResolutionFailedException)
-            {
-                return null;
-            }
+            return _container.Resolve(serviceType);
         }
 
         public IEnumerable<object> GetServices(Type serviceType)
