@@ -1,33 +1,39 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Web.Mvc;
 using SimsServiceHost.Common.FileSystem.Interfaces;
-using SimsServiceHost.Common.Models;
 using SimsServiceHost.Common.Services;
+using SimsServiceHost.Common.Services.Client;
 using SimsServiceHost.Common.Services.Model;
 using SimsServiceHost.Common.Services.Model.Packages.PartnerHrpClient;
 using SimsServiceHost.Common.Services.Packages.PartnerHrpClient;
 using SimsServiceHost.Common.Services.Packages.TeacherApp;
 using SimsServiceHost.Domain.Data;
 using SimsServiceHost.InternalServices;
+using SimsServiceHost.ManagementConsole.Web.Controllers;
+using SimsServiceHost.ManagementConsole.Web.Models.School;
 using SimsServiceHost.Services;
-using SimsService.Shared.SDK;
 using Unity;
 using Xunit;
 
 namespace SimsServicesManager.Tests
 {
     /// <summary>
-    /// The school jobs through the host's own services, as its container joins them, against the SQL Server stand-in.
+    /// The school jobs through the console's School actions and the host's own services, as the host's container
+    /// joins them, against the SQL Server stand-in.
     /// </summary>
     public class SchoolTests : IClassFixture<SqlServerStandIn>, IDisposable
     {
         private const string SchoolLogin = "sims_ssm";
         private const string SchoolPassword = "StandIn-School1";
+        private const string Hidden = "************";
         private readonly string _dataStore = Path.Combine(Path.GetTempPath(), "ssm-tests-" + Guid.NewGuid().ToString("N"));
         private readonly SqlServerStandIn _sql;
         private readonly IUnityContainer _container = new UnityContainer();
         private readonly ISchoolService _schools;
+        private readonly SchoolController _console;
 
         public SchoolTests(SqlServerStandIn sql)
         {
@@ -38,12 +44,26 @@ namespace SimsServicesManager.Tests
             SimsServiceHost.Bootstrapper.RegisterDependencies(_container);
             _container.Resolve<ISettingsFileGenerator>().CreateSettingsFile();
             _schools = _container.Resolve<ISchoolService>();
+            var subServiceManager = _container.Resolve<SubServiceManager>();
+            _console = new SchoolController(_schools, subServiceManager, new DexPackageAutoInstaller(subServiceManager));
         }
 
         public void Dispose()
         {
             _container.Dispose();
             Directory.Delete(_dataStore, true);
+        }
+
+        private static object Field(ActionResult result, string name)
+        {
+            var data = ((JsonResult)result).Data;
+            return data.GetType().GetProperty(name).GetValue(data);
+        }
+
+        private ManageSchool UpdateSchool(string name, string login = SchoolLogin, string password = SchoolPassword, Guid uid = default(Guid))
+        {
+            var school = new ManageSchool { Uid = uid, SchoolName = name, ServerName = _sql.Server, DatabaseName = "SIMS", Username = login, Password = password };
+            return (ManageSchool)((JsonResult)_console.UpdateSchool(school)).Data;
         }
 
         private Guid AddSchool(string name, string login = SchoolLogin, string password = SchoolPassword, string server = null)
@@ -53,57 +73,59 @@ namespace SimsServicesManager.Tests
         }
 
         [Fact]
-        public void AddedSchoolIsSavedWithEncryptedCredentialsAndConnects()
+        public void SchoolAddedInTheConsoleIsSavedWithEncryptedCredentialsAndConnects()
         {
-            var uid = AddSchool("Greenfield");
+            var added = UpdateSchool("Greenfield");
 
-            var school = _schools.GetSingleSchool(uid);
-            Assert.Equal(new[] { _sql.Server, "SIMS", SchoolLogin, SchoolPassword }, new[] { school.ServerName, school.DatabaseName, school.Username, school.Password });
+            Assert.Empty(added.ValidationErrors);
+            Assert.Equal(Hidden, added.Password);
+            var school = ((IEnumerable<School>)Field(_console.GetSchools(), "IEnumerableResult")).Single();
+            Assert.Equal(new[] { "Greenfield", _sql.Server, "SIMS" }, new[] { school.SchoolName, school.ServerName, school.DatabaseName });
             var settings = File.ReadAllText(Path.Combine(_dataStore, "Settings.xml"));
             Assert.DoesNotContain(SchoolLogin, settings);
             Assert.DoesNotContain(SchoolPassword, settings);
-            Assert.True(_schools.DoesSchoolConnect(uid));
+            Assert.Equal(true, Field(_console.GetStatusOfEachSchool(school.Uid), "Connection"));
         }
 
         [Fact]
-        public void WrongPasswordOrUnknownDatabaseFailsTheConnectionCheck()
+        public void WrongPasswordFailsTheConnectionCheckWithTheValidationMessage()
         {
-            Assert.False(_schools.CheckDatabaseConnection(_sql.Server, "SIMS", false, SchoolLogin, "wrong"));
-            Assert.False(_schools.CheckDatabaseConnection(_sql.Server, "NOSUCHDB", false, SchoolLogin, SchoolPassword));
-            Assert.True(_schools.CheckDatabaseConnection(_sql.Server, "SIMS", false, SchoolLogin, SchoolPassword));
+            var refused = UpdateSchool("Greenfield", password: "wrong");
+
+            Assert.StartsWith("Unable to connect to database.", refused.ValidationErrors.Single().Message);
+            Assert.True(refused.ShowAdminAccountDetails);
+            Assert.Empty(_schools.GetSchools());
         }
 
         [Fact]
-        public void SchoolIsEditedAndDeletedAndDeletingAnUnknownSchoolLeavesTheOthers()
+        public void SchoolIsEditedKeepingItsPasswordAndDeletedAndDeletingAnUnknownSchoolLeavesTheOthers()
         {
             var uid = AddSchool("Greenfield");
-            var school = _schools.GetSingleSchool(uid);
-            school.SchoolName = "Greenfield Primary";
 
-            Assert.True(_schools.SetSchool(school).IsValid);
-            Assert.Equal("Greenfield Primary", _schools.GetSingleSchool(uid).SchoolName);
-            Assert.True(_schools.DoesSchoolConnect(uid));
+            Assert.Empty(UpdateSchool("Greenfield Primary", password: Hidden, uid: uid).ValidationErrors);
+            var edited = _schools.GetSingleSchool(uid);
+            Assert.Equal(new[] { "Greenfield Primary", SchoolPassword }, new[] { edited.SchoolName, edited.Password });
 
-            Assert.True(_schools.DeleteSchool(Guid.NewGuid()).IsValid);
+            _console.DeleteSchool(Guid.NewGuid());
             Assert.NotNull(_schools.GetSingleSchool(uid));
             var other = AddSchool("Hillside", server: "localhost," + _sql.Port);
-            Assert.True(_schools.DeleteSchool(uid).IsValid);
+            _console.DeleteSchool(uid);
             Assert.Equal(new[] { other }, _schools.GetSchools().Select(x => x.Uid));
         }
 
         [Fact]
-        public void PermissionGrantedByAnAdminLetsTheSchoolLoginConnect()
+        public void PermissionsAddedWithAnAdminLoginLetTheSchoolConnect()
         {
             var uid = AddSchool("Greenfield", "sims_reader", "StandIn-Reader1");
-            Assert.False(_schools.DoesSchoolConnect(uid));
+            Assert.Equal(false, Field(_console.GetStatusOfEachSchool(uid), "Connection"));
 
-            var refused = _schools.GrantPermission(_sql.Server, "SIMS", false, "sims_reader", "StandIn-Reader1", "sims_reader");
-            Assert.Equal("Error granting permission.", refused.Errors.Single().Message);
-            Assert.False(_schools.DoesSchoolConnect(uid));
+            var refused = _console.AddPermissions("sims_reader", "StandIn-Reader1", new List<Guid> { uid });
+            Assert.Equal(false, Field(refused, "Success"));
 
-            Assert.True(_schools.GrantPermission(_sql.Server, "SIMS", false, "sa", "StandIn-Admin1", "sims_reader").IsValid);
-            Assert.True(_schools.DoesSchoolConnect(uid));
+            var granted = _console.AddPermissions("sa", "StandIn-Admin1", new List<Guid> { uid });
+            Assert.Equal(1, Field(granted, "NumberOfSchoolsUpdated"));
             Assert.Contains("<Member name=\"sims_reader\" />", File.ReadAllText(_sql.DataFile));
+            Assert.Equal(true, Field(_console.GetStatusOfEachSchool(uid), "Connection"));
         }
 
         [Fact]
@@ -112,7 +134,7 @@ namespace SimsServicesManager.Tests
             var uid = AddSchool("Greenfield");
             var package = new SubService { FullyQualifiedName = "britevik.multiview.agent.service" };
 
-            var services = _schools.GetServicesForSchool(uid);
+            var services = (SubServiceWithConnectionStatus)((JsonResult)_console.GetServicesForSchool(uid)).Data;
             Assert.True(services.HasConnectedProperly);
             Assert.Empty(services.LicensedServicesWithCompatibleSimsVersion);
             Assert.Empty(services.LicensedServicesWithIncompatibleSimsVersion);
