@@ -1,5 +1,5 @@
 // Stand-in for a school's SQL Server (see README, "Stand-ins"): runs a small part of T-SQL
-// (DECLARE, SET, SELECT with joins, IF/BEGIN/END, EXEC, INSERT, UPDATE, DELETE) against the
+// (DECLARE, SET, SELECT with joins, COUNT(*), IF/BEGIN/END, EXEC, INSERT) against the
 // logins and databases of the data file. Anything else is answered with a SQL error.
 using System;
 using System.Collections.Generic;
