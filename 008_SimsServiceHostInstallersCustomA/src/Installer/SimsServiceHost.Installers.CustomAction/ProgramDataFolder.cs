@@ -17,7 +17,7 @@ namespace SimsServiceHost.Installers.CustomAction
         public void Delete(string dataStore)
         {
             Logger.Write($@"Deleting datastore folder");
-            DeleteFolder(Constants.DefaultDataStore);
+            DeleteFolder(string.IsNullOrEmpty(dataStore) ? Constants.DefaultDataStore : dataStore);
         }
 
         public void Before()
