@@ -75,6 +75,7 @@ namespace Setup
 
             SettingsService.SetDataStoreConfigSetting();
             var dataStore = SettingsService.ReadDataStoreConfigSetting(installDir);
+            Directory.CreateDirectory(dataStore);
             var programData = new ProgramDataFolder();
             programData.After(dataStore);
             programData.DeleteSelfUpdateFolder(dataStore);
