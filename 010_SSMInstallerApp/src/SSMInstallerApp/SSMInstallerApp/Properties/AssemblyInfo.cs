@@ -8,4 +8,4 @@ using System.Runtime.InteropServices;
 [assembly: ComVisible(false)]
 [assembly: AssemblyVersion("1.4.8.1")]
 [assembly: AssemblyFileVersion("1.4.8.1")]
-[assembly: InternalsVisibleTo("SimsServicesManager.Tests")]
+[assembly: InternalsVisibleTo("InstallerDriver")]
