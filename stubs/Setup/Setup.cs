@@ -11,6 +11,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.ServiceProcess;
 using Microsoft.Win32;
 using SimsServiceHost.Installers.CustomAction;
@@ -23,11 +25,26 @@ namespace Setup
         private const string ProductKey = @"SOFTWARE\SIMS\SIMSServicesManager";
         private static readonly string InstallDirFile = Path.Combine(Path.GetTempPath(), "InstallDir.txt");
 
+        // Started by the installer app as "...\SSM Setup Files\setup.exe", Mono takes the folder before the
+        // last '/' for the application base: the assemblies beside this program are found here instead.
+        private static readonly string Here = Path.GetDirectoryName(typeof(Program).Assembly.Location.Replace('\\', Path.DirectorySeparatorChar));
+
         public static int Main(string[] args)
+        {
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, e) =>
+            {
+                var file = Path.Combine(Here, new AssemblyName(e.Name).Name + ".dll");
+                return File.Exists(file) ? Assembly.LoadFrom(file) : null;
+            };
+            return Run(args);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int Run(string[] args)
         {
             try
             {
-                var here = Path.GetDirectoryName(typeof(Program).Assembly.Location);
+                var here = Here;
                 var source = Option(args, "source") ?? Environment.GetEnvironmentVariable("SETUP_SOURCE");
                 source = string.IsNullOrEmpty(source) ? Path.Combine(here, "SIMS Services Manager") : source;
 
