@@ -61,6 +61,11 @@ namespace System.ServiceProcess
             startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
             using (var process = Process.Start(startInfo))
                 process.WaitForExit();
+
+            // mono-service goes to the background; the service is started once its lock file names it.
+            var waited = Stopwatch.StartNew();
+            while (ProcessId() <= 0 && waited.Elapsed < TimeSpan.FromSeconds(30))
+                Thread.Sleep(100);
         }
 
         public void Stop()
