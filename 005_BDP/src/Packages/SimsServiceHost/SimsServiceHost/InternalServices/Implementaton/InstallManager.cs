@@ -302,8 +302,6 @@ namespace SimsServiceHost.InternalServices.Implementaton
         {
             try
             {
-                string[] strArray = zipFilePath.Split(new char[] { Convert.ToChar("\\") });
-
                 var SSMPackageModuleBlobServiceEndpoint = new Uri(_configurationSettings[SSMPackageModuleBlobServiceEndpointKey]);
                 var apiUrl = $"{SSMPackageModuleBlobServiceEndpoint}{_configurationSettings[PackageDownloadKey]}?packageName={Path.GetFileName(zipFilePath)}&blobName={_packageDownloadBlobContainer}";
 
