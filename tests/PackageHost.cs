@@ -17,8 +17,6 @@ namespace SimsServicesManager.Tests
     /// <summary>
     /// The host's container, built as HostFactory builds it, in an AppDomain of its own whose configuration points at a
     /// PackageServer stand-in serving the zips the tests build. Nothing licenses a package: Settings.xml has no school.
-    /// The domain is stopped, not unloaded: Mono 6.8 crashes building a Unity container in a new domain once a domain
-    /// that used Unity has been unloaded.
     /// </summary>
     public sealed class PackageHost : IDisposable
     {
@@ -27,10 +25,14 @@ namespace SimsServicesManager.Tests
         public readonly string Root = Path.Combine(Path.GetTempPath(), "pkghost-" + Guid.NewGuid().ToString("N"));
         public readonly PackageServer.PackageServerSettings ServerSettings;
         private readonly PackageServerStandIn _server;
+        private readonly AppDomain _domain;
         internal readonly HostInDomain Host;
 
         public PackageHost()
         {
+            // Mono 6.8 aborts building a Unity container in a new domain once a domain that built one has been unloaded,
+            // unless the parent domain has built one first.
+            new UnityContainer().Dispose();
             Directory.CreateDirectory(ServerFolder);
             var port = ConfigurationHubTests.FreePort();
             var prefix = $"http://127.0.0.1:{port}/";
@@ -63,8 +65,8 @@ namespace SimsServicesManager.Tests
                 + "\" /><layout type=\"log4net.Layout.PatternLayout\"><conversionPattern value=\"%level %message %exception%newline\" /></layout></appender>"
                 + "<root><level value=\"ALL\" /><appender-ref ref=\"File\" /></root></log4net></configuration>");
 
-            var domain = AppDomain.CreateDomain("host-" + port, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = configFile });
-            Host = (HostInDomain)domain.CreateInstanceAndUnwrap(typeof(HostInDomain).Assembly.FullName, typeof(HostInDomain).FullName);
+            _domain = AppDomain.CreateDomain("host-" + port, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = configFile });
+            Host = (HostInDomain)_domain.CreateInstanceAndUnwrap(typeof(HostInDomain).Assembly.FullName, typeof(HostInDomain).FullName);
             Host.Build(DataStore);
         }
 
@@ -136,6 +138,7 @@ namespace SimsServicesManager.Tests
             try
             {
                 Host.Stop();
+                AppDomain.Unload(_domain);
             }
             finally
             {
@@ -182,6 +185,11 @@ namespace SimsServicesManager.Tests
             public string[] Services()
             {
                 return ((ISubServiceManager)_container.Resolve<SubServiceManager>()).GetServices().Select(x => x.FullyQualifiedName + ":" + x.Status).ToArray();
+            }
+
+            public void Reset()
+            {
+                ((ISubServiceManager)_container.Resolve<SubServiceManager>()).Reset();
             }
 
             public void Stop()

@@ -47,7 +47,7 @@ public class TestHostedService : AbstractHostedService
         }
 
         [Fact]
-        public void ServiceAndSimsServicePackagesLoadButStayStoppedWithoutALicence()
+        public void ServiceAndSimsServicePackagesLoadStayStoppedWithoutALicenceAndResetUninstallsThem()
         {
             var service = _host.Serve("test.service", "Service", string.Empty, PackageHost.Assembly(ServiceSource, "SimsService.Shared.dll"));
             var simsService = _host.Serve("test.simsservice", "SimsService", string.Empty,
@@ -59,6 +59,12 @@ public class TestHostedService : AbstractHostedService
             var services = _host.Host.Services();
             Assert.Contains("test.service:NotReadySchoolNotLicensedForPackage", services);
             Assert.Contains("test.simsservice:NotReadySchoolNotLicensedForPackage", services);
+
+            _host.Host.Reset();
+
+            Assert.DoesNotContain(_host.Host.Services(), x => x.StartsWith("test.service:") || x.StartsWith("test.simsservice:"));
+            Assert.False(Directory.Exists(Path.Combine(_host.DataStore, "Packages", "Services", "test.service")));
+            Assert.False(Directory.Exists(Path.Combine(_host.DataStore, "Packages", "Services", "test.simsservice")));
         }
 
         [Fact]

@@ -313,6 +313,11 @@ namespace SimsServiceHost.Packages.Executers
             var schoolsConfig = new SchoolsConfigModel();
             var configPath = _webConfigParameter.ConfigLocation;
             _logger.Information("Config path is " + configPath + ". File exists status - " + File.Exists(configPath));
+            if (!File.Exists(configPath))
+            {
+                _appSettingsMigration.MigrateSettings(Package.Manifest, schoolsConfig, configPath);
+            }
+
             if (File.Exists(configPath))
             {
                 _logger.Information("This is inside if file exists.");
