@@ -68,6 +68,18 @@ public class TestHostedService : AbstractHostedService
         }
 
         [Fact]
+        public void AHostServicePackageIsUnpackedIntoItsVersionFolderForTheServiceToRestartFrom()
+        {
+            var hostService = _host.Serve("SimsServiceHost", "HostService", string.Empty, Entry("SimsServiceHost.config", "<configuration />"));
+
+            _host.Host.Install(hostService);
+
+            var folder = Path.Combine(_host.DataStore, "Packages", "HostService", "SimsServiceHost", "1.0.0.0");
+            Assert.True(File.Exists(Path.Combine(folder, "manifest.subservice")), _host.Log);
+            Assert.True(File.Exists(Path.Combine(folder, "SimsServiceHost.config")));
+        }
+
+        [Fact]
         public void DownloadWithoutAValidTokenIsRefused()
         {
             var tool = _host.Serve("test.refused", "Tool", string.Empty, Entry("tool.txt", "a tool"));
