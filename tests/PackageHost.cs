@@ -1,6 +1,7 @@
 using System;
 using System.CodeDom.Compiler;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -15,8 +16,10 @@ using PackageServerStandIn = PackageServer.PackageServer;
 namespace SimsServicesManager.Tests
 {
     /// <summary>
-    /// The host's container, built as HostFactory builds it, in an AppDomain of its own whose configuration points at a
+    /// The host's container, built as HostFactory builds it, in a process of its own whose configuration points at a
     /// PackageServer stand-in serving the zips the tests build. Nothing licenses a package: Settings.xml has no school.
+    /// A process, not an AppDomain: Mono 6.8 aborts building a Unity container in a new domain after some domain that
+    /// built one has been unloaded, and the host unloads package domains.
     /// </summary>
     public sealed class PackageHost : IDisposable
     {
@@ -25,14 +28,13 @@ namespace SimsServicesManager.Tests
         public readonly string Root = Path.Combine(Path.GetTempPath(), "pkghost-" + Guid.NewGuid().ToString("N"));
         public readonly PackageServer.PackageServerSettings ServerSettings;
         private readonly PackageServerStandIn _server;
-        private readonly AppDomain _domain;
+        private readonly Process _process;
+        private readonly string _driver;
         internal readonly HostInDomain Host;
+        public readonly int ConfigurationPort = ConfigurationHubTests.FreePort();
 
         public PackageHost()
         {
-            // Mono 6.8 aborts building a Unity container in a new domain once a domain that built one has been unloaded,
-            // unless the parent domain has built one first.
-            new UnityContainer().Dispose();
             Directory.CreateDirectory(ServerFolder);
             var port = ConfigurationHubTests.FreePort();
             var prefix = $"http://127.0.0.1:{port}/";
@@ -54,21 +56,45 @@ namespace SimsServicesManager.Tests
                 ["SSMPackageModuleBlobService.PackageDownload"] = "api/PackageDownload",
                 ["PackageDownloadContainer"] = "packages",
                 ["packagesJsonCacheInterval"] = "0",
-                ["webConfigurationInterfacePort"] = ConfigurationHubTests.FreePort().ToString(),
+                ["webConfigurationInterfacePort"] = ConfigurationPort.ToString(),
                 ["messageHubName"] = "MessageHub",
                 ["taskTimeout"] = "30000"
             };
-            var configFile = Path.Combine(Root, "host.config");
-            File.WriteAllText(configFile, "<configuration><configSections><section name=\"log4net\" type=\"log4net.Config.Log4NetConfigurationSectionHandler, log4net\" /></configSections><appSettings>"
+            _driver = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Path.GetFileName(Root) + ".exe");
+            File.WriteAllText(_driver + ".config", "<configuration><configSections><section name=\"log4net\" type=\"log4net.Config.Log4NetConfigurationSectionHandler, log4net\" /></configSections><appSettings>"
                 + string.Concat(settings.Select(x => $"<add key=\"{x.Key}\" value=\"{x.Value}\" />"))
                 + "</appSettings><log4net><appender name=\"File\" type=\"log4net.Appender.FileAppender\"><file value=\"" + Path.Combine(DataStore, "Logs", "servicehost.log")
                 + "\" /><layout type=\"log4net.Layout.PatternLayout\"><conversionPattern value=\"%level %message %exception%newline\" /></layout></appender>"
                 + "<root><level value=\"ALL\" /><appender-ref ref=\"File\" /></root></log4net></configuration>");
+            Build(Driver, _driver, new[] { "System.Runtime.Remoting.dll", typeof(PackageHost).Assembly.Location });
 
-            _domain = AppDomain.CreateDomain("host-" + port, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = configFile });
-            Host = (HostInDomain)_domain.CreateInstanceAndUnwrap(typeof(HostInDomain).Assembly.FullName, typeof(HostInDomain).FullName);
-            Host.Build(DataStore);
+            var hostPort = ConfigurationHubTests.FreePort();
+            _process = Process.Start(new ProcessStartInfo("mono", $"\"{_driver}\" {hostPort}") { UseShellExecute = false, RedirectStandardInput = true });
+            Host = (HostInDomain)Activator.GetObject(typeof(HostInDomain), $"tcp://127.0.0.1:{hostPort}/host");
+            Xunit.Assert.True(WaitFor(() =>
+            {
+                try
+                {
+                    Host.Build(DataStore);
+                    return true;
+                }
+                catch (System.Runtime.Remoting.RemotingException)
+                {
+                    return false;
+                }
+            }));
         }
+
+        private const string Driver = @"
+public static class Driver
+{
+    public static void Main(string[] args)
+    {
+        System.Runtime.Remoting.Channels.ChannelServices.RegisterChannel(new System.Runtime.Remoting.Channels.Tcp.TcpChannel(int.Parse(args[0])), false);
+        System.Runtime.Remoting.RemotingServices.Marshal(new SimsServicesManager.Tests.PackageHost.HostInDomain(), ""host"");
+        System.Console.In.ReadToEnd();
+    }
+}";
 
         public string ServerFolder => Path.Combine(Root, "server");
 
@@ -96,12 +122,30 @@ namespace SimsServicesManager.Tests
             return fullyQualifiedName + ".1.0.0.0";
         }
 
-        /// <summary>Compiles a package assembly against the given assemblies of the test folder; returns it and them as zip entries.</summary>
+        /// <summary>Compiles a package assembly against the given assemblies of the test folder; returns it and them as zip entries under the folder.</summary>
         public static Tuple<string, byte[]>[] Assembly(string source, params string[] references)
         {
-            var output = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".dll");
+            return Compile(string.Empty, "TestPackage", source, references);
+        }
+
+        public static Tuple<string, byte[]>[] Compile(string folder, string name, string source, params string[] references)
+        {
+            var output = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), name + ".dll");
+            Directory.CreateDirectory(Path.GetDirectoryName(output));
             var binFolder = AppDomain.CurrentDomain.BaseDirectory;
-            var parameters = new CompilerParameters(new[] { "System.dll", "System.Core.dll", "System.ComponentModel.DataAnnotations.dll" }.Concat(references.Select(x => Path.Combine(binFolder, x))).ToArray(), output);
+            Build(source, output, references.Select(x => Path.Combine(binFolder, x)));
+            var entries = new[] { Tuple.Create(folder + name + ".dll", File.ReadAllBytes(output)) }
+                .Concat(references.Select(x => Tuple.Create(folder + x, File.ReadAllBytes(Path.Combine(binFolder, x))))).ToArray();
+            Directory.Delete(Path.GetDirectoryName(output), true);
+            return entries;
+        }
+
+        private static void Build(string source, string output, IEnumerable<string> references)
+        {
+            var parameters = new CompilerParameters(new[] { "System.dll", "System.Core.dll", "System.ComponentModel.DataAnnotations.dll" }.Concat(references).ToArray(), output)
+            {
+                GenerateExecutable = output.EndsWith(".exe")
+            };
             using (var compiler = new CSharpCodeProvider())
             {
                 var result = compiler.CompileAssemblyFromSource(parameters, source);
@@ -110,11 +154,6 @@ namespace SimsServicesManager.Tests
                     throw new InvalidOperationException(string.Join(Environment.NewLine, result.Errors.Cast<CompilerError>()));
                 }
             }
-
-            var entries = new[] { Tuple.Create("TestPackage.dll", File.ReadAllBytes(output)) }
-                .Concat(references.Select(x => Tuple.Create(x, File.ReadAllBytes(Path.Combine(binFolder, x))))).ToArray();
-            File.Delete(output);
-            return entries;
         }
 
         public static bool WaitFor(Func<bool> condition, int milliseconds = 60000)
@@ -138,11 +177,18 @@ namespace SimsServicesManager.Tests
             try
             {
                 Host.Stop();
-                AppDomain.Unload(_domain);
             }
             finally
             {
+                _process.StandardInput.Close();
+                if (!_process.WaitForExit(30000))
+                {
+                    _process.Kill();
+                }
+
                 _server.Dispose();
+                File.Delete(_driver);
+                File.Delete(_driver + ".config");
                 try
                 {
                     Directory.Delete(Root, true);
@@ -153,10 +199,11 @@ namespace SimsServicesManager.Tests
             }
         }
 
-        /// <summary>The host's side: the container HostFactory builds, the SubServiceManager the console's Install reaches, and the host.</summary>
-        internal class HostInDomain : MarshalByRefObject
+        /// <summary>The host process's side: the container HostFactory builds, the SubServiceManager the console's Install reaches, and the host.</summary>
+        public class HostInDomain : MarshalByRefObject
         {
             private IUnityContainer _container;
+            private IDisposable _hub;
 
             public void Build(string dataStore)
             {
@@ -192,9 +239,16 @@ namespace SimsServicesManager.Tests
                 ((ISubServiceManager)_container.Resolve<SubServiceManager>()).Reset();
             }
 
+            /// <summary>The hub the web pipeline serves on webConfigurationInterfacePort.</summary>
+            public void StartHub(int port)
+            {
+                _hub = Microsoft.Owin.Hosting.WebApp.Start<SignalRHubStartup>($"http://+:{port}/MessageHub");
+            }
+
             public void Stop()
             {
                 _container.Resolve<IHost>().Stop();
+                _hub?.Dispose();
             }
 
             public override object InitializeLifetimeService()
