@@ -228,6 +228,14 @@ public static class Driver
                 _container.Resolve<IHost>().Install(versionQualifiedName, false);
             }
 
+            /// <summary>Saves the auto install and update schedule as the console's Settings page does; returns the dashboard's counters.</summary>
+            public int[] Schedule(int hour, int minute)
+            {
+                var manager = (ISubServiceManager)_container.Resolve<SubServiceManager>();
+                manager.SavePackageAutoInstallAndUpdateSettings(new SimsServiceHost.Common.Models.PackageAutoInstallAndUpdateSettings { AutoInstall = true, AutoUpdate = true, UpdatesAtHour = hour, UpdatesAtMinutes = minute });
+                return new[] { manager.NumberOfAutoUpdates(), manager.NumberOfAutoUpdateErrors() };
+            }
+
             /// <summary>The services the dashboard lists, as "fqn:Status".</summary>
             public string[] Services()
             {

@@ -111,6 +111,19 @@ public class TestHostedService : AbstractHostedService
         }
 
         [Fact]
+        public void TheSchedulerRunsAtTheSavedHourAndMinuteAndInstallsNothingUnlicensed()
+        {
+            _host.Serve("test.scheduled", "Tool", ",\"ForceInstall\":true", Entry("tool.txt", "a tool"));
+            var at = DateTime.Now.AddMinutes(1);
+
+            _host.Host.Schedule(at.Hour, at.Minute);
+
+            Assert.True(PackageHost.WaitFor(() => _host.Log.Contains("Scheduled package install and update started"), 90000));
+            Assert.Equal(new[] { 0, 0 }, _host.Host.Schedule(2, 0));
+            Assert.DoesNotContain(_host.Host.Services(), x => x.StartsWith("test.scheduled:"));
+        }
+
+        [Fact]
         public void DownloadWithoutAValidTokenIsRefused()
         {
             var tool = _host.Serve("test.refused", "Tool", string.Empty, Entry("tool.txt", "a tool"));
