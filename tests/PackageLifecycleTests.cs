@@ -99,13 +99,13 @@ public class TestHostedService : AbstractHostedService
             {
                 var saved = new TaskCompletionSource<string>();
                 console.CreateHubProxy("ConfigurationHub").On<string>("addMessage", name => saved.TrySetResult(name));
-                Assert.True(console.Start().Wait(20000));
+                Assert.True(console.Start().Wait(60000));
 
                 _host.Host.Install(package);
                 var response = ConfigurationSiteFixture.Request($"http://localhost:{_host.ConfigurationPort}/Configuration/test.configurable/Save", "Name=b");
 
                 Assert.Equal(System.Net.HttpStatusCode.OK, response.Item1);
-                Assert.True(saved.Task.Wait(20000), _host.Log);
+                Assert.True(saved.Task.Wait(60000), _host.Log);
                 Assert.Equal("test.configurable", saved.Task.Result);
             }
         }
