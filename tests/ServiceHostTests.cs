@@ -18,7 +18,7 @@ namespace SimsServicesManager.Tests
     /// </summary>
     public class ServiceHostTests : IDisposable
     {
-        private static readonly string[] AddressKeys =
+        internal static readonly string[] AddressKeys =
         {
             "serviceBaseAddress", "schoolServiceBaseAddress", "agoraFmsClientServiceBaseAddress",
             "partnerHrpClientServiceBaseAddress", "teacherAppClientServiceBaseAddress", "csrAgentServiceBaseAddress"
@@ -99,7 +99,7 @@ namespace SimsServicesManager.Tests
             Assert.All(_servicePorts, port => Assert.False(Accepts(port)));
         }
 
-        private static string RepositoryRoot()
+        internal static string RepositoryRoot()
         {
             var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!File.Exists(Path.Combine(folder.FullName, "SimsServicesManager.slnx")))
@@ -135,7 +135,7 @@ namespace SimsServicesManager.Tests
             }
         }
 
-        private static string ReadShared(string path)
+        internal static string ReadShared(string path)
         {
             using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (var reader = new StreamReader(stream))

@@ -83,17 +83,18 @@ public class TestConfigurationPackage : ConfigurationService<TestConfig>
         /// <summary>
         /// Copies the SDK into the folder and compiles the package source there.
         /// </summary>
-        public static void Build(string folder, string source)
+        public static void Build(string folder, string source, params string[] framework)
         {
+            framework = framework.Length > 0 ? framework : Framework;
             Directory.CreateDirectory(folder);
             var binFolder = AppDomain.CurrentDomain.BaseDirectory;
-            foreach (var file in Framework)
+            foreach (var file in framework)
             {
                 File.Copy(Path.Combine(binFolder, file), Path.Combine(folder, file), true);
             }
 
             var parameters = new CompilerParameters(new[] { "System.dll", "System.Core.dll", "System.ComponentModel.DataAnnotations.dll" }
-                .Concat(Framework.Select(f => Path.Combine(folder, f))).ToArray(), Path.Combine(folder, "TestPackage.dll"));
+                .Concat(framework.Select(f => Path.Combine(folder, f))).ToArray(), Path.Combine(folder, "TestPackage.dll"));
             using (var compiler = new CSharpCodeProvider())
             {
                 var result = compiler.CompileAssemblyFromSource(parameters, source);

@@ -190,9 +190,10 @@ namespace SimsServiceHost.Services
         {
             return LogErrors(() =>
             {
+                var result = _packageAutoInstallAndUpdateProvider.Save(packageAutoInstallAndUpdateSettings);
                 _autoInstallAndUpdaterManager.Stop();
                 _autoInstallAndUpdaterManager.Start(_host);
-                return _packageAutoInstallAndUpdateProvider.Save(packageAutoInstallAndUpdateSettings);
+                return result;
             }, SavePackageAutoInstallAndUpdateSettingsValidation);
         }
 

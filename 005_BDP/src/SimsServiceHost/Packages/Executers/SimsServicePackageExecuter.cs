@@ -254,6 +254,7 @@ namespace SimsServiceHost.Packages.Executers
 
         public void SetProxySettings(SimsService.Shared.Implementation.ProxySettings proxySettings)
         {
+            if (_serviceStatus != SubServiceStatus.Started) return; // a package gets its proxy settings with its start event
             var packageProxSetting = new SimsService.Package.Proxy.Models.ProxySettings()
             {
                 ProxyPassword = proxySettings.ProxyPassword,
@@ -320,6 +321,7 @@ namespace SimsServiceHost.Packages.Executers
                 return configModel;
             }
 
+            _appSettingsMigration.MigrateSettings(_installedPackage.Manifest, schoolsConfig, configPath);
             return schoolsConfig;
         }
 

@@ -1,0 +1,213 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using Microsoft.AspNet.SignalR.Client;
+using SimsService.Shared.Implementation;
+using SimsServiceHost.Common.Models;
+using SimsServiceHost.Common.Services;
+using SimsServiceHost.Service;
+using Unity;
+using Xunit;
+
+namespace SimsServicesManager.Tests
+{
+    /// <summary>
+    /// The service program started on a data store whose Packages folder holds a "Service" package and a configurable
+    /// "SimsService" package with its configuration site; no school licenses either.
+    /// </summary>
+    public class PackageHostFixture : IDisposable
+    {
+        public const string ServiceName = "test.service";
+        public const string SimsServiceName = "test.configuration.package";
+
+        private const string HostedService = @"
+using System.Collections.Generic;
+using SimsService.Shared.Implementation;
+using SimsService.Shared.SDK;
+public class TestHostedService : AbstractHostedService
+{
+    public override string FullyQualifiedName { get { return ""test.service""; } }
+    public override string Name { get { return ""Test service""; } }
+    public override void Start(string localDataFolder, IEnumerable<SimsInstallation> simsInstallations) { }
+    public override void Stop() { }
+}";
+
+        private const string ConfigModel = @"
+using Newtonsoft.Json;
+using SimsService.Package.Configuration.Models.JsonConverters;
+using SimsService.Package.Configuration.Models;
+using SimsService.Package.Configuration.ObscureObject.Attributes;
+[assembly: SimsService.Service]
+public class TestConfig : ConfigModel
+{
+    public string Name { get; set; }
+    [JsonConverter(typeof(Encryptor))]
+    [Obscure]
+    public string Password { get; set; }
+}";
+
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "ssm-packages-" + Guid.NewGuid().ToString("N"));
+        public readonly string DataStore;
+        public readonly int HubPort = ConfigurationHubTests.FreePort();
+        private readonly AppDomain _console;
+        private readonly SimsServicesManagerService _service;
+
+        public PackageHostFixture()
+        {
+            DataStore = Path.Combine(Root, "data");
+            var hostFolder = Path.Combine(Root, "install", "SimsServiceHost");
+            Directory.CreateDirectory(hostFolder);
+            foreach (var file in Directory.GetFiles(Path.Combine(ServiceHostTests.RepositoryRoot(), "out", "SimsServiceHost")))
+            {
+                File.Copy(file, Path.Combine(hostFolder, Path.GetFileName(file)));
+            }
+
+            var hostConfig = Path.Combine(hostFolder, "SimsServiceHost.config");
+            var config = XDocument.Load(hostConfig);
+            var appSettings = config.Root.Element("appSettings").Elements("add").ToDictionary(x => (string)x.Attribute("key"));
+            foreach (var key in ServiceHostTests.AddressKeys)
+            {
+                appSettings[key].SetAttributeValue("value", $"net.tcp://localhost:{ConfigurationHubTests.FreePort()}/SimsServiceHost/{key}");
+            }
+
+            appSettings["webInterfacePort"].SetAttributeValue("value", ConfigurationHubTests.FreePort());
+            appSettings["webConfigurationInterfacePort"].SetAttributeValue("value", HubPort);
+            config.Save(hostConfig);
+
+            var services = Path.Combine(DataStore, "Packages", "Services");
+            LayPackage(Path.Combine(services, ServiceName), "Service", HostedService, "SimsService.Shared.dll");
+            var simsService = Path.Combine(services, SimsServiceName);
+            LayPackage(simsService, "SimsService", TestPackages.ConfigurationPackage);
+            var site = Path.Combine(simsService, "SimsServiceConfiguration");
+            TestPackages.Build(site, ConfigModel);
+            var bin = AppDomain.CurrentDomain.BaseDirectory;
+            foreach (var file in new[] { "SimsService.Package.Configuration.Host.dll", "Nancy.dll", "HttpSys.dll" })
+            {
+                File.Copy(Path.Combine(bin, file), Path.Combine(site, file));
+            }
+
+            Directory.CreateDirectory(Path.Combine(site, "Views"));
+            foreach (var view in Directory.GetFiles(Path.Combine(bin, "Views")))
+            {
+                File.Copy(view, Path.Combine(site, "Views", Path.GetFileName(view)));
+            }
+
+            _service = new SimsServicesManagerService(Path.Combine(Root, "install"), DataStore);
+            _service.StartService();
+            Assert.True(SpinWait.SpinUntil(() => Log.Contains("Starting sub-services"), 120000));
+            _console = AppDomain.CreateDomain("console", null, new AppDomainSetup { ApplicationBase = bin, ConfigurationFile = hostConfig });
+            Console = (ConsoleClient)_console.CreateInstanceAndUnwrap(typeof(ConsoleClient).Assembly.FullName, typeof(ConsoleClient).FullName);
+            Console.Connect(DataStore);
+        }
+
+        public ConsoleClient Console { get; }
+
+        public string Log => File.Exists(LogFile) ? ServiceHostTests.ReadShared(LogFile) : string.Empty;
+
+        private string LogFile => Path.Combine(DataStore, "Logs", "servicehost.log");
+
+        public void Dispose()
+        {
+            AppDomain.Unload(_console);
+            _service.StopService();
+            try
+            {
+                if (Environment.GetEnvironmentVariable("KEEPTMP") == null) Directory.Delete(Root, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+
+        private static void LayPackage(string folder, string type, string source, params string[] framework)
+        {
+            TestPackages.Build(folder, source, framework);
+            File.WriteAllText(Path.Combine(folder, "manifest.subservice"), "{\"FullyQualifiedName\": \"" + Path.GetFileName(folder) + "\", \"FriendlyName\": \"Test\", \"Type\": \"" + type
+                + "\", \"Version\": {\"MajorVersion\": 1, \"MajorVersionRevision\": 0, \"MinorVersion\": 0, \"MinorVersionRevision\": 0}}");
+        }
+
+        /// <summary>
+        /// The console's side: 007's client built by its Bootstrapper, in a domain configured with the host's addresses.
+        /// </summary>
+        public class ConsoleClient : MarshalByRefObject
+        {
+            private ISubServiceManager _subServiceManager;
+
+            public void Connect(string dataStore)
+            {
+                var container = new UnityContainer();
+                SimsServiceHost.Common.Bootstrapper.RegisterDependencies(container, dataStore);
+                _subServiceManager = container.Resolve<ISubServiceManager>();
+            }
+
+            public string[] Services() => _subServiceManager.GetServices().Select(x => x.FullyQualifiedName + " " + x.Status).OrderBy(x => x).ToArray();
+
+            public bool Start(string fullyQualifiedName) => _subServiceManager.Start(fullyQualifiedName).ErrorResults.IsValid;
+
+            public bool SaveProxySettings() =>
+                _subServiceManager.SaveProxySettings(new ProxySettings { UseProxySettings = true, ProxyServerName = "proxy.local", ProxyPort = 3128 }).IsValid;
+
+            public bool SaveSchedule(DateTime at) => _subServiceManager.SavePackageAutoInstallAndUpdateSettings(
+                new PackageAutoInstallAndUpdateSettings { AutoInstall = true, AutoUpdate = true, UpdatesAtHour = at.Hour, UpdatesAtMinutes = at.Minute }).IsValid;
+
+            public int[] Counters() => new[] { _subServiceManager.NumberOfAutoUpdates(), _subServiceManager.NumberOfAutoUpdateErrors() };
+        }
+    }
+
+    public class PackageHostTests : IClassFixture<PackageHostFixture>
+    {
+        private readonly PackageHostFixture _host;
+
+        public PackageHostTests(PackageHostFixture host)
+        {
+            _host = host;
+        }
+
+        [Fact]
+        public void PackagesAreLoadedButNotStartedWithoutALicence()
+        {
+            var notLicensed = new[] { PackageHostFixture.SimsServiceName, PackageHostFixture.ServiceName }.Select(x => x + " NotReadySchoolNotLicensedForPackage");
+            Assert.Equal(notLicensed, _host.Console.Services());
+
+            Assert.True(_host.Console.Start(PackageHostFixture.ServiceName));
+            Assert.True(_host.Console.Start(PackageHostFixture.SimsServiceName));
+            Assert.True(_host.Console.SaveProxySettings());
+            Assert.Equal(notLicensed, _host.Console.Services());
+            Assert.DoesNotContain("Failed to pass proxy settings", _host.Log);
+        }
+
+        [Fact]
+        public async Task ConfigurationSiteSaveReachesTheHubsClients()
+        {
+            var site = $"http://localhost:{_host.HubPort}/Configuration/{PackageHostFixture.SimsServiceName}/";
+            Assert.True(SpinWait.SpinUntil(() => ConfigurationSiteFixture.Request(site).Item1 == HttpStatusCode.OK, 60000));
+            using (var console = new HubConnection($"http://localhost:{_host.HubPort}/MessageHub"))
+            {
+                var received = new TaskCompletionSource<string>();
+                console.CreateHubProxy("ConfigurationHub").On<string>("addMessage", name => received.TrySetResult(name));
+                await ConfigurationHubTests.Within(console.Start());
+
+                Assert.Equal(HttpStatusCode.OK, ConfigurationSiteFixture.Request(site + "Save", "Name=Main&Password=secret").Item1);
+
+                await ConfigurationHubTests.Within(received.Task);
+                Assert.Equal(PackageHostFixture.SimsServiceName, await received.Task);
+            }
+        }
+
+        [Fact]
+        public void SavedScheduleRunsTheAutoInstallAndUpdateAtItsMinute()
+        {
+            var at = DateTime.Now.AddMinutes(1);
+            Assert.True(_host.Console.SaveSchedule(at));
+
+            Assert.True(SpinWait.SpinUntil(() => _host.Log.Contains("Scheduled package install and update started"), 75000));
+            Assert.True(DateTime.Now >= at.AddSeconds(-at.Second));
+            Assert.DoesNotContain("Scheduled package install and update failed", _host.Log);
+            Assert.Equal(new[] { 0, 0 }, _host.Console.Counters());
+        }
+    }
+}
