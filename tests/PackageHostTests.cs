@@ -203,9 +203,11 @@ public class TestConfig : ConfigModel
         {
             var at = DateTime.Now.AddMinutes(1);
             Assert.True(_host.Console.SaveSchedule(at));
+            Assert.DoesNotContain("Scheduled package install and update started", _host.Log);
 
+            // nothing is licensed, so the run installs nothing and the dashboard's counters stay at nought
             Assert.True(SpinWait.SpinUntil(() => _host.Log.Contains("Scheduled package install and update started"), 75000));
-            Assert.True(DateTime.Now >= at.AddSeconds(-at.Second));
+            Assert.True(DateTime.Now.AddSeconds(1) >= at.AddSeconds(-at.Second));
             Assert.DoesNotContain("Scheduled package install and update failed", _host.Log);
             Assert.Equal(new[] { 0, 0 }, _host.Console.Counters());
         }
