@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -7,16 +8,18 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using Microsoft.AspNet.SignalR.Client;
 using SimsService.Shared.Implementation;
+using SimsServiceHost.Common.Configuration;
+using SimsServiceHost.Common.Configuration.Interfaces;
 using SimsServiceHost.Common.Models;
 using SimsServiceHost.Common.Services;
-using SimsServiceHost.Service;
 using Unity;
 using Xunit;
 
 namespace SimsServicesManager.Tests
 {
     /// <summary>
-    /// The service program started on a data store whose Packages folder holds a "Service" package and a configurable
+    /// The service program, started as the README says in a process of its own (Mono 6.8 aborts building a Unity
+    /// container in a new domain once a domain that built one was unloaded), on a data store whose Packages folder holds a "Service" package and a configurable
     /// "SimsService" package with its configuration site; no school licenses either.
     /// </summary>
     public class PackageHostFixture : IDisposable
@@ -53,17 +56,17 @@ public class TestConfig : ConfigModel
         public readonly string Root = Path.Combine(Path.GetTempPath(), "ssm-packages-" + Guid.NewGuid().ToString("N"));
         public readonly string DataStore;
         public readonly int HubPort = ConfigurationHubTests.FreePort();
-        private readonly AppDomain _console;
-        private readonly SimsServicesManagerService _service;
+        private readonly Process _service;
 
         public PackageHostFixture()
         {
             DataStore = Path.Combine(Root, "data");
+            var install = Path.Combine(ServiceHostTests.RepositoryRoot(), "out");
             var hostFolder = Path.Combine(Root, "install", "SimsServiceHost");
-            Directory.CreateDirectory(hostFolder);
-            foreach (var file in Directory.GetFiles(Path.Combine(ServiceHostTests.RepositoryRoot(), "out", "SimsServiceHost")))
+            Directory.CreateDirectory(Path.Combine(hostFolder, "ManagementSite"));
+            foreach (var file in Directory.GetFiles(install).Concat(Directory.GetFiles(Path.Combine(install, "SimsServiceHost"))))
             {
-                File.Copy(file, Path.Combine(hostFolder, Path.GetFileName(file)));
+                File.Copy(file, file.Replace(install, Path.Combine(Root, "install")));
             }
 
             var hostConfig = Path.Combine(hostFolder, "SimsServiceHost.config");
@@ -96,12 +99,16 @@ public class TestConfig : ConfigModel
                 File.Copy(view, Path.Combine(site, "Views", Path.GetFileName(view)));
             }
 
-            _service = new SimsServicesManagerService(Path.Combine(Root, "install"), DataStore);
-            _service.StartService();
+            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(Root, "install", "SimsServiceHost.Service.exe")}\" --console \"{DataStore}\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            _service = Process.Start(start);
+            _service.BeginOutputReadLine();
             Assert.True(SpinWait.SpinUntil(() => Log.Contains("Starting sub-services"), 120000));
-            _console = AppDomain.CreateDomain("console", null, new AppDomainSetup { ApplicationBase = bin, ConfigurationFile = hostConfig });
-            Console = (ConsoleClient)_console.CreateInstanceAndUnwrap(typeof(ConsoleClient).Assembly.FullName, typeof(ConsoleClient).FullName);
-            Console.Connect(DataStore);
+            Console = new ConsoleClient(DataStore, appSettings["serviceBaseAddress"].Attribute("value").Value);
         }
 
         public ConsoleClient Console { get; }
@@ -112,11 +119,12 @@ public class TestConfig : ConfigModel
 
         public void Dispose()
         {
-            AppDomain.Unload(_console);
-            _service.StopService();
+            _service.Kill();
+            _service.WaitForExit();
+            _service.Dispose();
             try
             {
-                if (Environment.GetEnvironmentVariable("KEEPTMP") == null) Directory.Delete(Root, true);
+                Directory.Delete(Root, true);
             }
             catch (IOException)
             {
@@ -131,16 +139,17 @@ public class TestConfig : ConfigModel
         }
 
         /// <summary>
-        /// The console's side: 007's client built by its Bootstrapper, in a domain configured with the host's addresses.
+        /// The console's side: 007's client built by its Bootstrapper, with the host's address.
         /// </summary>
-        public class ConsoleClient : MarshalByRefObject
+        public class ConsoleClient
         {
-            private ISubServiceManager _subServiceManager;
+            private readonly ISubServiceManager _subServiceManager;
 
-            public void Connect(string dataStore)
+            public ConsoleClient(string dataStore, string serviceBaseAddress)
             {
                 var container = new UnityContainer();
                 SimsServiceHost.Common.Bootstrapper.RegisterDependencies(container, dataStore);
+                container.RegisterInstance<IConfigurationSettings>(new HostAddress(serviceBaseAddress));
                 _subServiceManager = container.Resolve<ISubServiceManager>();
             }
 
@@ -155,6 +164,18 @@ public class TestConfig : ConfigModel
                 new PackageAutoInstallAndUpdateSettings { AutoInstall = true, AutoUpdate = true, UpdatesAtHour = at.Hour, UpdatesAtMinutes = at.Minute }).IsValid;
 
             public int[] Counters() => new[] { _subServiceManager.NumberOfAutoUpdates(), _subServiceManager.NumberOfAutoUpdateErrors() };
+        }
+
+        private class HostAddress : ConfigurationSettings, IConfigurationSettings
+        {
+            private readonly string _serviceBaseAddress;
+
+            public HostAddress(string serviceBaseAddress)
+            {
+                _serviceBaseAddress = serviceBaseAddress;
+            }
+
+            public new string this[string key] => key == "serviceBaseAddress" ? _serviceBaseAddress : base[key];
         }
     }
 

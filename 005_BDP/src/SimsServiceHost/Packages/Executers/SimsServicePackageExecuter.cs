@@ -254,7 +254,11 @@ namespace SimsServiceHost.Packages.Executers
 
         public void SetProxySettings(SimsService.Shared.Implementation.ProxySettings proxySettings)
         {
-            if (_serviceStatus != SubServiceStatus.Started) return; // a package gets its proxy settings with its start event
+            if (_serviceStatus != SubServiceStatus.Started)
+            {
+                return; // a package that is not started gets its proxy settings with its start event
+            }
+
             var packageProxSetting = new SimsService.Package.Proxy.Models.ProxySettings()
             {
                 ProxyPassword = proxySettings.ProxyPassword,
@@ -314,6 +318,11 @@ namespace SimsServiceHost.Packages.Executers
             var schoolsConfig = new SchoolsConfigModel();
             var configPath = _webConfigParameter.ConfigLocation;
             _logger.Information("Config path is " + configPath + ". File exists status - " + File.Exists(configPath));
+            if (!File.Exists(configPath))
+            {
+                _appSettingsMigration.MigrateSettings(Package.Manifest, schoolsConfig, configPath);
+            }
+
             if (File.Exists(configPath))
             {
                 _logger.Information("This is inside if file exists.");
@@ -321,7 +330,6 @@ namespace SimsServiceHost.Packages.Executers
                 return configModel;
             }
 
-            _appSettingsMigration.MigrateSettings(_installedPackage.Manifest, schoolsConfig, configPath);
             return schoolsConfig;
         }
 
