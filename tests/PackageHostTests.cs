@@ -19,8 +19,9 @@ namespace SimsServicesManager.Tests
 {
     /// <summary>
     /// The service program, started as the README says in a process of its own (Mono 6.8 aborts building a Unity
-    /// container in a new domain once a domain that built one was unloaded), on a data store whose Packages folder holds a "Service" package and a configurable
-    /// "SimsService" package with its configuration site; no school licenses either.
+    /// container in a new domain once a domain that built one was unloaded), on a data store whose Packages folder
+    /// holds a "Service" package and a configurable "SimsService" package with its configuration site; no school
+    /// licenses either.
     /// </summary>
     public class PackageHostFixture : IDisposable
     {
@@ -107,7 +108,12 @@ public class TestConfig : ConfigModel
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             _service = Process.Start(start);
             _service.BeginOutputReadLine();
-            Assert.True(SpinWait.SpinUntil(() => Log.Contains("Starting sub-services"), 120000));
+            if (!SpinWait.SpinUntil(() => Log.Contains("Starting sub-services"), 120000))
+            {
+                Dispose();
+                throw new TimeoutException("The service did not start its packages");
+            }
+
             Console = new ConsoleClient(DataStore, appSettings["serviceBaseAddress"].Attribute("value").Value);
         }
 
@@ -222,6 +228,7 @@ public class TestConfig : ConfigModel
         [Fact]
         public void SavedScheduleRunsTheAutoInstallAndUpdateAtItsMinute()
         {
+            SpinWait.SpinUntil(() => DateTime.Now.Second < 55); // saved within the minute before the one it names
             var at = DateTime.Now.AddMinutes(1);
             Assert.True(_host.Console.SaveSchedule(at));
             Assert.DoesNotContain("Scheduled package install and update started", _host.Log);
