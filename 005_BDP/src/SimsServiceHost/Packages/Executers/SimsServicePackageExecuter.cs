@@ -254,6 +254,11 @@ namespace SimsServiceHost.Packages.Executers
 
         public void SetProxySettings(SimsService.Shared.Implementation.ProxySettings proxySettings)
         {
+            if (_serviceStatus != SubServiceStatus.Started)
+            {
+                return; // a package that is not started gets its proxy settings with its start event
+            }
+
             var packageProxSetting = new SimsService.Package.Proxy.Models.ProxySettings()
             {
                 ProxyPassword = proxySettings.ProxyPassword,
