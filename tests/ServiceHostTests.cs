@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -7,7 +8,6 @@ using System.Threading;
 using System.Xml.Linq;
 using SimsServiceHost.Common.Enums;
 using SimsServiceHost.Common.Services;
-using SimsServiceHost.Service;
 using Unity;
 using Xunit;
 
@@ -32,11 +32,12 @@ namespace SimsServicesManager.Tests
         public ServiceHostTests()
         {
             _dataStore = Path.Combine(_root, "data");
+            var install = Path.Combine(RepositoryRoot(), "out");
             var hostFolder = Path.Combine(_root, "install", "SimsServiceHost");
             Directory.CreateDirectory(Path.Combine(hostFolder, "ManagementSite"));
-            foreach (var file in Directory.GetFiles(Path.Combine(RepositoryRoot(), "out", "SimsServiceHost")))
+            foreach (var file in Directory.GetFiles(install).Concat(Directory.GetFiles(Path.Combine(install, "SimsServiceHost"))))
             {
-                File.Copy(file, Path.Combine(hostFolder, Path.GetFileName(file)));
+                File.Copy(file, file.Replace(install, Path.Combine(_root, "install")));
             }
 
             _servicePorts = AddressKeys.Select(x => FreePort()).ToArray();
@@ -67,8 +68,10 @@ namespace SimsServicesManager.Tests
         [Fact]
         public void ServiceStartsTheHostWhoseServicesAnswerTheConsoleClientAndStopsThem()
         {
-            var service = new SimsServicesManagerService(Path.Combine(_root, "install"), _dataStore);
-            service.StartService();
+            // The service program in a process of its own, as it runs (Mono aborts when a second host domain builds Unity after one was unloaded).
+            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(_root, "install", "SimsServiceHost.Service.exe")}\" --console \"{_dataStore}\"") { UseShellExecute = false };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            var service = Process.Start(start);
             try
             {
                 var log = Path.Combine(_dataStore, "Logs", "servicehost.log");
@@ -93,7 +96,11 @@ namespace SimsServicesManager.Tests
             }
             finally
             {
-                service.StopService();
+                Process.Start("kill", "-INT " + service.Id).WaitForExit();
+                if (!service.WaitForExit(60000))
+                {
+                    service.Kill();
+                }
             }
 
             Assert.All(_servicePorts, port => Assert.False(Accepts(port)));
