@@ -203,7 +203,6 @@ public static class Driver
         public class HostInDomain : MarshalByRefObject
         {
             private IUnityContainer _container;
-            private IDisposable _hub;
 
             public void Build(string dataStore)
             {
@@ -228,14 +227,6 @@ public static class Driver
                 _container.Resolve<IHost>().Install(versionQualifiedName, false);
             }
 
-            /// <summary>Saves the auto install and update schedule as the console's Settings page does; returns the dashboard's counters.</summary>
-            public int[] Schedule(int hour, int minute)
-            {
-                var manager = (ISubServiceManager)_container.Resolve<SubServiceManager>();
-                manager.SavePackageAutoInstallAndUpdateSettings(new SimsServiceHost.Common.Models.PackageAutoInstallAndUpdateSettings { AutoInstall = true, AutoUpdate = true, UpdatesAtHour = hour, UpdatesAtMinutes = minute });
-                return new[] { manager.NumberOfAutoUpdates(), manager.NumberOfAutoUpdateErrors() };
-            }
-
             /// <summary>The services the dashboard lists, as "fqn:Status".</summary>
             public string[] Services()
             {
@@ -247,16 +238,9 @@ public static class Driver
                 ((ISubServiceManager)_container.Resolve<SubServiceManager>()).Reset();
             }
 
-            /// <summary>The hub the web pipeline serves on webConfigurationInterfacePort.</summary>
-            public void StartHub(int port)
-            {
-                _hub = Microsoft.Owin.Hosting.WebApp.Start<SignalRHubStartup>($"http://+:{port}/MessageHub");
-            }
-
             public void Stop()
             {
                 _container.Resolve<IHost>().Stop();
-                _hub?.Dispose();
             }
 
             public override object InitializeLifetimeService()

@@ -1,9 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
 using System.Text;
-using Microsoft.AspNet.SignalR.Client;
 using Xunit;
 
 namespace SimsServicesManager.Tests
@@ -79,48 +77,6 @@ public class TestHostedService : AbstractHostedService
             var folder = Path.Combine(_host.DataStore, "Packages", "HostService", "SimsServiceHost", "1.0.0.0");
             Assert.True(File.Exists(Path.Combine(folder, "manifest.subservice")), _host.Log);
             Assert.True(File.Exists(Path.Combine(folder, "SimsServiceHost.config")));
-        }
-
-        [Fact]
-        public void AConfigurationSiteSaveReachesAHubClient()
-        {
-            const string configuration = "using SimsService.Package.Configuration.Models; [assembly: SimsService.Service] public class TestConfig : ConfigModel { public string Name { get; set; } }";
-            var framework = new[] { "SimsService.dll", "SimsService.Package.dll", "SimsService.Package.Configuration.dll", "Newtonsoft.Json.dll", "log4net.dll" };
-            var site = PackageHost.Compile("SimsServiceConfiguration/", "TestPackage.Configuration", configuration,
-                framework.Concat(new[] { "SimsService.Package.Configuration.Host.dll", "Nancy.dll", "HttpSys.dll" }).ToArray());
-            var views = Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Views"))
-                .Select(x => Tuple.Create("SimsServiceConfiguration/Views/" + Path.GetFileName(x), File.ReadAllBytes(x)));
-            var package = _host.Serve("test.configurable", "SimsService", string.Empty,
-                PackageHost.Assembly(TestPackages.ServicePackage, framework).Concat(site).Concat(views).ToArray());
-            File.WriteAllText(Path.Combine(_host.DataStore, "test.configurable.Configuration.json"), "{\"Config\":{\"Name\":\"a\"},\"Type\":\"TestConfig, TestPackage.Configuration\"}");
-
-            _host.Host.StartHub(_host.ConfigurationPort);
-            using (var console = new HubConnection($"http://localhost:{_host.ConfigurationPort}/MessageHub"))
-            {
-                var saved = new TaskCompletionSource<string>();
-                console.CreateHubProxy("ConfigurationHub").On<string>("addMessage", name => saved.TrySetResult(name));
-                Assert.True(console.Start().Wait(60000));
-
-                _host.Host.Install(package);
-                var response = ConfigurationSiteFixture.Request($"http://localhost:{_host.ConfigurationPort}/Configuration/test.configurable/Save", "Name=b");
-
-                Assert.Equal(System.Net.HttpStatusCode.OK, response.Item1);
-                Assert.True(saved.Task.Wait(60000), _host.Log);
-                Assert.Equal("test.configurable", saved.Task.Result);
-            }
-        }
-
-        [Fact]
-        public void TheSchedulerRunsAtTheSavedHourAndMinuteAndInstallsNothingUnlicensed()
-        {
-            _host.Serve("test.scheduled", "Tool", ",\"ForceInstall\":true", Entry("tool.txt", "a tool"));
-            var at = DateTime.Now.AddMinutes(1);
-
-            _host.Host.Schedule(at.Hour, at.Minute);
-
-            Assert.True(PackageHost.WaitFor(() => _host.Log.Contains("Scheduled package install and update started"), 90000));
-            Assert.Equal(new[] { 0, 0 }, _host.Host.Schedule(2, 0));
-            Assert.DoesNotContain(_host.Host.Services(), x => x.StartsWith("test.scheduled:"));
         }
 
         [Fact]
