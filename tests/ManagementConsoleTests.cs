@@ -188,6 +188,7 @@ namespace SimsServicesManager.Tests
     /// <summary>
     /// The management console's pages, served by the host, reaching it over its WCF services.
     /// </summary>
+    [Collection("Service program")]
     public class ManagementConsoleTests : IClassFixture<ConsoleSiteFixture>
     {
         private readonly ConsoleSiteFixture _site;

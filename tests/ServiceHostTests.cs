@@ -16,6 +16,7 @@ namespace SimsServicesManager.Tests
     /// <summary>
     /// The service program started on a copy of the laid-out host folder (out/SimsServiceHost) with free ports and a temporary data store.
     /// </summary>
+    [Collection("Service program")]
     public class ServiceHostTests : IDisposable
     {
         private static readonly string[] AddressKeys =
