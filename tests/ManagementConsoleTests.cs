@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading;
 using System.Xml.Linq;
 using SimsServiceHost.Common.Services.Model;
@@ -19,12 +18,6 @@ namespace SimsServicesManager.Tests
     /// </summary>
     public class ConsoleSiteFixture : IDisposable
     {
-        private static readonly string[] AddressKeys =
-        {
-            "serviceBaseAddress", "schoolServiceBaseAddress", "agoraFmsClientServiceBaseAddress",
-            "partnerHrpClientServiceBaseAddress", "teacherAppClientServiceBaseAddress", "csrAgentServiceBaseAddress"
-        };
-
         private readonly string _root = Path.Combine(Path.GetTempPath(), "ssm-console-" + Guid.NewGuid().ToString("N"));
         private readonly HttpListener _packageServer = new HttpListener();
         private readonly SimsServicesManagerService _service;
@@ -33,19 +26,19 @@ namespace SimsServicesManager.Tests
         {
             DataStore = Path.Combine(_root, "data");
             var hostFolder = Path.Combine(_root, "install", "SimsServiceHost");
-            Copy(Path.Combine(RepositoryRoot(), "out", "SimsServiceHost"), hostFolder);
+            Copy(Path.Combine(ServiceHostTests.RepositoryRoot(), "out", "SimsServiceHost"), hostFolder);
 
-            var packageServerPort = FreePort();
+            var packageServerPort = ConfigurationHubTests.FreePort();
             _packageServer.Prefixes.Add(string.Format("http://localhost:{0}/", packageServerPort));
             _packageServer.Start();
             ThreadPool.QueueUserWorkItem(_ => ServePackagesJson());
 
-            var webPort = FreePort();
-            var addresses = AddressKeys.ToDictionary(x => x, x => string.Format("net.tcp://localhost:{0}/SimsServiceHost/{1}", FreePort(), x));
+            var webPort = ConfigurationHubTests.FreePort();
+            var addresses = ServiceHostTests.AddressKeys.ToDictionary(x => x, x => string.Format("net.tcp://localhost:{0}/SimsServiceHost/{1}", ConfigurationHubTests.FreePort(), x));
             SetAppSettings(Path.Combine(hostFolder, "SimsServiceHost.config"), new Dictionary<string, string>(addresses)
             {
                 { "webInterfacePort", webPort.ToString() },
-                { "webConfigurationInterfacePort", FreePort().ToString() },
+                { "webConfigurationInterfacePort", ConfigurationHubTests.FreePort().ToString() },
                 { "packageServer", string.Format("http://localhost:{0}/", packageServerPort) }
             });
             SetAppSettings(Path.Combine(hostFolder, "ManagementSite", "Web.config"), addresses);
@@ -65,7 +58,7 @@ namespace SimsServicesManager.Tests
             _service = new SimsServicesManagerService(Path.Combine(_root, "install"), DataStore);
             _service.StartService();
             var log = Path.Combine(DataStore, "Logs", "servicehost.log");
-            Assert.True(SpinWait.SpinUntil(() => File.Exists(log) && ReadShared(log).Contains("Starting sub-services"), 120000));
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(log) && ServiceHostTests.ReadShared(log).Contains("Starting sub-services"), 120000));
 
             Client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() })
             {
@@ -152,35 +145,6 @@ namespace SimsServicesManager.Tests
             foreach (var folder in Directory.GetDirectories(from))
             {
                 Copy(folder, Path.Combine(to, Path.GetFileName(folder)));
-            }
-        }
-
-        private static string RepositoryRoot()
-        {
-            var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(folder.FullName, "SimsServicesManager.slnx")))
-            {
-                folder = folder.Parent;
-            }
-
-            return folder.FullName;
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        private static string ReadShared(string path)
-        {
-            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            using (var reader = new StreamReader(stream))
-            {
-                return reader.ReadToEnd();
             }
         }
     }

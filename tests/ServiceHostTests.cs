@@ -41,7 +41,7 @@ namespace SimsServicesManager.Tests
                 File.Copy(file, file.Replace(install, Path.Combine(_root, "install")));
             }
 
-            _servicePorts = AddressKeys.Select(x => FreePort()).ToArray();
+            _servicePorts = AddressKeys.Select(x => ConfigurationHubTests.FreePort()).ToArray();
             _hostConfig = Path.Combine(hostFolder, "SimsServiceHost.config");
             var config = XDocument.Load(_hostConfig);
             var appSettings = config.Root.Element("appSettings").Elements("add").ToDictionary(x => (string)x.Attribute("key"));
@@ -50,8 +50,8 @@ namespace SimsServicesManager.Tests
                 appSettings[AddressKeys[i]].SetAttributeValue("value", string.Format("net.tcp://localhost:{0}/SimsServiceHost/{1}", _servicePorts[i], AddressKeys[i]));
             }
 
-            appSettings["webInterfacePort"].SetAttributeValue("value", FreePort());
-            appSettings["webConfigurationInterfacePort"].SetAttributeValue("value", FreePort());
+            appSettings["webInterfacePort"].SetAttributeValue("value", ConfigurationHubTests.FreePort());
+            appSettings["webConfigurationInterfacePort"].SetAttributeValue("value", ConfigurationHubTests.FreePort());
             config.Save(_hostConfig);
         }
 
@@ -116,15 +116,6 @@ namespace SimsServicesManager.Tests
             }
 
             return folder.FullName;
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         private static bool Accepts(int port)
