@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
+using System.Threading.Tasks;
 using CuttingEdge.Conditions;
 using SimsServiceHost.Common.Configuration.Interfaces;
 using SimsServiceHost.Common.Models;
@@ -151,7 +152,7 @@ namespace SimsServiceHost.Common.Services.Client
 
             try
             {
-                T channel = channelFactory.CreateChannel();
+                T channel = Open(ref channelFactory);
 
                 action(channel);
 
@@ -161,6 +162,25 @@ namespace SimsServiceHost.Common.Services.Client
             {
                 channelFactory.Abort();
                 throw;
+            }
+        }
+
+        // Mono's net.tcp listener can leave a new connection unaccepted until another one arrives: an opening
+        // that stalls (nothing has been sent yet) is given up and the connection made again.
+        private T Open(ref ChannelFactory<T> channelFactory)
+        {
+            for (var attempt = 1; ; attempt++)
+            {
+                T channel = channelFactory.CreateChannel();
+                var open = Task.Run(() => ((IClientChannel)channel).Open());
+                if (attempt == 5 || ((IAsyncResult)open).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(5)))
+                {
+                    open.GetAwaiter().GetResult();
+                    return channel;
+                }
+
+                channelFactory.Abort();
+                channelFactory = new ChannelFactory<T>(_endpoint);
             }
         }
 
