@@ -165,15 +165,15 @@ namespace SimsServiceHost.Common.Services.Client
             }
         }
 
-        // Mono's net.tcp listener can leave a new connection unaccepted until another one arrives: an opening
-        // that stalls (nothing has been sent yet) is given up and the connection made again.
+        // Mono's net.tcp listener can leave a new connection unaccepted until another one arrives, or drop it (reset):
+        // an opening that stalls or fails (nothing has been sent yet) is given up and the connection made again.
         private T Open(ref ChannelFactory<T> channelFactory)
         {
             for (var attempt = 1; ; attempt++)
             {
                 T channel = channelFactory.CreateChannel();
                 var open = Task.Run(() => ((IClientChannel)channel).Open());
-                if (attempt == 5 || ((IAsyncResult)open).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(5)))
+                if (attempt == 5 || ((IAsyncResult)open).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(5)) && !open.IsFaulted)
                 {
                     open.GetAwaiter().GetResult();
                     return channel;
