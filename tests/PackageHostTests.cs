@@ -28,18 +28,6 @@ namespace SimsServicesManager.Tests
         public const string ServiceName = "test.service";
         public const string SimsServiceName = "test.configuration.package";
 
-        private const string HostedService = @"
-using System.Collections.Generic;
-using SimsService.Shared.Implementation;
-using SimsService.Shared.SDK;
-public class TestHostedService : AbstractHostedService
-{
-    public override string FullyQualifiedName { get { return ""test.service""; } }
-    public override string Name { get { return ""Test service""; } }
-    public override void Start(string localDataFolder, IEnumerable<SimsInstallation> simsInstallations) { }
-    public override void Stop() { }
-}";
-
         private const string ConfigModel = @"
 using Newtonsoft.Json;
 using SimsService.Package.Configuration.Models.JsonConverters;
@@ -83,7 +71,7 @@ public class TestConfig : ConfigModel
             config.Save(hostConfig);
 
             var services = Path.Combine(DataStore, "Packages", "Services");
-            LayPackage(Path.Combine(services, ServiceName), "Service", HostedService, "SimsService.Shared.dll");
+            LayPackage(Path.Combine(services, ServiceName), "Service", TestPackages.HostedService, "SimsService.Shared.dll");
             var simsService = Path.Combine(services, SimsServiceName);
             LayPackage(simsService, "SimsService", TestPackages.ConfigurationPackage);
             var site = Path.Combine(simsService, "SimsServiceConfiguration");

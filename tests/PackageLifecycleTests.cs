@@ -18,18 +18,6 @@ namespace SimsServicesManager.Tests
             _host = host;
         }
 
-        private const string ServiceSource = @"
-using System.Collections.Generic;
-using SimsService.Shared.Implementation;
-using SimsService.Shared.SDK;
-public class TestHostedService : AbstractHostedService
-{
-    public override string FullyQualifiedName { get { return ""test.service""; } }
-    public override string Name { get { return ""Test service""; } }
-    public override void Start(string localDataFolder, IEnumerable<SimsInstallation> simsInstallations) { }
-    public override void Stop() { }
-}";
-
         private static Tuple<string, byte[]> Entry(string name, string text)
         {
             return Tuple.Create(name, Encoding.UTF8.GetBytes(text));
@@ -49,7 +37,7 @@ public class TestHostedService : AbstractHostedService
         [Fact]
         public void ServiceAndSimsServicePackagesLoadStayStoppedWithoutALicenceAndResetUninstallsThem()
         {
-            var service = _host.Serve("test.service", "Service", string.Empty, PackageHost.Assembly(ServiceSource, "SimsService.Shared.dll"));
+            var service = _host.Serve("test.service", "Service", string.Empty, PackageHost.Assembly(TestPackages.HostedService, "SimsService.Shared.dll"));
             var simsService = _host.Serve("test.simsservice", "SimsService", string.Empty,
                 PackageHost.Assembly(TestPackages.ServicePackage, "SimsService.dll", "SimsService.Package.dll", "SimsService.Package.Configuration.dll", "Newtonsoft.Json.dll", "log4net.dll"));
 

@@ -41,6 +41,19 @@ public static class Report
 }
 ";
 
+        /// <summary>A "Service" package: an AbstractHostedService subclass.</summary>
+        public const string HostedService = @"
+using System.Collections.Generic;
+using SimsService.Shared.Implementation;
+using SimsService.Shared.SDK;
+public class TestHostedService : AbstractHostedService
+{
+    public override string FullyQualifiedName { get { return ""test.service""; } }
+    public override string Name { get { return ""Test service""; } }
+    public override void Start(string localDataFolder, IEnumerable<SimsInstallation> simsInstallations) { }
+    public override void Stop() { }
+}";
+
         public const string ServicePackage = Usings + @"
 public class TestPackage : Service
 {
