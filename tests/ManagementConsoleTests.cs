@@ -73,6 +73,8 @@ namespace SimsServicesManager.Tests
 
         public HttpClient Client { get; }
 
+        public bool PackageServerAnswers { get; set; } = true;
+
         public string Get(string url)
         {
             var response = Client.GetAsync(url).Result;
@@ -111,6 +113,7 @@ namespace SimsServicesManager.Tests
                 try
                 {
                     var context = _packageServer.GetContext();
+                    context.Response.StatusCode = PackageServerAnswers ? 200 : 503;
                     var body = System.Text.Encoding.UTF8.GetBytes("{ \"Packages\": [] }");
                     context.Response.ContentType = "application/json";
                     context.Response.OutputStream.Write(body, 0, body.Length);
@@ -173,6 +176,16 @@ namespace SimsServicesManager.Tests
         }
 
         [Fact]
+        public void ApplyAllChangesAndStopLeaveAToolAsItIsWithoutErrors()
+        {
+            Assert.Equal("{\"errors\":[]}", _site.Get("/Home/ApplyAllChanges"));
+
+            var stopped = _site.Post("/Home/Stop", "fqn=test.tool");
+            Assert.Contains("\"FullyQualifiedName\":\"test.tool\"", stopped);
+            Assert.Contains("\"IsValid\":true", stopped);
+        }
+
+        [Fact]
         public void SettingsSavesTheScheduleAndTheProxyAndShowsThemBack()
         {
             var page = _site.Post("/Settings/BasicSettings", "AutoUpdate=true", "AutoUpdate=false", "AutoInstall=true", "AutoInstall=false", "compoundTime=04:25");
@@ -201,6 +214,24 @@ namespace SimsServicesManager.Tests
             var lines = _site.Get("/Logs/GetLog?logFileName=SimsServiceHost&logDate=" + today);
             Assert.StartsWith("[", lines);
             Assert.Contains("Starting sub-services", lines);
+        }
+
+        [Fact]
+        public void ProxyIsRefusedWhenThePackageServerDoesNotAnswerThroughIt()
+        {
+            _site.PackageServerAnswers = false;
+            try
+            {
+                var page = _site.Post("/Settings/ProxySettings", "UseProxySettings=true", "UseProxySettings=false", "ProxyServerName=127.0.0.1", "ProxyPort=3999",
+                    "UseProxyCredentials=false", "ProxyUsername=", "ProxyPassword=");
+
+                Assert.Contains("The package server cannot be reached through this proxy.", page);
+                Assert.DoesNotContain("3999", File.ReadAllText(_site.SettingsFile));
+            }
+            finally
+            {
+                _site.PackageServerAnswers = true;
+            }
         }
 
         [Fact]

@@ -248,17 +248,23 @@ namespace SimsServiceHost
                 executer = Create(package);
             }
 
-            return executer.Load().ErrorResults;
+            return IsTool(executer) ? NoErrors() : executer.Load().ErrorResults;
         }
 
         public ValidationResult Unload(string fullyQualifiedName)
         {
-            return Get(fullyQualifiedName).Unload().ErrorResults;
+            var executer = Get(fullyQualifiedName);
+            return IsTool(executer) ? NoErrors() : executer.Unload().ErrorResults;
         }
 
         public SubserviceWithErrors Start(string fullyQualifiedName)
         {
             var executer = Get(fullyQualifiedName);
+            if (IsTool(executer))
+            {
+                return new SubserviceWithErrors { SubService = ToSubService(executer), ErrorResults = NoErrors() };
+            }
+
             var result = executer.Status == SubServiceStatus.Unloaded ? executer.Load() : null;
             if (result == null || result.ErrorResults.IsValid)
             {
@@ -271,13 +277,24 @@ namespace SimsServiceHost
         public SubserviceWithErrors Stop(string fullyQualifiedName)
         {
             var executer = Get(fullyQualifiedName);
-            var result = executer.Stop();
-            return new SubserviceWithErrors { SubService = ToSubService(executer), ErrorResults = result.ErrorResults };
+            var errors = IsTool(executer) ? NoErrors() : executer.Stop().ErrorResults;
+            return new SubserviceWithErrors { SubService = ToSubService(executer), ErrorResults = errors };
         }
 
         public IEnumerable<SubService> GetServices()
         {
             return Executers().Select(ToSubService).ToList();
+        }
+
+        // A Tool is unpacked and listed, but never loaded, started, stopped or unloaded.
+        private static bool IsTool(IPackageExecuter executer)
+        {
+            return executer.Package.Manifest.Type == ToolType;
+        }
+
+        private static ValidationResult NoErrors()
+        {
+            return new ValidationResult(Enumerable.Empty<ValidationError>());
         }
 
         private IPackageExecuter LoadPackage(InstalledPackage package)

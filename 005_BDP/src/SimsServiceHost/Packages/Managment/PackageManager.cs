@@ -152,6 +152,7 @@ namespace SimsServiceHost.Packages.Managment
 
         public bool HasReadJsonFileSuccessfully()
         {
+            GetServerIndex(false);
             return _hasReadJsonFileSuccessfully;
         }
 
