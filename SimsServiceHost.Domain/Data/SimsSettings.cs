@@ -85,9 +85,19 @@ namespace SimsServiceHost.Domain.Data
             var settingsFile = SettingsFile(dataStore);
             string serverName;
             string databaseName;
-            if (!File.Exists(settingsFile) || !ReadConnection(out serverName, out databaseName))
+            if (!ReadConnection(out serverName, out databaseName))
             {
                 return;
+            }
+
+            if (!File.Exists(settingsFile))
+            {
+                // A first install runs this before the service has first started and made Settings.xml: made here as the service makes it.
+                new XDocument(new XElement("SIMSServicesManagerSettingsRoot", new XElement(SettingsXmlConstants.PackageAutoInstallAndUpdate.Root,
+                    new XElement(SettingsXmlConstants.PackageAutoInstallAndUpdate.AutoUpdate, true),
+                    new XElement(SettingsXmlConstants.PackageAutoInstallAndUpdate.AutoInstall, true),
+                    new XElement(SettingsXmlConstants.PackageAutoInstallAndUpdate.UpdatesAtHour, 2),
+                    new XElement(SettingsXmlConstants.PackageAutoInstallAndUpdate.UpdatesAtMinute, 0)))).Save(settingsFile);
             }
 
             var document = XDocument.Load(settingsFile);

@@ -23,6 +23,8 @@ namespace System.ServiceProcess
 
     public class ServiceController
     {
+        private int _stoppedProcessId;
+
         public ServiceController(string name)
         {
             ServiceName = name;
@@ -37,7 +39,11 @@ namespace System.ServiceProcess
             get
             {
                 Entry();
-                return ProcessId() > 0 ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
+                if (ProcessId() > 0)
+                    return ServiceControllerStatus.Running;
+
+                // mono-service removes its lock file once OnStop returns: the service has stopped when its process has ended.
+                return IsServiceProcess(_stoppedProcessId) ? ServiceControllerStatus.StopPending : ServiceControllerStatus.Stopped;
             }
         }
 
@@ -75,6 +81,7 @@ namespace System.ServiceProcess
             if (pid <= 0)
                 throw new InvalidOperationException($"Service {ServiceName} is not running.");
 
+            _stoppedProcessId = pid;
             using (var kill = Process.Start(new ProcessStartInfo("kill", pid.ToString()) { UseShellExecute = false }))
                 kill.WaitForExit();
         }
@@ -115,8 +122,21 @@ namespace System.ServiceProcess
             {
                 return 0;
             }
+
+            return IsServiceProcess(pid) ? pid : 0;
+        }
+
+        private static bool IsServiceProcess(int pid)
+        {
             var cmdline = $"/proc/{pid}/cmdline";
-            return File.Exists(cmdline) && File.ReadAllText(cmdline).Contains("mono-service") ? pid : 0;
+            try
+            {
+                return File.Exists(cmdline) && File.ReadAllText(cmdline).Contains("mono-service");
+            }
+            catch (IOException)
+            {
+                return false;
+            }
         }
 
         internal static string[][] ReadServices()
