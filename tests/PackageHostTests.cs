@@ -10,8 +10,10 @@ using Microsoft.AspNet.SignalR.Client;
 using SimsService.Shared.Implementation;
 using SimsServiceHost.Common.Configuration;
 using SimsServiceHost.Common.Configuration.Interfaces;
+using SimsServiceHost.Common.FileSystem.Interfaces;
 using SimsServiceHost.Common.Models;
 using SimsServiceHost.Common.Services;
+using SimsServiceHost.Common.Services.Model;
 using Unity;
 using Xunit;
 
@@ -20,8 +22,8 @@ namespace SimsServicesManager.Tests
     /// <summary>
     /// The service program, started as the README says in a process of its own (Mono 6.8 aborts building a Unity
     /// container in a new domain once a domain that built one was unloaded), on a data store whose Packages folder
-    /// holds a "Service" package and a configurable "SimsService" package with its configuration site; no school
-    /// licenses either.
+    /// holds a "Service" package and a configurable "SimsService" package with its configuration site; the one school,
+    /// on a SQL Server stand-in, licenses neither.
     /// </summary>
     public class PackageHostFixture : IDisposable
     {
@@ -45,6 +47,7 @@ public class TestConfig : ConfigModel
         public readonly string Root = Path.Combine(Path.GetTempPath(), "ssm-packages-" + Guid.NewGuid().ToString("N"));
         public readonly string DataStore;
         public readonly int HubPort = ConfigurationHubTests.FreePort();
+        private readonly SqlServerStandIn _sql = new SqlServerStandIn();
         private readonly Process _service;
 
         public PackageHostFixture()
@@ -88,6 +91,15 @@ public class TestConfig : ConfigModel
                 File.Copy(view, Path.Combine(site, "Views", Path.GetFileName(view)));
             }
 
+            using (var container = new UnityContainer())
+            {
+                SimsServiceHost.Common.Bootstrapper.RegisterDependencies(container, DataStore);
+                SimsServiceHost.CassiniWebAdapter.Bootstrapper.RegisterDependencies(container);
+                SimsServiceHost.Bootstrapper.RegisterDependencies(container);
+                container.Resolve<ISettingsFileGenerator>().CreateSettingsFile();
+                Assert.True(container.Resolve<ISchoolService>().SetSchool(new School(Guid.Empty, "Greenfield", _sql.Server, "SIMS", "sims_ssm", "StandIn-School1")).IsValid);
+            }
+
             var start = new ProcessStartInfo("mono", $"\"{Path.Combine(Root, "install", "SimsServiceHost.Service.exe")}\" --console \"{DataStore}\"")
             {
                 UseShellExecute = false,
@@ -116,6 +128,7 @@ public class TestConfig : ConfigModel
             _service.Kill();
             _service.WaitForExit();
             _service.Dispose();
+            _sql.Dispose();
             try
             {
                 Directory.Delete(Root, true);
@@ -193,6 +206,8 @@ public class TestConfig : ConfigModel
             Assert.True(_host.Console.SaveProxySettings());
             Assert.Equal(notLicensed, _host.Console.Services());
             Assert.DoesNotContain("Failed to pass proxy settings", _host.Log);
+            Assert.DoesNotContain("checking the licence", _host.Log);
+            Assert.DoesNotContain("does not support TDS", _host.Log);
         }
 
         [Fact]

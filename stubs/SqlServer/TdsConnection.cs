@@ -1,6 +1,7 @@
 // Stand-in for a school's SQL Server (see README, "Stand-ins"): one client connection spoken in
 // TDS 7.4 without encryption: PRELOGIN, LOGIN7 with SQL logins, SQL batches and RPC calls
-// (sp_executesql and stored procedures by name); answers with result sets, counts and errors.
+// (sp_executesql and stored procedures by name), transaction manager begin, commit and rollback;
+// answers with result sets, counts and errors.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,6 +19,7 @@ namespace SqlServerStandIn
         private const byte RpcPacket = 3;
         private const byte ReplyPacket = 4;
         private const byte AttentionPacket = 6;
+        private const byte TransactionManagerPacket = 14;
         private const byte Login7Packet = 16;
         private const byte PreLoginPacket = 18;
         private const ushort DoneMore = 0x01;
@@ -29,6 +31,7 @@ namespace SqlServerStandIn
         private readonly TcpClient _client;
         private readonly NetworkStream _stream;
         private readonly SqlSession _session;
+        private long _transaction;
 
         public TdsConnection(TcpClient client, ServerData data)
         {
@@ -65,6 +68,18 @@ namespace SqlServerStandIn
                             break;
                         case AttentionPacket:
                             Send(Done(new TokenWriter(), 0xFD, DoneAttention, 0, 0));
+                            break;
+                        case TransactionManagerPacket:
+                            // TM_BEGIN_XACT (5) begins a transaction, TM_COMMIT_XACT (7) and TM_ROLLBACK_XACT (8) end it: ENVCHANGE 8, 9 or 10 with its descriptor
+                            var request = BitConverter.ToUInt16(message, BitConverter.ToInt32(message, 0));
+                            if (request != 5 && request != 7 && request != 8)
+                            {
+                                goto default;
+                            }
+
+                            var descriptor = new byte[] { 8 }.Concat(BitConverter.GetBytes(request == 5 ? ++_transaction : _transaction)).ToArray();
+                            var none = new byte[] { 0 };
+                            Send(Done(new TokenWriter().Byte(0xE3).Length(w => w.Byte((byte)(request == 5 ? 8 : request + 2)).Bytes(request == 5 ? descriptor : none).Bytes(request == 5 ? none : descriptor)), 0xFD, 0, 0, 0));
                             break;
                         default:
                             Send(Error(new TokenWriter(), new SqlError(40000, 16, "The stand-in does not support TDS packet type " + type + ".")).Done(0xFD, DoneError));
