@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Threading;
@@ -21,7 +24,7 @@ namespace SimsServicesManager.Tests
     /// The service program, started as the README says in a process of its own (Mono 6.8 aborts building a Unity
     /// container in a new domain once a domain that built one was unloaded), on a data store whose Packages folder
     /// holds a "Service" package and a configurable "SimsService" package with its configuration site; no school
-    /// licenses either.
+    /// licenses either. A PackageServer stand-in serves the "Service" package again.
     /// </summary>
     public class PackageHostFixture : IDisposable
     {
@@ -46,6 +49,7 @@ public class TestConfig : ConfigModel
         public readonly string DataStore;
         public readonly int HubPort = ConfigurationHubTests.FreePort();
         private readonly Process _service;
+        private readonly PackageServer.PackageServer _server;
 
         public PackageHostFixture()
         {
@@ -68,10 +72,28 @@ public class TestConfig : ConfigModel
 
             appSettings["webInterfacePort"].SetAttributeValue("value", ConfigurationHubTests.FreePort());
             appSettings["webConfigurationInterfacePort"].SetAttributeValue("value", HubPort);
+            var server = new PackageServer.PackageServerSettings
+            {
+                Prefix = $"http://127.0.0.1:{ConfigurationHubTests.FreePort()}/", Folder = Path.Combine(Root, "server"), ClientId = "ssm", ClientSecret = "test-secret", Scopes = "ssm.packages", Container = "packages"
+            };
+            foreach (var setting in new Dictionary<string, string>
+            {
+                ["packageServer"] = server.Prefix + "packages/", ["IdentityServer.BaseUrl"] = server.Prefix, ["IdentityServer.Scopes"] = server.Scopes, ["ClientId"] = server.ClientId,
+                ["ClientSecret"] = server.ClientSecret, ["SSMPackageModuleBlobService.BaseUrl"] = server.Prefix, ["SSMPackageModuleBlobService.PackageDownload"] = "api/PackageDownload",
+                ["PackageDownloadContainer"] = server.Container
+            })
+            {
+                appSettings[setting.Key].SetAttributeValue("value", setting.Value);
+            }
+
             config.Save(hostConfig);
 
             var services = Path.Combine(DataStore, "Packages", "Services");
             LayPackage(Path.Combine(services, ServiceName), "Service", TestPackages.HostedService, "SimsService.Shared.dll");
+            Directory.CreateDirectory(server.Folder);
+            ZipFile.CreateFromDirectory(Path.Combine(services, ServiceName), Path.Combine(server.Folder, ServiceName + ".1.0.0.0.zip"));
+            _server = new PackageServer.PackageServer(server);
+            _server.Start();
             var simsService = Path.Combine(services, SimsServiceName);
             LayPackage(simsService, "SimsService", TestPackages.ConfigurationPackage);
             var site = Path.Combine(simsService, "SimsServiceConfiguration");
@@ -116,6 +138,7 @@ public class TestConfig : ConfigModel
             _service.Kill();
             _service.WaitForExit();
             _service.Dispose();
+            _server.Dispose();
             try
             {
                 Directory.Delete(Root, true);
@@ -156,6 +179,8 @@ public class TestConfig : ConfigModel
 
             public bool SaveSchedule(DateTime at) => _subServiceManager.SavePackageAutoInstallAndUpdateSettings(
                 new PackageAutoInstallAndUpdateSettings { AutoInstall = true, AutoUpdate = true, UpdatesAtHour = at.Hour, UpdatesAtMinutes = at.Minute }).IsValid;
+
+            public void Install(string versionQualifiedNames) => _subServiceManager.Install(versionQualifiedNames);
 
             public int[] Counters() => new[] { _subServiceManager.NumberOfAutoUpdates(), _subServiceManager.NumberOfAutoUpdateErrors() };
         }
@@ -201,16 +226,24 @@ public class TestConfig : ConfigModel
             var site = $"http://localhost:{_host.HubPort}/Configuration/{PackageHostFixture.SimsServiceName}/";
             Assert.True(SpinWait.SpinUntil(() => ConfigurationSiteFixture.Request(site).Item1 == HttpStatusCode.OK, 60000));
             using (var console = new HubConnection($"http://localhost:{_host.HubPort}/MessageHub"))
+            using (var received = new BlockingCollection<string>())
             {
-                var received = new TaskCompletionSource<string>();
-                console.CreateHubProxy("ConfigurationHub").On<string>("addMessage", name => received.TrySetResult(name));
+                console.CreateHubProxy("ConfigurationHub").On<string>("addMessage", received.Add);
                 await ConfigurationHubTests.Within(console.Start());
 
-                Assert.Equal(HttpStatusCode.OK, ConfigurationSiteFixture.Request(site + "Save", "Name=Main&Password=secret").Item1);
-
-                await ConfigurationHubTests.Within(received.Task);
-                Assert.Equal(PackageHostFixture.SimsServiceName, await received.Task);
+                foreach (var name in new[] { "Main", "Other" })
+                {
+                    Assert.Equal(HttpStatusCode.OK, ConfigurationSiteFixture.Request(site + "Save", $"Name={name}&Password=secret").Item1);
+                    Assert.True(received.TryTake(out var message, 20000));
+                    Assert.Equal(PackageHostFixture.SimsServiceName, message);
+                }
             }
+
+            // the host still reads its settings: an install from the console completes and restarts the host
+            _host.Console.Install(PackageHostFixture.ServiceName + ".1.0.0.0");
+            Assert.True(SpinWait.SpinUntil(() => _host.Log.Split(new[] { "Starting sub-services" }, StringSplitOptions.None).Length == 3, 120000), _host.Log);
+            Assert.Contains("Completed upgrade of test.service.1.0.0.0.", _host.Log);
+            Assert.Contains(PackageHostFixture.ServiceName + " NotReadySchoolNotLicensedForPackage", _host.Console.Services());
         }
 
         [Fact]

@@ -7,7 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using System.Web;
+using System.Net;
 using Microsoft.AspNet.SignalR;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -178,9 +178,10 @@ namespace Microsoft.AspNet.SignalR
                     return;
                 case "send":
                     var data = query["data"];
+                    // the form is read without System.Web's HttpUtility: on Mono its ParseQueryString swaps the host domain's configuration for ASP.NET's
                     if (data == null)
                         using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
-                            data = HttpUtility.ParseQueryString(reader.ReadToEnd())["data"];
+                            data = reader.ReadToEnd().Split('&').Select(x => x.Split('=')).Where(x => x[0] == "data").Select(x => WebUtility.UrlDecode(x[1])).FirstOrDefault();
                     Reply(context, Invoke(JObject.Parse(data)));
                     return;
                 case "abort":
