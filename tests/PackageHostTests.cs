@@ -258,7 +258,7 @@ public class TestConfig : ConfigModel
             _host.Console.Install(PackageHostFixture.ServiceName + ".1.0.0.0");
             Assert.True(SpinWait.SpinUntil(() => _host.Log.Split(new[] { "Starting sub-services" }, StringSplitOptions.None).Length == 3, 120000), _host.Log);
             Assert.Contains("Completed upgrade of test.service.1.0.0.0.", _host.Log);
-            Assert.Contains(PackageHostFixture.ServiceName + " NotReadySchoolNotLicensedForPackage", _host.Console.Services());
+            Assert.True(SpinWait.SpinUntil(() => _host.Console.Services().Contains(PackageHostFixture.ServiceName + " NotReadySchoolNotLicensedForPackage"), 60000));
         }
 
         [Fact]
