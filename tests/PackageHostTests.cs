@@ -255,8 +255,10 @@ public class TestConfig : ConfigModel
             }
 
             // the host still reads its settings: an install from the console completes and restarts the host
+            Func<int> starts = () => _host.Log.Split(new[] { "Starting sub-services" }, StringSplitOptions.None).Length;
+            var before = starts();
             _host.Console.Install(PackageHostFixture.ServiceName + ".1.0.0.0");
-            Assert.True(SpinWait.SpinUntil(() => _host.Log.Split(new[] { "Starting sub-services" }, StringSplitOptions.None).Length == 3, 120000), _host.Log);
+            Assert.True(SpinWait.SpinUntil(() => starts() > before, 120000), _host.Log);
             Assert.Contains("Completed upgrade of test.service.1.0.0.0.", _host.Log);
             Assert.True(SpinWait.SpinUntil(() => _host.Console.Services().Contains(PackageHostFixture.ServiceName + " NotReadySchoolNotLicensedForPackage"), 60000));
         }
