@@ -75,7 +75,7 @@ namespace CassiniDev
                 {
                     try
                     {
-                        _host.Unload();
+                        AppDomain.Unload(_host.Domain);
                     }
                     catch (AppDomainUnloadedException)
                     {
