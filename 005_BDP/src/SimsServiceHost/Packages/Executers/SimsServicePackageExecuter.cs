@@ -340,7 +340,7 @@ namespace SimsServiceHost.Packages.Executers
                 var hub = hubConnection.CreateHubProxy("ConfigurationHub");
                 hubConnection.Start().Wait();
                
-                hub.Invoke("saved", configurationEvent.FullyQualifiedName);
+                hub.Invoke("saved", configurationEvent.FullyQualifiedName).Wait();
             }
         }
     }
