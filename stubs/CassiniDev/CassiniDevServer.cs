@@ -69,20 +69,11 @@ namespace CassiniDev
                 _listener = null;
             }
 
+            // The site's ASP.NET domain is not unloaded: Mono 6.8 can hang in that unload, whether System.Web runs it on a
+            // pool thread (when it overlaps the unload of the domain that started the server) or the caller waits for it.
             lock (_hostLock)
             {
-                if (_host != null)
-                {
-                    try
-                    {
-                        AppDomain.Unload(_host.Domain);
-                    }
-                    catch (AppDomainUnloadedException)
-                    {
-                    }
-
-                    _host = null;
-                }
+                _host = null;
             }
         }
 

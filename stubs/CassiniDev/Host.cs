@@ -51,9 +51,5 @@ namespace CassiniDev
             workerRequest.Completed.WaitOne();
             return exchange;
         }
-
-        // The site's domain, which the server unloads before its stop returns: HttpRuntime.UnloadAppDomain would unload it
-        // later on a pool thread, and Mono can hang when that overlaps the unload of the domain that started the server.
-        public AppDomain Domain => AppDomain.CurrentDomain;
     }
 }
