@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.ServiceProcess;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using SimsService.Events;
 using SimsService.Messaging.Interfaces;
@@ -20,6 +21,7 @@ namespace SimsServiceHost.Service
         public const string SimsServicesManagerServiceName = "SIMSServicesManager";
         private const string HostFolderName = "SimsServiceHost";
         private const int HostStartTimeout = 60 * 1000;
+        private const int HostStopTimeout = 60 * 1000;
         private readonly string _installFolder;
         private readonly string _dataStoreLocation;
         private readonly object _sync = new object();
@@ -53,7 +55,7 @@ namespace SimsServiceHost.Service
                 service.StartService();
                 Console.WriteLine("{0} is running (data store {1}). Press Ctrl+C to stop.", SimsServicesManagerServiceName, service._dataStoreLocation);
                 stopped.WaitOne();
-                service.StopService();
+                service.OnStop();
                 return;
             }
 
@@ -97,7 +99,11 @@ namespace SimsServiceHost.Service
 
         protected override void OnStop()
         {
-            StopService();
+            // Mono 6.8 can hang unloading the host domain (a WCF listener's thread that does not take the abort): the process ends without it.
+            if (!Task.Run(() => StopService()).Wait(HostStopTimeout))
+            {
+                Environment.Exit(1);
+            }
         }
 
         private void Restart(string hostFolder)
