@@ -122,7 +122,7 @@ public class TestConfig : ConfigModel
                 Assert.True(container.Resolve<ISchoolService>().SetSchool(new School(Guid.Empty, "Greenfield", _sql.Server, "SIMS", "sims_ssm", "StandIn-School1")).IsValid);
             }
 
-            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(Root, "install", "SimsServiceHost.Service.exe")}\" --console \"{DataStore}\"")
+            var start = new ProcessStartInfo("mono", $"-O=-gshared \"{Path.Combine(Root, "install", "SimsServiceHost.Service.exe")}\" --console \"{DataStore}\"")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true

@@ -70,7 +70,7 @@ namespace SimsServicesManager.Tests
         public void ServiceStartsTheHostWhoseServicesAnswerTheConsoleClientAndStopsThem()
         {
             // The service program in a process of its own, as it runs (Mono aborts when a second host domain builds Unity after one was unloaded).
-            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(_root, "install", "SimsServiceHost.Service.exe")}\" --console \"{_dataStore}\"") { UseShellExecute = false };
+            var start = new ProcessStartInfo("mono", $"-O=-gshared \"{Path.Combine(_root, "install", "SimsServiceHost.Service.exe")}\" --console \"{_dataStore}\"") { UseShellExecute = false };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             var service = Process.Start(start);
             try

@@ -4,7 +4,7 @@
 // the setup stand-in. The registered services are kept in services.txt (one line each: name,
 // display name, program path, tab-separated) in the folder named by SERVICE_CONTROL_FOLDER
 // (default <CommonApplicationData>/ServiceControlManager). A service runs as its program under
-// mono-service, with MONO_IOMAP=all; mono-service's lock file <name>.lock holds its process id.
+// mono-service, with MONO_IOMAP=all and generic sharing off (see README); mono-service's lock file <name>.lock holds its process id.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -65,6 +65,7 @@ namespace System.ServiceProcess
                 UseShellExecute = false
             };
             startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
+            startInfo.EnvironmentVariables["MONO_ENV_OPTIONS"] = "-O=-gshared";
             using (var process = Process.Start(startInfo))
                 process.WaitForExit();
 
