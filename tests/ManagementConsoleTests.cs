@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -7,7 +8,6 @@ using System.Net.Http;
 using System.Threading;
 using System.Xml.Linq;
 using SimsServiceHost.Common.Services.Model;
-using SimsServiceHost.Service;
 using Xunit;
 
 namespace SimsServicesManager.Tests
@@ -20,13 +20,13 @@ namespace SimsServicesManager.Tests
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "ssm-console-" + Guid.NewGuid().ToString("N"));
         private readonly HttpListener _packageServer = new HttpListener();
-        private readonly SimsServicesManagerService _service;
+        private readonly Process _service;
 
         public ConsoleSiteFixture()
         {
             DataStore = Path.Combine(_root, "data");
             var hostFolder = Path.Combine(_root, "install", "SimsServiceHost");
-            Copy(Path.Combine(ServiceHostTests.RepositoryRoot(), "out", "SimsServiceHost"), hostFolder);
+            Copy(Path.Combine(ServiceHostTests.RepositoryRoot(), "out"), Path.Combine(_root, "install"));
 
             var packageServerPort = ConfigurationHubTests.FreePort();
             _packageServer.Prefixes.Add(string.Format("http://localhost:{0}/", packageServerPort));
@@ -55,10 +55,14 @@ namespace SimsServicesManager.Tests
                     new XElement("UpdatesAtHour", 2), new XElement("UpdatesAtMinute", 0)),
                 new XElement("Schools", new School(Guid.NewGuid(), "Test School", "localhost", "SIMS", null, null).ToXml()))).Save(SettingsFile);
 
-            _service = new SimsServicesManagerService(Path.Combine(_root, "install"), DataStore);
-            _service.StartService();
+            // In a process of its own, where no other host of the test process redirects its log (the log folder is a process-wide variable).
+            _service = ServiceHostTests.StartService(Path.Combine(_root, "install"), DataStore);
             var log = Path.Combine(DataStore, "Logs", "servicehost.log");
-            Assert.True(SpinWait.SpinUntil(() => File.Exists(log) && ServiceHostTests.ReadShared(log).Contains("Starting sub-services"), 120000));
+            if (!SpinWait.SpinUntil(() => File.Exists(log) && ServiceHostTests.ReadShared(log).Contains("Starting sub-services"), 120000))
+            {
+                ServiceHostTests.StopService(_service);
+                throw new TimeoutException("The service did not start its sub-services");
+            }
 
             Client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() })
             {
@@ -95,7 +99,7 @@ namespace SimsServicesManager.Tests
         public void Dispose()
         {
             Client.Dispose();
-            _service.StopService();
+            ServiceHostTests.StopService(_service);
             _packageServer.Close();
             try
             {

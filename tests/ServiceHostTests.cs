@@ -69,10 +69,7 @@ namespace SimsServicesManager.Tests
         [Fact]
         public void ServiceStartsTheHostWhoseServicesAnswerTheConsoleClientAndStopsThem()
         {
-            // The service program in a process of its own, as it runs (Mono aborts when a second host domain builds Unity after one was unloaded).
-            var start = new ProcessStartInfo("mono", $"-O=-gshared \"{Path.Combine(_root, "install", "SimsServiceHost.Service.exe")}\" --console \"{_dataStore}\"") { UseShellExecute = false };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            var service = Process.Start(start);
+            var service = StartService(Path.Combine(_root, "install"), _dataStore);
             try
             {
                 var log = Path.Combine(_dataStore, "Logs", "servicehost.log");
@@ -97,14 +94,37 @@ namespace SimsServicesManager.Tests
             }
             finally
             {
-                Process.Start("kill", "-INT " + service.Id).WaitForExit();
-                if (!service.WaitForExit(60000))
-                {
-                    service.Kill();
-                }
+                StopService(service);
             }
 
             Assert.All(_servicePorts, port => Assert.False(Accepts(port)));
+        }
+
+        /// <summary>
+        /// The service program in a process of its own, as it runs as a service (mono-service in the foreground, the data store
+        /// from its .exe.config). A process: Mono aborts when a second host domain builds Unity after one was unloaded.
+        /// </summary>
+        internal static Process StartService(string installFolder, string dataStore)
+        {
+            var program = Path.Combine(installFolder, "SimsServiceHost.Service.exe");
+            var config = XDocument.Load(program + ".config");
+            config.Root.Element("appSettings").Elements("add").Single(x => (string)x.Attribute("key") == "dataStoreLocation").SetAttributeValue("value", dataStore);
+            config.Save(program + ".config");
+            var start = new ProcessStartInfo("mono-service", $"--no-daemon \"-d:{installFolder}\" \"-l:{Path.Combine(installFolder, "service.lock")}\" \"{program}\"") { UseShellExecute = false };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables["MONO_ENV_OPTIONS"] = "-O=-gshared";
+            return Process.Start(start);
+        }
+
+        /// <summary>Stops the service as its users do (kill: SIGTERM, which a background start does not ignore, unlike SIGINT) and waits until its process has ended.</summary>
+        internal static void StopService(Process service)
+        {
+            Process.Start("kill", service.Id.ToString()).WaitForExit();
+            if (!service.WaitForExit(120000))
+            {
+                service.Kill();
+                service.WaitForExit();
+            }
         }
 
         internal static string RepositoryRoot()
