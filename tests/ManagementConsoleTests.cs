@@ -129,7 +129,7 @@ namespace SimsServicesManager.Tests
             }
         }
 
-        private static void SetAppSettings(string configFile, IDictionary<string, string> values)
+        internal static void SetAppSettings(string configFile, IDictionary<string, string> values)
         {
             var config = XDocument.Load(configFile);
             var appSettings = config.Root.Element("appSettings").Elements("add").ToDictionary(x => (string)x.Attribute("key"));

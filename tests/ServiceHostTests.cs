@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -107,9 +108,7 @@ namespace SimsServicesManager.Tests
         internal static Process StartService(string installFolder, string dataStore)
         {
             var program = Path.Combine(installFolder, "SimsServiceHost.Service.exe");
-            var config = XDocument.Load(program + ".config");
-            config.Root.Element("appSettings").Elements("add").Single(x => (string)x.Attribute("key") == "dataStoreLocation").SetAttributeValue("value", dataStore);
-            config.Save(program + ".config");
+            ConsoleSiteFixture.SetAppSettings(program + ".config", new Dictionary<string, string> { { "dataStoreLocation", dataStore } });
             var start = new ProcessStartInfo("mono-service", $"--no-daemon \"-d:{installFolder}\" \"-l:{Path.Combine(installFolder, "service.lock")}\" \"{program}\"") { UseShellExecute = false };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.EnvironmentVariables["MONO_ENV_OPTIONS"] = "-O=-gshared";
