@@ -123,6 +123,10 @@ namespace SimsServicesManager.Tests
                     context.Response.OutputStream.Write(body, 0, body.Length);
                     context.Response.Close();
                 }
+                catch (ObjectDisposedException)
+                {
+                    return;
+                }
                 catch (Exception)
                 {
                 }
