@@ -122,14 +122,7 @@ public class TestConfig : ConfigModel
                 Assert.True(container.Resolve<ISchoolService>().SetSchool(new School(Guid.Empty, "Greenfield", _sql.Server, "SIMS", "sims_ssm", "StandIn-School1")).IsValid);
             }
 
-            var start = new ProcessStartInfo("mono", $"-O=-gshared \"{Path.Combine(Root, "install", "SimsServiceHost.Service.exe")}\" --console \"{DataStore}\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            _service = Process.Start(start);
-            _service.BeginOutputReadLine();
+            _service = ServiceHostTests.StartService(Path.Combine(Root, "install"), DataStore);
             if (!SpinWait.SpinUntil(() => Log.Contains("Starting sub-services"), 120000))
             {
                 Dispose();
@@ -147,8 +140,7 @@ public class TestConfig : ConfigModel
 
         public void Dispose()
         {
-            _service.Kill();
-            _service.WaitForExit();
+            ServiceHostTests.StopService(_service);
             _service.Dispose();
             _sql.Dispose();
             _server.Dispose();
