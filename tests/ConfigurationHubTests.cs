@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
@@ -10,12 +11,21 @@ namespace SimsServicesManager.Tests
 {
     public class ConfigurationHubTests
     {
+        static readonly HashSet<int> GivenPorts = new HashSet<int>();
+
+        /// <summary>A port that nothing listens on and that no earlier call in this test run has returned.</summary>
         internal static int FreePort()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port;
+            lock (GivenPorts)
+                do
+                {
+                    var listener = new TcpListener(IPAddress.Loopback, 0);
+                    listener.Start();
+                    port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                    listener.Stop();
+                }
+                while (!GivenPorts.Add(port));
             return port;
         }
 
