@@ -48,7 +48,7 @@ namespace SimsServicesManager.Tests
             var appSettings = config.Root.Element("appSettings").Elements("add").ToDictionary(x => (string)x.Attribute("key"));
             for (var i = 0; i < AddressKeys.Length; i++)
             {
-                appSettings[AddressKeys[i]].SetAttributeValue("value", string.Format("net.tcp://localhost:{0}/SimsServiceHost/{1}", _servicePorts[i], AddressKeys[i]));
+                appSettings[AddressKeys[i]].SetAttributeValue("value", new UriBuilder((string)appSettings[AddressKeys[i]].Attribute("value")) { Port = _servicePorts[i] }.Uri);
             }
 
             appSettings["webInterfacePort"].SetAttributeValue("value", ConfigurationHubTests.FreePort());
@@ -77,6 +77,8 @@ namespace SimsServicesManager.Tests
                 Assert.True(SpinWait.SpinUntil(() => File.Exists(log) && ReadShared(log).Contains("Starting sub-services"), 120000));
                 Assert.True(File.Exists(Path.Combine(_dataStore, "Settings.xml")));
                 Assert.All(_servicePorts, port => Assert.True(Accepts(port)));
+                // The services listen on loopback alone: 127.0.0.2, another address of this machine, is refused.
+                Assert.All(_servicePorts, port => Assert.False(Accepts(port, IPAddress.Parse("127.0.0.2"))));
 
                 var domain = AppDomain.CreateDomain("console", null, new AppDomainSetup
                 {
@@ -137,13 +139,13 @@ namespace SimsServicesManager.Tests
             return folder.FullName;
         }
 
-        private static bool Accepts(int port)
+        private static bool Accepts(int port, IPAddress address = null)
         {
             try
             {
                 using (var client = new TcpClient())
                 {
-                    client.Connect(IPAddress.Loopback, port);
+                    client.Connect(address ?? IPAddress.Loopback, port);
                     return true;
                 }
             }
