@@ -70,6 +70,27 @@ namespace SimsServicesManager.Tests
         }
 
         [Fact]
+        public void PlainProxyCredentialsWithABlankPasswordAreReadAndSavedEncrypted()
+        {
+            _generator.CreateSettingsFile();
+            var settings = XDocument.Load(_fileSystem.SettingsFilePath);
+            settings.Root.Element("PackageAutoInstallAndUpdate").AddAfterSelf(new XElement("ProxySettings",
+                new XElement("ServerName", "proxy.school"), new XElement("Port", "8080"),
+                new XElement("UserName", "bob"), new XElement("Password", "")));
+            settings.Save(_fileSystem.SettingsFilePath);
+            IProxyProvider proxy = new ProxyProvider(_logger, new ProxySetter(_logger), _fileSystem, _generator, _crypto, _crypto);
+
+            var read = proxy.Get();
+
+            Assert.Equal("proxy.school", read.ProxyServerName);
+            Assert.Equal("bob", read.ProxyUsername);
+            Assert.Equal("", read.ProxyPassword);
+            var saved = XDocument.Load(_fileSystem.SettingsFilePath).Root.Element("ProxySettings");
+            Assert.True(_crypto.IsEncrypted(saved.Element("UserName").Value));
+            Assert.True(_crypto.IsEncrypted(saved.Element("Password").Value));
+        }
+
+        [Fact]
         public void ProxyReadFromAMissingFileFallsBackAndCreatesTheFile()
         {
             IProxyProvider proxy = new ProxyProvider(_logger, new ProxySetter(_logger), _fileSystem, _generator, _crypto, _crypto);
@@ -119,6 +140,21 @@ namespace SimsServicesManager.Tests
             Assert.True(Version.Parse("1.4.8.10") > Version.Parse("1.4.8.9"));
             Assert.True(Version.Parse("1.10.0.0") > Version.Parse("1.9.9.9"));
             Assert.True(Version.Parse("2.0.0.0") >= Version.Parse("2.0"));
+            Assert.True(Version.Parse("") == null);
+            Assert.True(Version.Parse("1.4.8.10") != null);
+            Assert.True(Version.Parse("1.4.8.10") == new Version(1, 4, 8, 10));
+        }
+
+        [Fact]
+        public void PackageRootFolderIsDeletedWithItsPackagesAndRecreatedEmpty()
+        {
+            Directory.CreateDirectory(Path.Combine(_fileSystem.PackageFolder("test.service"), "1.0.0.0"));
+            File.WriteAllText(Path.Combine(_fileSystem.PackageFolder("test.service"), "1.0.0.0", "manifest.subservice"), "{}");
+
+            _fileSystem.IfPackagesRootFolderExistsDeleteAndRecreateElseCreate();
+
+            Assert.True(Directory.Exists(_fileSystem.PackageRootFolder));
+            Assert.Empty(Directory.GetFileSystemEntries(_fileSystem.PackageRootFolder));
         }
     }
 }

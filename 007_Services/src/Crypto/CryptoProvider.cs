@@ -48,6 +48,10 @@ namespace SimsServiceHost.Common.Crypto
             {
                 return false;
             }
+            catch (ArgumentException)
+            {
+                return false;
+            }
         }
 
         public bool AreCredentialsEncrypted(XElement credentialsElement, string nodeName)

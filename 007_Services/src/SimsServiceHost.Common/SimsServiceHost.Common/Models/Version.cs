@@ -120,12 +120,12 @@ namespace SimsServiceHost.Common
 
         public static bool operator ==(Version a, Version b)
         {
-            return (a.ToLong() == b.ToLong());
+            return ReferenceEquals(a, null) ? ReferenceEquals(b, null) : a.Equals(b);
         }
 
         public static bool operator !=(Version a, Version b)
         {
-            return !(a.ToLong() == b.ToLong());
+            return !(a == b);
         }
 
 

@@ -132,14 +132,14 @@ namespace SimsServiceHost.Common.FileSystem
         }
         public void CreatePackageRootFolderIfNotExists()
         {
-            if (!Directory.Exists(PackageFolder(PackageRootFolder)))
-                Directory.CreateDirectory(PackageFolder(PackageRootFolder));
+            if (!Directory.Exists(PackageRootFolder))
+                Directory.CreateDirectory(PackageRootFolder);
         }
 
         public void DeletePackageRootFolderIfExists()
         {
             if (Directory.Exists(PackageRootFolder))
-                Directory.Delete(PackageRootFolder);
+                Folder.Delete(PackageRootFolder);
         }
 
         public void IfPackagesRootFolderExistsDeleteAndRecreateElseCreate()

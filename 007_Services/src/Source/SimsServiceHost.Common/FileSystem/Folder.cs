@@ -81,6 +81,7 @@ namespace SimsServiceHost.Common.FileSystem
                 catch (DirectoryNotFoundException) { break; }
                 catch (IOException)
                 {
+                    if (i == 10) throw;
                     Thread.Sleep(50);
                 }
             }
