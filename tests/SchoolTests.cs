@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Web.Mvc;
 using SimsServiceHost.Common.FileSystem.Interfaces;
 using SimsServiceHost.Common.Services;
@@ -142,6 +143,17 @@ namespace SimsServicesManager.Tests
             Assert.Single(installations);
             Assert.Empty(_container.Resolve<ILicenseService>().GetLicensedInstallations(package, installations));
             Assert.Empty(_container.Resolve<SubServiceManager>().GetPackageCompatibilityOfSchoolSimsVersion(package.FullyQualifiedName, "1.0.0.0", null, null));
+        }
+
+        [Fact]
+        public void ScheduledDexInstallWaitsForItsNextOccurrence()
+        {
+            var dex = new DexPackageAutoInstaller(_container.Resolve<SubServiceManager>());
+
+            var schedule = dex.AutoInstallAndUpdateDexPackage("0 3 * * *", false);
+
+            Assert.False(schedule.IsCompleted);
+            Assert.Equal(TaskStatus.WaitingForActivation, dex.GetDexInstalltionTaskStatus());
         }
 
         [Fact]

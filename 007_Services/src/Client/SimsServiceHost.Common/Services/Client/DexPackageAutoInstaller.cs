@@ -50,7 +50,7 @@ namespace SimsServiceHost.Common.Services.Client
                 var cts = new CancellationTokenSource();
                 var token = cts.Token;
                 CrontabSchedule schedule;
-                _scheduleUpdate = new Task(async () =>
+                _scheduleUpdate = Task.Run(async () =>
                 {
                     while (!token.IsCancellationRequested)
                     {
@@ -60,7 +60,7 @@ namespace SimsServiceHost.Common.Services.Client
                         InstallOrUpdateDex();
                     }
                 });
-                _scheduleUpdate.Start();
+                await _scheduleUpdate;
             }
             catch (Exception ex)
             {
@@ -239,7 +239,7 @@ namespace SimsServiceHost.Common.Services.Client
             try
             {
                 WriteLogs("Checking if server is internally hosted");
-                var hostedServerNames = ConfigurationManager.AppSettings["HostedServerNames"].Split(',');
+                var hostedServerNames = ConfigurationManager.AppSettings["HostedServerNames"].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 if (hostedServerNames.Length > 0)
                 {
                     WriteLogs("Server name is "+Environment.MachineName);
