@@ -15,7 +15,7 @@ namespace SimsServiceHost.Common.Utilities
             {
                 hour = hours;
             }
-            if (0 <= mins && mins <= 60)
+            if (0 <= mins && mins <= 59)
             {
                 min = mins;
             }
@@ -48,7 +48,7 @@ namespace SimsServiceHost.Common.Utilities
             {
                 var minute = Convert.ToInt32(cronExpression.Substring(2, 2));
 
-                if (0 <= minute && minute <= 60)
+                if (0 <= minute && minute <= 59)
                 {
                     return minute;
                 }

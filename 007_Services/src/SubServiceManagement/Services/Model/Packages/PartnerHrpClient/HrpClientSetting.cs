@@ -71,7 +71,7 @@ namespace SimsServiceHost.Common.Services.Model.Packages.PartnerHrpClient
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return (HrpSchoolIdentifier ?? string.Empty).GetHashCode();
         }
     }
 }
