@@ -184,9 +184,12 @@ namespace SimsServicesManager.Tests
         }
 
         [Fact]
-        public void ApplyAllChangesAndStopLeaveAToolAsItIsWithoutErrors()
+        public void ApplyAllChangesRestartAndStopArePostedAndLeaveAToolAsItIsWithoutErrors()
         {
-            Assert.Equal("{\"errors\":[]}", _site.Get("/Home/ApplyAllChanges"));
+            Assert.Equal("{\"errors\":[]}", _site.Post("/Home/ApplyAllChanges"));
+            Assert.Equal("{\"errors\":[]}", _site.Post("/Home/RestartService", "fullyQualifiedName=test.tool"));
+            Assert.Equal(HttpStatusCode.NotFound, _site.Client.GetAsync("/Home/ApplyAllChanges").Result.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, _site.Client.GetAsync("/Home/RestartService?fullyQualifiedName=test.tool").Result.StatusCode);
 
             var stopped = _site.Post("/Home/Stop", "fqn=test.tool");
             Assert.Contains("\"FullyQualifiedName\":\"test.tool\"", stopped);

@@ -218,14 +218,14 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
             return Json(isRestartServicesFlag, JsonRequestBehavior.AllowGet);
         }
 
-        [HttpGet]
+        [HttpPost]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "None")]
         public virtual JsonResult ApplyAllChanges()
         {
             var errors = _subServiceManager.ApplyAllChanges();
             return Json(new { errors = errors.Errors }, JsonRequestBehavior.AllowGet);
         }
-        [HttpGet]
+        [HttpPost]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "None")]
         public virtual JsonResult RestartService(string fullyQualifiedName)
         {
