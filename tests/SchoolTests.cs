@@ -88,6 +88,22 @@ namespace SimsServicesManager.Tests
         }
 
         [Fact]
+        public void EditDialogHidesTheDatabaseUpdatePasswordAndSavingItUnchangedKeepsIt()
+        {
+            var school = new ManageSchool { SchoolName = "Greenfield", ServerName = _sql.Server, DatabaseName = "SIMS", Username = SchoolLogin, Password = SchoolPassword,
+                DatabaseUpdateUsername = "sims_update", DatabaseUpdatePassword = "StandIn-Update1" };
+            Assert.Empty(((ManageSchool)((JsonResult)_console.UpdateSchool(school)).Data).ValidationErrors);
+            var uid = _schools.GetSchools().Single().Uid;
+
+            var dialog = (ManageSchool)((JsonResult)_console.ShowUpdateModal(uid, true)).Data;
+            Assert.Equal(new[] { "sims_update", Hidden, Hidden }, new[] { dialog.DatabaseUpdateUsername, dialog.DatabaseUpdatePassword, dialog.Password });
+
+            dialog.SchoolName = "Greenfield Primary";
+            Assert.Empty(((ManageSchool)((JsonResult)_console.UpdateSchool(dialog)).Data).ValidationErrors);
+            Assert.Equal("StandIn-Update1", _schools.GetDatabaseUpdateSettings(uid).DatabaseUpdatePassword);
+        }
+
+        [Fact]
         public void WrongPasswordFailsTheConnectionCheckWithTheValidationMessage()
         {
             var refused = UpdateSchool("Greenfield", password: "wrong");

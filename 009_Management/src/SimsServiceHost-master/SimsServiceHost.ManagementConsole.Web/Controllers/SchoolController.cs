@@ -98,7 +98,7 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
                 ShowAdminAccountDetails = !status,
                 UseWindowsAuthentication = school.Username == null,
                 DatabaseUpdateUsername = updateSettings?.DatabaseUpdateUsername,
-                DatabaseUpdatePassword = updateSettings?.DatabaseUpdatePassword,
+                DatabaseUpdatePassword = string.IsNullOrEmpty(updateSettings?.DatabaseUpdatePassword) ? updateSettings?.DatabaseUpdatePassword : "************",
                 ValidationErrors = !status ? new List<ValidationError> { new ValidationError(_canNotConnectToDatabase) } : new List<ValidationError>()
             };
 
@@ -158,7 +158,14 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
                 return Json(school);
             }
 
+            string databaseUpdatePasswordReset = school.DatabaseUpdatePassword;
+            if (school.Uid != Guid.Empty && school.DatabaseUpdatePassword == "************")
+            {
+                school.DatabaseUpdatePassword = _schoolService.GetDatabaseUpdateSettings(school.Uid)?.DatabaseUpdatePassword;
+            }
+
             school.ValidationErrors = _schoolService.SetSchool(school.ToSchool()).Errors;
+            school.DatabaseUpdatePassword = databaseUpdatePasswordReset;
 
             if (!school.ValidationErrors.Any() || (school.ValidationErrors.Any() && passwordReset == "************"))
             {
