@@ -2,7 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Web.Mvc;
+using Microsoft.ApplicationInsights;
+using Microsoft.ApplicationInsights.Channel;
+using Microsoft.ApplicationInsights.DataContracts;
+using Microsoft.ApplicationInsights.Extensibility;
 using SimsServiceHost.Common.FileSystem.Interfaces;
 using SimsServiceHost.Common.Services;
 using SimsServiceHost.Common.Services.Client;
@@ -14,6 +19,7 @@ using SimsServiceHost.Domain.Data;
 using SimsServiceHost.InternalServices;
 using SimsServiceHost.ManagementConsole.Web.Controllers;
 using SimsServiceHost.ManagementConsole.Web.Models.School;
+using SimsServiceHost.ManagementConsole.Web.Telementry;
 using SimsServiceHost.Services;
 using Unity;
 using Xunit;
@@ -52,6 +58,25 @@ namespace SimsServicesManager.Tests
         {
             _container.Dispose();
             Directory.Delete(_dataStore, true);
+        }
+
+        private sealed class RecordingChannel : ITelemetryChannel
+        {
+            public System.Collections.Concurrent.ConcurrentQueue<ITelemetry> Items { get; } = new System.Collections.Concurrent.ConcurrentQueue<ITelemetry>();
+
+            public bool? DeveloperMode { get; set; }
+
+            public string EndpointAddress { get; set; }
+
+            public void Send(ITelemetry item) => Items.Enqueue(item);
+
+            public void Flush()
+            {
+            }
+
+            public void Dispose()
+            {
+            }
         }
 
         private static object Field(ActionResult result, string name)
@@ -158,6 +183,23 @@ namespace SimsServicesManager.Tests
             Assert.Single(installations);
             Assert.Empty(_container.Resolve<ILicenseService>().GetLicensedInstallations(package, installations));
             Assert.Empty(_container.Resolve<SubServiceManager>().GetPackageCompatibilityOfSchoolSimsVersion(package.FullyQualifiedName, "1.0.0.0", null, null));
+        }
+
+        [Fact]
+        public void DashboardVisitsShareOneTelemetryLoop()
+        {
+            AddSchool("Greenfield");
+            var channel = new RecordingChannel();
+            var telemetry = new TelemetryService(new TelemetryClient(new TelemetryConfiguration { ConnectionString = "InstrumentationKey=00000000-0000-0000-0000-000000000001", TelemetryChannel = channel }));
+
+            for (var visit = 0; visit < 2; visit++)
+            {
+                Assert.IsType<ViewResult>(new HomeController(_container.Resolve<SubServiceManager>(), _schools, telemetry).Index());
+            }
+
+            Func<int> loops = () => channel.Items.OfType<EventTelemetry>().Count(x => x.Name == "List of Installed Services");
+            Assert.True(SpinWait.SpinUntil(() => loops() > 0, 30000));
+            Assert.False(SpinWait.SpinUntil(() => loops() > 1, 3000));
         }
 
         [Fact]

@@ -24,6 +24,7 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
         private readonly ISchoolService _schoolService;
         private readonly ITelemetryService _telemetryService;
         public static string schoolConfigPath = "\\SimsDataService.Package.Configuration.json";
+        private static Task _telemetryLoop;
 
         public HomeController(ISubServiceManager subServiceManager, ISchoolService schoolService, ITelemetryService telemetryService)
         {
@@ -61,7 +62,8 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
                return RedirectToAction(MVC.School.SchoolList());
             }
 
-            Task.Run(async () =>
+            // one telemetry loop for the site, started again by a visit once it has ended
+            _telemetryLoop = _telemetryLoop?.IsCompleted == false ? _telemetryLoop : Task.Run(async () =>
             {
                 while (true)
                 {
@@ -81,7 +83,7 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
                 var listOfServices = new Dictionary<string, string>();
                 foreach (var serviceInfo in availableServices)
                 {
-                    listOfServices.Add(serviceInfo.Name + "- Status : " + serviceInfo.Status, Convert.ToString(serviceInfo.Version));
+                    listOfServices[serviceInfo.Name + "- Status : " + serviceInfo.Status] = Convert.ToString(serviceInfo.Version);
                 }
                 _telemetryService.TrackEvent("List of Installed Services", listOfServices);
 
@@ -100,7 +102,7 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
                         var configModel = schoolNode.Schools.FirstOrDefault(s => s.Uid == Convert.ToString(objschools.Uid));
                         if (configModel != null)
                         {
-                            listOfSchools.Add(objschools.SchoolName, Convert.ToString(configModel.Config.ClientId));
+                            listOfSchools[objschools.SchoolName] = Convert.ToString(configModel.Config.ClientId);
 
                         }
                     }
