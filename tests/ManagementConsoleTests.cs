@@ -217,6 +217,24 @@ namespace SimsServicesManager.Tests
         }
 
         [Fact]
+        public void ScheduleThatCannotBeSavedShowsWhy()
+        {
+            var settings = File.ReadAllText(_site.SettingsFile);
+            var withoutSchedule = XDocument.Parse(settings);
+            withoutSchedule.Root.Element("PackageAutoInstallAndUpdate").Remove();
+            withoutSchedule.Save(_site.SettingsFile);
+            try
+            {
+                var page = _site.Post("/Settings/BasicSettings", "AutoUpdate=false", "AutoInstall=false", "compoundTime=03:00");
+                Assert.Contains("Error saving package auto install and update settings to the settings.xml.", page);
+            }
+            finally
+            {
+                File.WriteAllText(_site.SettingsFile, settings);
+            }
+        }
+
+        [Fact]
         public void LogsListTodaysHostLogAndReturnItsLines()
         {
             var today = DateTime.Now.ToString("yyyy-MM-dd");

@@ -85,6 +85,8 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
                     {
                         ModelState.AddModelError(string.Empty, error.Message);
                     }
+
+                    return View("Manage", settings);
                 }
             }
             return RedirectToAction(MVC.Settings.Manage());
