@@ -173,6 +173,9 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
                     ModelState.AddModelError(string.Empty, error.Message);
                 }
 
+                // set back to the stored settings if the save failed
+                _subServiceManager.UpdateDefaultWebProxy(_subServiceManager.ProxySettings());
+
                 if (settings.ProxyPassword == originalProxySettings.ProxyPassword)
                 {
                     settings.ProxyPassword = "************";
