@@ -30,8 +30,7 @@ namespace SimsServiceHost.ManagementConsole.Web.Models.Settings
                 {
                     results.Add(new ValidationResult("The Proxy Server Name field is required", new[] { "ProxyServerName" }));
                 }
-
-                if (System.Uri.CheckHostName(ProxyServerName).Equals(System.UriHostNameType.Unknown))
+                else if (System.Uri.CheckHostName(ProxyServerName).Equals(System.UriHostNameType.Unknown))
                     results.Add(new ValidationResult("Cannot resolve Proxy Server IP or hostname", new[] { "ProxyServerName" }));
 
                 if (string.IsNullOrWhiteSpace(ProxyPort.ToString()))
