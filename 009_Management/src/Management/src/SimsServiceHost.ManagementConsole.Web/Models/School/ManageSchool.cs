@@ -96,7 +96,7 @@ namespace SimsServiceHost.ManagementConsole.Web.Models.School
                 validationErrors.Add(new ValidationError("Database update setting password supplied without a username", new[] { "DatabaseUpdateUsername" }));
             }
 
-            validationErrors.AddRange(ValidationErrors);
+            validationErrors.AddRange(ValidationErrors.Where(x => validationErrors.All(y => y.Message != x.Message)));
             ValidationErrors = validationErrors;
             return new SimsServiceHost.Common.Models.ValidationResult(validationErrors);
         }
