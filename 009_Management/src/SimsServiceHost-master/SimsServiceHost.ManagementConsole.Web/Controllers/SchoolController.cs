@@ -223,6 +223,7 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
             }
 
             var validationResults = new ConcurrentBag<ValidationResult>();
+            notConnectedSchoolIds = notConnectedSchoolIds ?? new List<Guid>();
             var total = notConnectedSchoolIds.Count();
 
             try
