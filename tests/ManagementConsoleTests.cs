@@ -184,9 +184,12 @@ namespace SimsServicesManager.Tests
         }
 
         [Fact]
-        public void ApplyAllChangesAndStopLeaveAToolAsItIsWithoutErrors()
+        public void ApplyAllChangesRestartAndStopArePostedAndLeaveAToolAsItIsWithoutErrors()
         {
-            Assert.Equal("{\"errors\":[]}", _site.Get("/Home/ApplyAllChanges"));
+            Assert.Equal("{\"errors\":[]}", _site.Post("/Home/ApplyAllChanges"));
+            Assert.Equal("{\"errors\":[]}", _site.Post("/Home/RestartService", "fullyQualifiedName=test.tool"));
+            Assert.Equal(HttpStatusCode.NotFound, _site.Client.GetAsync("/Home/ApplyAllChanges").Result.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, _site.Client.GetAsync("/Home/RestartService?fullyQualifiedName=test.tool").Result.StatusCode);
 
             var stopped = _site.Post("/Home/Stop", "fqn=test.tool");
             Assert.Contains("\"FullyQualifiedName\":\"test.tool\"", stopped);
@@ -211,6 +214,24 @@ namespace SimsServicesManager.Tests
             Assert.Contains("id=\"ProxyUsername\" name=\"ProxyUsername\" type=\"text\" value=\"proxyuser\"", page);
             Assert.Contains("name=\"ProxyPassword\" value=\"************\"", page);
             Assert.DoesNotContain("secret", File.ReadAllText(_site.SettingsFile));
+        }
+
+        [Fact]
+        public void ScheduleThatCannotBeSavedShowsWhy()
+        {
+            var settings = File.ReadAllText(_site.SettingsFile);
+            var withoutSchedule = XDocument.Parse(settings);
+            withoutSchedule.Root.Element("PackageAutoInstallAndUpdate").Remove();
+            withoutSchedule.Save(_site.SettingsFile);
+            try
+            {
+                var page = _site.Post("/Settings/BasicSettings", "AutoUpdate=false", "AutoInstall=false", "compoundTime=03:00");
+                Assert.Contains("Error saving package auto install and update settings to the settings.xml.", page);
+            }
+            finally
+            {
+                File.WriteAllText(_site.SettingsFile, settings);
+            }
         }
 
         [Fact]

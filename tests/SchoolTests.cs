@@ -2,8 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Mvc;
+using Microsoft.ApplicationInsights;
+using Microsoft.ApplicationInsights.Channel;
+using Microsoft.ApplicationInsights.DataContracts;
+using Microsoft.ApplicationInsights.Extensibility;
 using SimsServiceHost.Common.FileSystem.Interfaces;
 using SimsServiceHost.Common.Services;
 using SimsServiceHost.Common.Services.Client;
@@ -15,6 +20,7 @@ using SimsServiceHost.Domain.Data;
 using SimsServiceHost.InternalServices;
 using SimsServiceHost.ManagementConsole.Web.Controllers;
 using SimsServiceHost.ManagementConsole.Web.Models.School;
+using SimsServiceHost.ManagementConsole.Web.Telementry;
 using SimsServiceHost.Services;
 using Unity;
 using Xunit;
@@ -55,6 +61,25 @@ namespace SimsServicesManager.Tests
             Directory.Delete(_dataStore, true);
         }
 
+        private sealed class RecordingChannel : ITelemetryChannel
+        {
+            public System.Collections.Concurrent.ConcurrentQueue<ITelemetry> Items { get; } = new System.Collections.Concurrent.ConcurrentQueue<ITelemetry>();
+
+            public bool? DeveloperMode { get; set; }
+
+            public string EndpointAddress { get; set; }
+
+            public void Send(ITelemetry item) => Items.Enqueue(item);
+
+            public void Flush()
+            {
+            }
+
+            public void Dispose()
+            {
+            }
+        }
+
         private static object Field(ActionResult result, string name)
         {
             var data = ((JsonResult)result).Data;
@@ -86,6 +111,22 @@ namespace SimsServicesManager.Tests
             Assert.DoesNotContain(SchoolLogin, settings);
             Assert.DoesNotContain(SchoolPassword, settings);
             Assert.Equal(true, Field(_console.GetStatusOfEachSchool(school.Uid), "Connection"));
+        }
+
+        [Fact]
+        public void EditDialogHidesTheDatabaseUpdatePasswordAndSavingItUnchangedKeepsIt()
+        {
+            var school = new ManageSchool { SchoolName = "Greenfield", ServerName = _sql.Server, DatabaseName = "SIMS", Username = SchoolLogin, Password = SchoolPassword,
+                DatabaseUpdateUsername = "sims_update", DatabaseUpdatePassword = "StandIn-Update1" };
+            Assert.Empty(((ManageSchool)((JsonResult)_console.UpdateSchool(school)).Data).ValidationErrors);
+            var uid = _schools.GetSchools().Single().Uid;
+
+            var dialog = (ManageSchool)((JsonResult)_console.ShowUpdateModal(uid, true)).Data;
+            Assert.Equal(new[] { "sims_update", Hidden, Hidden }, new[] { dialog.DatabaseUpdateUsername, dialog.DatabaseUpdatePassword, dialog.Password });
+
+            dialog.SchoolName = "Greenfield Primary";
+            Assert.Empty(((ManageSchool)((JsonResult)_console.UpdateSchool(dialog)).Data).ValidationErrors);
+            Assert.Equal("StandIn-Update1", _schools.GetDatabaseUpdateSettings(uid).DatabaseUpdatePassword);
         }
 
         [Fact]
@@ -154,6 +195,23 @@ namespace SimsServicesManager.Tests
 
             Assert.False(schedule.IsCompleted);
             Assert.Equal(TaskStatus.WaitingForActivation, dex.GetDexInstalltionTaskStatus());
+        }
+
+        [Fact]
+        public void DashboardVisitsShareOneTelemetryLoop()
+        {
+            AddSchool("Greenfield");
+            var channel = new RecordingChannel();
+            var telemetry = new TelemetryService(new TelemetryClient(new TelemetryConfiguration { ConnectionString = "InstrumentationKey=00000000-0000-0000-0000-000000000001", TelemetryChannel = channel }));
+
+            for (var visit = 0; visit < 2; visit++)
+            {
+                Assert.IsType<ViewResult>(new HomeController(_container.Resolve<SubServiceManager>(), _schools, telemetry).Index());
+            }
+
+            Func<int> loops = () => channel.Items.OfType<EventTelemetry>().Count(x => x.Name == "List of Installed Services");
+            Assert.True(SpinWait.SpinUntil(() => loops() > 0, 30000));
+            Assert.False(SpinWait.SpinUntil(() => loops() > 1, 3000));
         }
 
         [Fact]

@@ -85,6 +85,8 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
                     {
                         ModelState.AddModelError(string.Empty, error.Message);
                     }
+
+                    return View("Manage", settings);
                 }
             }
             return RedirectToAction(MVC.Settings.Manage());
@@ -170,6 +172,9 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
                 {
                     ModelState.AddModelError(string.Empty, error.Message);
                 }
+
+                // set back to the stored settings if the save failed
+                _subServiceManager.UpdateDefaultWebProxy(_subServiceManager.ProxySettings());
 
                 if (settings.ProxyPassword == originalProxySettings.ProxyPassword)
                 {
