@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Linq;
 using SimsServiceHost.Common.Services.Model;
@@ -186,12 +187,15 @@ namespace SimsServicesManager.Tests
         [Fact]
         public void ApplyAllChangesRestartAndStopArePostedAndLeaveAToolAsItIsWithoutErrors()
         {
-            Assert.Equal("{\"errors\":[]}", _site.Post("/Home/ApplyAllChanges"));
-            Assert.Equal("{\"errors\":[]}", _site.Post("/Home/RestartService", "fullyQualifiedName=test.tool"));
+            var token = "__RequestVerificationToken=" + Regex.Match(_site.Get("/"), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+            Assert.Equal("{\"errors\":[]}", _site.Post("/Home/ApplyAllChanges", token));
+            Assert.Equal("{\"errors\":[]}", _site.Post("/Home/RestartService", "fullyQualifiedName=test.tool", token));
             Assert.Equal(HttpStatusCode.NotFound, _site.Client.GetAsync("/Home/ApplyAllChanges").Result.StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, _site.Client.GetAsync("/Home/RestartService?fullyQualifiedName=test.tool").Result.StatusCode);
+            // A post another site's page makes carries no token of this console's pages.
+            Assert.False(_site.Client.PostAsync("/Home/ApplyAllChanges", new StringContent("")).Result.IsSuccessStatusCode);
 
-            var stopped = _site.Post("/Home/Stop", "fqn=test.tool");
+            var stopped = _site.Post("/Home/Stop", "fqn=test.tool", token);
             Assert.Contains("\"FullyQualifiedName\":\"test.tool\"", stopped);
             Assert.Contains("\"IsValid\":true", stopped);
         }

@@ -150,6 +150,7 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
 
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public virtual JsonResult Start(string fqn)
         {
             Condition.Requires(fqn, "fqn").IsNotNullOrEmpty();
@@ -166,6 +167,7 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
 
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public virtual JsonResult Stop(string fqn)
         {
             Condition.Requires(fqn, "fqn").IsNotNullOrEmpty();
@@ -221,6 +223,7 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "None")]
         public virtual JsonResult ApplyAllChanges()
         {
@@ -228,6 +231,7 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
             return Json(new { errors = errors.Errors }, JsonRequestBehavior.AllowGet);
         }
         [HttpPost]
+        [ValidateAntiForgeryToken]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "None")]
         public virtual JsonResult RestartService(string fullyQualifiedName)
         {
