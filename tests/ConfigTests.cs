@@ -99,5 +99,17 @@ namespace SimsServicesManager.Tests
             Assert.Equal("other", ((TestConfig)config.Get(second).Config).Password);
             Assert.Equal(2, JsonConvert.DeserializeObject<SchoolsConfigModel>(File.ReadAllText(_file)).Schools.Count);
         }
+
+        [Fact]
+        public void SchoolConfigurationIsSavedIntoAnEmptyFile()
+        {
+            File.WriteAllText(_file, "");
+            var config = new Config("test.package", _file, Path.GetTempPath(), typeof(TestConfig));
+            var uid = Guid.NewGuid();
+
+            config.Set(config.Update(uid, Posted("Admin", "secret")));
+
+            Assert.Equal("Admin", ((TestConfig)config.Get(uid).Config).Name);
+        }
     }
 }

@@ -84,7 +84,7 @@ namespace SimsService.Package.Configuration.Models
 
         public void Set(SchoolConfigModel schoolConfigModel)
         {
-            SchoolsConfigModel schoolsConfigModel = File.Exists(ConfigLocation) ? JsonConvert.DeserializeObject<SchoolsConfigModel>(File.ReadAllText(ConfigLocation)) : new SchoolsConfigModel();
+            SchoolsConfigModel schoolsConfigModel = File.Exists(ConfigLocation) ? JsonConvert.DeserializeObject<SchoolsConfigModel>(File.ReadAllText(ConfigLocation)) ?? new SchoolsConfigModel() : new SchoolsConfigModel();
 
             var schoolConfig = schoolsConfigModel.GetTypedConfig(schoolConfigModel.Uid, _configModelType);
             if (schoolConfig != null) Obscure.RestoreUnmodifiedObsecuredFields(schoolConfig, schoolConfigModel.Config);
@@ -99,7 +99,7 @@ namespace SimsService.Package.Configuration.Models
         {
             if (File.Exists(ConfigLocation))
             {
-                SchoolsConfigModel configModel = JsonConvert.DeserializeObject<SchoolsConfigModel>(File.ReadAllText(ConfigLocation));
+                SchoolsConfigModel configModel = JsonConvert.DeserializeObject<SchoolsConfigModel>(File.ReadAllText(ConfigLocation)) ?? new SchoolsConfigModel();
                 SchoolConfigModel schoolConfigModel = configModel.GetByUid(uid);
                 if (schoolConfigModel != null)
                 {
