@@ -5,6 +5,7 @@ using System.ComponentModel.DataAnnotations;
 using System.IO;
 using Newtonsoft.Json;
 using SimsService.Package.Configuration.Models;
+using SimsService.Package.Configuration.Models.Interfaces;
 using SimsService.Package.Configuration.Models.JsonConverters;
 using SimsService.Package.Configuration.ObscureObject;
 using SimsService.Package.Configuration.ObscureObject.Attributes;
@@ -20,6 +21,20 @@ namespace SimsServicesManager.Tests
         [JsonConverter(typeof(Encryptor))]
         [Obscure]
         public string Password { get; set; }
+    }
+
+    public class ScheduledConfig : ConfigModel
+    {
+        public Schedule Schedule { get; set; } = new Schedule();
+    }
+
+    public class Schedule : IIdentifier
+    {
+        public string Uid { get; set; }
+
+        public bool Enabled { get; set; }
+
+        public int Hour { get; set; }
     }
 
     /// <summary>
@@ -110,6 +125,18 @@ namespace SimsServicesManager.Tests
             config.Set(config.Update(uid, Posted("Admin", "secret")));
 
             Assert.Equal("Admin", ((TestConfig)config.Get(uid).Config).Name);
+        }
+
+        [Fact]
+        public void NestedBoolAndIntArePostedAndSaved()
+        {
+            var config = new Config("test.package", _file, Path.GetTempPath(), typeof(ScheduledConfig));
+
+            config.Set(config.Update(new Form(new Dictionary<string, string> { { "Schedule.Enabled", "true" }, { "Schedule.Hour", "6" } })));
+
+            var saved = (ScheduledConfig)config.Get().Config;
+            Assert.True(saved.Schedule.Enabled);
+            Assert.Equal(6, saved.Schedule.Hour);
         }
     }
 }

@@ -177,7 +177,7 @@ namespace SimsService.Package.Configuration.Models
             }
 
             var prop = target.GetType().GetProperty(nested.Last());
-            prop.SetValue(target, value, null);
+            prop.SetValue(target, Convert.ChangeType(value, prop.PropertyType), null);
         }
     }
 }
