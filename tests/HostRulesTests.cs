@@ -109,6 +109,16 @@ namespace SimsServicesManager.Tests
             Assert.True(settings.GetRestartServicesFlag());
             Assert.Equal("10", (string)XDocument.Load(_fileSystem.SettingsFilePath).Descendants("BatchSize").Single());
             Assert.Equal(SettingsFileStatus.NoErrors, new SettingsFileValidator(_fileSystem, new FileProvider(), _logger).FileStatusCheck());
+
+            // each read and write of Settings.xml reuses its XML serializers rather than generating a new assembly
+            Func<int> generated = () => AppDomain.CurrentDomain.GetAssemblies().Count(a => a.GetName().Name == "Microsoft.GeneratedCode");
+            var before = generated();
+            for (var i = 0; i < 10; i++)
+            {
+                settings.SetRestartServicesFlag(i % 2 == 0);
+                Assert.Equal(i % 2 == 0, settings.GetRestartServicesFlag());
+            }
+            Assert.InRange(generated() - before, 0, 5);
         }
 
         private static void Refuse(IAsyncResult result)

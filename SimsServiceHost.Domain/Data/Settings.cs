@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -14,6 +15,8 @@ namespace SimsServiceHost.Domain.Data
     public class Settings
     {
         private const string SettingsFileName = "Settings.xml";
+        // one serializer per type and root: a serializer built with a root attribute is not cached by the runtime and its generated assembly is never unloaded
+        private static readonly ConcurrentDictionary<Tuple<Type, string>, XmlSerializer> Serializers = new ConcurrentDictionary<Tuple<Type, string>, XmlSerializer>();
         private readonly string _settingsFilePath;
         private readonly XDocument _document;
         private readonly Dictionary<XElement, SchoolType> _schools = new Dictionary<XElement, SchoolType>();
@@ -82,7 +85,7 @@ namespace SimsServiceHost.Domain.Data
 
             using (var reader = element.CreateReader())
             {
-                return (T)new XmlSerializer(typeof(T), new XmlRootAttribute(element.Name.LocalName)).Deserialize(reader);
+                return (T)Serializers.GetOrAdd(Tuple.Create(typeof(T), element.Name.LocalName), key => new XmlSerializer(key.Item1, new XmlRootAttribute(key.Item2))).Deserialize(reader);
             }
         }
 
@@ -100,7 +103,7 @@ namespace SimsServiceHost.Domain.Data
             {
                 var namespaces = new XmlSerializerNamespaces();
                 namespaces.Add(string.Empty, string.Empty);
-                new XmlSerializer(typeof(T), new XmlRootAttribute(name)).Serialize(writer, value, namespaces);
+                Serializers.GetOrAdd(Tuple.Create(typeof(T), name), key => new XmlSerializer(key.Item1, new XmlRootAttribute(key.Item2))).Serialize(writer, value, namespaces);
             }
 
             if (existing == null)
