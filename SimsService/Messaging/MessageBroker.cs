@@ -57,7 +57,19 @@ namespace SimsService.Messaging
                 }
             }
 
-            action();
+            try
+            {
+                action();
+            }
+            catch
+            {
+                lock (_sync)
+                {
+                    _waiters.Remove(waiter);
+                    waiter.Signal.Dispose();
+                }
+                throw;
+            }
 
             if (waiter.Message == null)
             {
