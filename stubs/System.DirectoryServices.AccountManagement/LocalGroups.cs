@@ -3,6 +3,8 @@
 // Members, Save). The groups are kept in groups.txt (one line each: name, SID, member SIDs
 // comma-separated) in the folder named by LOCAL_GROUPS_FOLDER (default
 // <CommonApplicationData>/LocalGroups); a new file holds the built-in Administrators and Users.
+// A well-known account with no object of its own (NT AUTHORITY\NETWORK SERVICE, Everyone) is found
+// by its SID as AccountManagement finds it: as a GroupPrincipal with no members, which a group can take.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -106,7 +108,15 @@ namespace System.DirectoryServices.AccountManagement
         public static GroupPrincipal FindByIdentity(PrincipalContext context, IdentityType identityType, string identityValue)
         {
             var field = identityType == IdentityType.Sid ? 1 : 0;
-            return Find(g => g[field].Equals(identityValue, StringComparison.OrdinalIgnoreCase));
+            return Find(g => g[field].Equals(identityValue, StringComparison.OrdinalIgnoreCase))
+                   ?? (identityType == IdentityType.Sid && IsWellKnownAccount(identityValue) ? new GroupPrincipal(identityValue, identityValue, new string[0]) : null);
+        }
+
+        // Not a machine or domain account (S-1-5-21-...) nor a built-in group (S-1-5-32-...), which the store holds.
+        private static bool IsWellKnownAccount(string sid)
+        {
+            var parts = sid.Split('-');
+            return parts.Length > 3 && parts[0].Equals("S", StringComparison.OrdinalIgnoreCase) && (parts[2] != "5" || (parts[3] != "21" && parts[3] != "32"));
         }
 
         public void Save()

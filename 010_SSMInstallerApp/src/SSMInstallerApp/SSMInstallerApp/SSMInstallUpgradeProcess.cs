@@ -97,9 +97,9 @@ namespace SSMInstallUpgradeApp
                     if (isFileCopied)
                     {
                         //To ensure that the NT AUTHORITY\NETWORK SERVICE is added for the SSM service
-                        WriteLogs("Adding NT User to Admin group");
-                        AddNTUserToAdminGroup();
-                        WriteLogs("Added NT User to Admin group");
+                        WriteLogs("Adding NT User to Users group");
+                        AddNTUserToUsersGroup();
+                        WriteLogs("Added NT User to Users group");
 
                         //Step 4 : Start SSM service
                         StartSSMService(this.SSMServiceName);
@@ -679,13 +679,13 @@ namespace SSMInstallUpgradeApp
 
         /// <summary>
         /// This function will add NT AUTHORITY\NETWORK SERVICE to Windows services
-        /// by adding it to Admininstrator Group. 
+        /// by adding it to the Users group (not Administrators, which would make every NETWORK SERVICE process an administrator).
         /// </summary>
-        private void AddNTUserToAdminGroup()
+        private void AddNTUserToUsersGroup()
         {
             try
             {
-                WriteLogs("Adding NT AUTHORITY\\NETWORK SERVICE to Admin group started");
+                WriteLogs("Adding NT AUTHORITY\\NETWORK SERVICE to Users group started");
                 // Get the SID for "NT AUTHORITY\NETWORK SERVICE"
                 IdentityReference identity = new NTAccount(NTUserName).Translate(typeof(SecurityIdentifier));
 
@@ -694,7 +694,7 @@ namespace SSMInstallUpgradeApp
                 {
                     // Find the user and group
                     GroupPrincipal user = GroupPrincipal.FindByIdentity(context, IdentityType.Sid, identity.Value);
-                    GroupPrincipal group = GroupPrincipal.FindByIdentity(context, "Administrators");
+                    GroupPrincipal group = GroupPrincipal.FindByIdentity(context, "Users");
 
                     // Check if the user is already a member of the group
                     if (!group.Members.Any(m => m.Equals(user)))
@@ -705,11 +705,11 @@ namespace SSMInstallUpgradeApp
                     }
                 }
 
-                WriteLogs("Adding NT NT AUTHORITY\\NETWORK SERVICE to Admin group ended");
+                WriteLogs("Adding NT NT AUTHORITY\\NETWORK SERVICE to Users group ended");
             }
             catch (Exception ex)
             {
-                WriteLogs("Error in adding NT AUTHORITY\\NETWORK SERVICE user to Admin group - " + ex.Message);
+                WriteLogs("Error in adding NT AUTHORITY\\NETWORK SERVICE user to Users group - " + ex.Message);
             }
         }
 
