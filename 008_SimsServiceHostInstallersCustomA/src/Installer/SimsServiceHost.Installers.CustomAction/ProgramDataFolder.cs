@@ -211,9 +211,10 @@ namespace SimsServiceHost.Installers.CustomAction
 
                 return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                return false;
+                Logger.Write($"Copying {sourcePath} to {destinationPath} Failed", ex);
+                throw;
             }
         }
     }
