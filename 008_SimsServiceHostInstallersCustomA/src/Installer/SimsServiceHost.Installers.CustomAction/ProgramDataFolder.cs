@@ -46,7 +46,7 @@ namespace SimsServiceHost.Installers.CustomAction
 
             var settingsFile = Path.Combine(dataStore, Constants.SettingsXml);
             if (File.Exists(settingsFile))
-                File.Copy(settingsFile, _settingsBackUpPath);
+                File.Copy(settingsFile, _settingsBackUpPath, true);
         }
 
         public void After(string dataStore)
