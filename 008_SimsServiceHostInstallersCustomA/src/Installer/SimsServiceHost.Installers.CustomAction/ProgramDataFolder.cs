@@ -29,7 +29,7 @@ namespace SimsServiceHost.Installers.CustomAction
             var dataStore = SettingsService.ReadDataStoreConfigSetting(installedTo);
             dataStore = string.IsNullOrEmpty(dataStore) ? Constants.DefaultDataStore : dataStore;
 
-            const bool append = true;
+            const bool append = false;
             using (var file = new StreamWriter(_installDirBackupFile, append))
             {
                 file.WriteLine(installedTo);
