@@ -21,7 +21,7 @@ namespace System.ServiceProcess
         Running = 4
     }
 
-    public class ServiceController
+    public class ServiceController : IDisposable
     {
         private int _stoppedProcessId;
 
@@ -85,6 +85,11 @@ namespace System.ServiceProcess
             _stoppedProcessId = pid;
             using (var kill = Process.Start(new ProcessStartInfo("kill", pid.ToString()) { UseShellExecute = false }))
                 kill.WaitForExit();
+        }
+
+        // The real one closes its handle to the service control manager; this one holds none.
+        public void Dispose()
+        {
         }
 
         public void WaitForStatus(ServiceControllerStatus desiredStatus)

@@ -12,8 +12,8 @@ namespace SimsServiceHost.Installers.CustomAction
             Logger.Write("Starting Service");
             try
             {
-                var serviceController = new ServiceController(Simsservicesmanager);
-                serviceController.Start();
+                using (var serviceController = new ServiceController(Simsservicesmanager))
+                    serviceController.Start();
             }
             catch (Exception ex)
             {
@@ -26,10 +26,12 @@ namespace SimsServiceHost.Installers.CustomAction
             Logger.Write("Stopping Service");
             try
             {
-                var serviceController = new ServiceController(Simsservicesmanager);
-                serviceController.Stop();
+                using (var serviceController = new ServiceController(Simsservicesmanager))
+                {
+                    serviceController.Stop();
 
-                serviceController.WaitForStatus(ServiceControllerStatus.Stopped);
+                    serviceController.WaitForStatus(ServiceControllerStatus.Stopped);
+                }
             }
             catch (Exception ex)
             {
