@@ -417,7 +417,7 @@ namespace SSMInstallUpgradeApp
                 Process[] processList = Process.GetProcessesByName(applicationName);
                 int i = 0;
 
-                if (i < processList.Length)
+                for (; i < processList.Length; i++)
                 {
                     WriteLogs($"Killing process for '{applicationName}'");
                     processList[i].Kill();
@@ -543,15 +543,15 @@ namespace SSMInstallUpgradeApp
             WriteLogs("Getting ExtractInfo started");
             string[] strInfo = new string[3];
             var group = Regex.Match(uninstallString, @"PublicKeyToken=(\w+)", RegexOptions.IgnoreCase).Groups;
-            if (group.Count > 0)
+            if (group[1].Success)
                 strInfo[0] = group[1].Value;
 
-            group = Regex.Match(uninstallString, @"Culture=(\w+)", RegexOptions.IgnoreCase).Groups;
-            if (group.Count > 0)
+            group = Regex.Match(uninstallString, @"Culture=([\w-]+)", RegexOptions.IgnoreCase).Groups;
+            if (group[1].Success)
                 strInfo[1] = group[1].Value;
 
             group = Regex.Match(uninstallString, @"ProcessorArchitecture=(\w+)", RegexOptions.IgnoreCase).Groups;
-            if (group.Count > 0)
+            if (group[1].Success)
                 strInfo[2] = group[1].Value;
             WriteLogs("Getting ExtractInfo completed");
 
@@ -570,7 +570,7 @@ namespace SSMInstallUpgradeApp
             if (uninstall == null)
             {
                 WriteLogs("Registry sub key not found");
-                return "NO_SUBKEYS";
+                return null;
             }
 
             foreach (string skName in uninstall.GetSubKeyNames())
