@@ -325,16 +325,17 @@ namespace SSMInstallUpgradeApp
                 if (ServiceController.GetServices().Any(serviceController => serviceController.ServiceName.Equals(serviceName)))
                 {
                     WriteLogs("Stopping Service - " + serviceName);
-                    ServiceController sc = new ServiceController(serviceName);
-
-                    if (sc.DisplayName != null)
+                    using (ServiceController sc = new ServiceController(serviceName))
                     {
-                        if (sc.Status == ServiceControllerStatus.Running)
+                        if (sc.DisplayName != null)
                         {
-                            sc.Stop();
-                            sc.WaitForStatus(ServiceControllerStatus.Stopped);
-                            Task.Delay(2000).Wait();
-                            WriteLogs("Stopped Service - " + serviceName);
+                            if (sc.Status == ServiceControllerStatus.Running)
+                            {
+                                sc.Stop();
+                                sc.WaitForStatus(ServiceControllerStatus.Stopped);
+                                Task.Delay(2000).Wait();
+                                WriteLogs("Stopped Service - " + serviceName);
+                            }
                         }
                     }
                 }
@@ -378,16 +379,17 @@ namespace SSMInstallUpgradeApp
                 if (ServiceController.GetServices().Any(serviceController => serviceController.ServiceName.Equals(serviceName)))
                 {
                     WriteLogs("Starting Service - " + serviceName);
-                    ServiceController sc = new ServiceController(serviceName);
-
-                    if (sc.DisplayName != null)
+                    using (ServiceController sc = new ServiceController(serviceName))
                     {
-                        if (sc.Status == ServiceControllerStatus.Stopped)
+                        if (sc.DisplayName != null)
                         {
-                            sc.Start();
-                            sc.WaitForStatus(ServiceControllerStatus.Running);
-                            Task.Delay(2000).Wait();
-                            WriteLogs("Started Service - " + serviceName);
+                            if (sc.Status == ServiceControllerStatus.Stopped)
+                            {
+                                sc.Start();
+                                sc.WaitForStatus(ServiceControllerStatus.Running);
+                                Task.Delay(2000).Wait();
+                                WriteLogs("Started Service - " + serviceName);
+                            }
                         }
                     }
                 }
@@ -565,25 +567,28 @@ namespace SSMInstallUpgradeApp
         private object GetUninstallCommand(string applicationName)
         {
             WriteLogs("Getting Registry values from registry started");
-            RegistryKey uninstall = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall");
-
-            if (uninstall == null)
+            using (RegistryKey uninstall = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall"))
             {
-                WriteLogs("Registry sub key not found");
-                return null;
-            }
-
-            foreach (string skName in uninstall.GetSubKeyNames())
-            {
-                RegistryKey sk = uninstall.OpenSubKey(skName);
-                if (sk != null)
+                if (uninstall == null)
                 {
-                    foreach (string valueName in sk.GetValueNames().Where(x => x.Equals("DisplayName")))
+                    WriteLogs("Registry sub key not found");
+                    return null;
+                }
+
+                foreach (string skName in uninstall.GetSubKeyNames())
+                {
+                    using (RegistryKey sk = uninstall.OpenSubKey(skName))
                     {
-                        if (sk.GetValue(valueName).ToString().Contains(applicationName))
+                        if (sk != null)
                         {
-                            WriteLogs("Getting Registry values from registry successfully completed");
-                            return sk.GetValue("UninstallString");
+                            foreach (string valueName in sk.GetValueNames().Where(x => x.Equals("DisplayName")))
+                            {
+                                if (sk.GetValue(valueName).ToString().Contains(applicationName))
+                                {
+                                    WriteLogs("Getting Registry values from registry successfully completed");
+                                    return sk.GetValue("UninstallString");
+                                }
+                            }
                         }
                     }
                 }
@@ -651,13 +656,14 @@ namespace SSMInstallUpgradeApp
                     try
                     {
                         var timeoutPeriod = new TimeSpan(1, 0, 0);
-                        var httpClient = new HttpClient() { Timeout = timeoutPeriod, DefaultRequestHeaders = { ConnectionClose = true } };
-
-                        var response = httpClient.GetAsync(url).Result;
-                        var content = response.Content.ReadAsStringAsync().Result;
-                        isOK = response.IsSuccessStatusCode;
-                        if (isOK)
-                            break;
+                        using (var httpClient = new HttpClient() { Timeout = timeoutPeriod, DefaultRequestHeaders = { ConnectionClose = true } })
+                        using (var response = httpClient.GetAsync(url).Result)
+                        {
+                            var content = response.Content.ReadAsStringAsync().Result;
+                            isOK = response.IsSuccessStatusCode;
+                            if (isOK)
+                                break;
+                        }
                     }
                     catch (Exception ex)
                     {
