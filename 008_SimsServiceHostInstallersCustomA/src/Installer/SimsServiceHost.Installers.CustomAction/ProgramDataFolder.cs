@@ -29,7 +29,7 @@ namespace SimsServiceHost.Installers.CustomAction
             var dataStore = SettingsService.ReadDataStoreConfigSetting(installedTo);
             dataStore = string.IsNullOrEmpty(dataStore) ? Constants.DefaultDataStore : dataStore;
 
-            const bool append = true;
+            const bool append = false;
             using (var file = new StreamWriter(_installDirBackupFile, append))
             {
                 file.WriteLine(installedTo);
@@ -46,7 +46,7 @@ namespace SimsServiceHost.Installers.CustomAction
 
             var settingsFile = Path.Combine(dataStore, Constants.SettingsXml);
             if (File.Exists(settingsFile))
-                File.Copy(settingsFile, _settingsBackUpPath);
+                File.Copy(settingsFile, _settingsBackUpPath, true);
         }
 
         public void After(string dataStore)
@@ -211,9 +211,10 @@ namespace SimsServiceHost.Installers.CustomAction
 
                 return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                return false;
+                Logger.Write($"Copying {sourcePath} to {destinationPath} Failed", ex);
+                throw;
             }
         }
     }

@@ -97,9 +97,9 @@ namespace SSMInstallUpgradeApp
                     if (isFileCopied)
                     {
                         //To ensure that the NT AUTHORITY\NETWORK SERVICE is added for the SSM service
-                        WriteLogs("Adding NT User to Admin group");
-                        AddNTUserToAdminGroup();
-                        WriteLogs("Added NT User to Admin group");
+                        WriteLogs("Adding NT User to Users group");
+                        AddNTUserToUsersGroup();
+                        WriteLogs("Added NT User to Users group");
 
                         //Step 4 : Start SSM service
                         StartSSMService(this.SSMServiceName);
@@ -325,16 +325,17 @@ namespace SSMInstallUpgradeApp
                 if (ServiceController.GetServices().Any(serviceController => serviceController.ServiceName.Equals(serviceName)))
                 {
                     WriteLogs("Stopping Service - " + serviceName);
-                    ServiceController sc = new ServiceController(serviceName);
-
-                    if (sc.DisplayName != null)
+                    using (ServiceController sc = new ServiceController(serviceName))
                     {
-                        if (sc.Status == ServiceControllerStatus.Running)
+                        if (sc.DisplayName != null)
                         {
-                            sc.Stop();
-                            sc.WaitForStatus(ServiceControllerStatus.Stopped);
-                            Task.Delay(2000).Wait();
-                            WriteLogs("Stopped Service - " + serviceName);
+                            if (sc.Status == ServiceControllerStatus.Running)
+                            {
+                                sc.Stop();
+                                sc.WaitForStatus(ServiceControllerStatus.Stopped);
+                                Task.Delay(2000).Wait();
+                                WriteLogs("Stopped Service - " + serviceName);
+                            }
                         }
                     }
                 }
@@ -378,16 +379,17 @@ namespace SSMInstallUpgradeApp
                 if (ServiceController.GetServices().Any(serviceController => serviceController.ServiceName.Equals(serviceName)))
                 {
                     WriteLogs("Starting Service - " + serviceName);
-                    ServiceController sc = new ServiceController(serviceName);
-
-                    if (sc.DisplayName != null)
+                    using (ServiceController sc = new ServiceController(serviceName))
                     {
-                        if (sc.Status == ServiceControllerStatus.Stopped)
+                        if (sc.DisplayName != null)
                         {
-                            sc.Start();
-                            sc.WaitForStatus(ServiceControllerStatus.Running);
-                            Task.Delay(2000).Wait();
-                            WriteLogs("Started Service - " + serviceName);
+                            if (sc.Status == ServiceControllerStatus.Stopped)
+                            {
+                                sc.Start();
+                                sc.WaitForStatus(ServiceControllerStatus.Running);
+                                Task.Delay(2000).Wait();
+                                WriteLogs("Started Service - " + serviceName);
+                            }
                         }
                     }
                 }
@@ -417,7 +419,7 @@ namespace SSMInstallUpgradeApp
                 Process[] processList = Process.GetProcessesByName(applicationName);
                 int i = 0;
 
-                if (i < processList.Length)
+                for (; i < processList.Length; i++)
                 {
                     WriteLogs($"Killing process for '{applicationName}'");
                     processList[i].Kill();
@@ -543,15 +545,15 @@ namespace SSMInstallUpgradeApp
             WriteLogs("Getting ExtractInfo started");
             string[] strInfo = new string[3];
             var group = Regex.Match(uninstallString, @"PublicKeyToken=(\w+)", RegexOptions.IgnoreCase).Groups;
-            if (group.Count > 0)
+            if (group[1].Success)
                 strInfo[0] = group[1].Value;
 
-            group = Regex.Match(uninstallString, @"Culture=(\w+)", RegexOptions.IgnoreCase).Groups;
-            if (group.Count > 0)
+            group = Regex.Match(uninstallString, @"Culture=([\w-]+)", RegexOptions.IgnoreCase).Groups;
+            if (group[1].Success)
                 strInfo[1] = group[1].Value;
 
             group = Regex.Match(uninstallString, @"ProcessorArchitecture=(\w+)", RegexOptions.IgnoreCase).Groups;
-            if (group.Count > 0)
+            if (group[1].Success)
                 strInfo[2] = group[1].Value;
             WriteLogs("Getting ExtractInfo completed");
 
@@ -565,25 +567,28 @@ namespace SSMInstallUpgradeApp
         private object GetUninstallCommand(string applicationName)
         {
             WriteLogs("Getting Registry values from registry started");
-            RegistryKey uninstall = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall");
-
-            if (uninstall == null)
+            using (RegistryKey uninstall = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall"))
             {
-                WriteLogs("Registry sub key not found");
-                return "NO_SUBKEYS";
-            }
-
-            foreach (string skName in uninstall.GetSubKeyNames())
-            {
-                RegistryKey sk = uninstall.OpenSubKey(skName);
-                if (sk != null)
+                if (uninstall == null)
                 {
-                    foreach (string valueName in sk.GetValueNames().Where(x => x.Equals("DisplayName")))
+                    WriteLogs("Registry sub key not found");
+                    return null;
+                }
+
+                foreach (string skName in uninstall.GetSubKeyNames())
+                {
+                    using (RegistryKey sk = uninstall.OpenSubKey(skName))
                     {
-                        if (sk.GetValue(valueName).ToString().Contains(applicationName))
+                        if (sk != null)
                         {
-                            WriteLogs("Getting Registry values from registry successfully completed");
-                            return sk.GetValue("UninstallString");
+                            foreach (string valueName in sk.GetValueNames().Where(x => x.Equals("DisplayName")))
+                            {
+                                if (sk.GetValue(valueName).ToString().Contains(applicationName))
+                                {
+                                    WriteLogs("Getting Registry values from registry successfully completed");
+                                    return sk.GetValue("UninstallString");
+                                }
+                            }
                         }
                     }
                 }
@@ -651,13 +656,14 @@ namespace SSMInstallUpgradeApp
                     try
                     {
                         var timeoutPeriod = new TimeSpan(1, 0, 0);
-                        var httpClient = new HttpClient() { Timeout = timeoutPeriod, DefaultRequestHeaders = { ConnectionClose = true } };
-
-                        var response = httpClient.GetAsync(url).Result;
-                        var content = response.Content.ReadAsStringAsync().Result;
-                        isOK = response.IsSuccessStatusCode;
-                        if (isOK)
-                            break;
+                        using (var httpClient = new HttpClient() { Timeout = timeoutPeriod, DefaultRequestHeaders = { ConnectionClose = true } })
+                        using (var response = httpClient.GetAsync(url).Result)
+                        {
+                            var content = response.Content.ReadAsStringAsync().Result;
+                            isOK = response.IsSuccessStatusCode;
+                            if (isOK)
+                                break;
+                        }
                     }
                     catch (Exception ex)
                     {
@@ -679,13 +685,13 @@ namespace SSMInstallUpgradeApp
 
         /// <summary>
         /// This function will add NT AUTHORITY\NETWORK SERVICE to Windows services
-        /// by adding it to Admininstrator Group. 
+        /// by adding it to the Users group (not Administrators, which would make every NETWORK SERVICE process an administrator).
         /// </summary>
-        private void AddNTUserToAdminGroup()
+        private void AddNTUserToUsersGroup()
         {
             try
             {
-                WriteLogs("Adding NT AUTHORITY\\NETWORK SERVICE to Admin group started");
+                WriteLogs("Adding NT AUTHORITY\\NETWORK SERVICE to Users group started");
                 // Get the SID for "NT AUTHORITY\NETWORK SERVICE"
                 IdentityReference identity = new NTAccount(NTUserName).Translate(typeof(SecurityIdentifier));
 
@@ -694,7 +700,7 @@ namespace SSMInstallUpgradeApp
                 {
                     // Find the user and group
                     GroupPrincipal user = GroupPrincipal.FindByIdentity(context, IdentityType.Sid, identity.Value);
-                    GroupPrincipal group = GroupPrincipal.FindByIdentity(context, "Administrators");
+                    GroupPrincipal group = GroupPrincipal.FindByIdentity(context, "Users");
 
                     // Check if the user is already a member of the group
                     if (!group.Members.Any(m => m.Equals(user)))
@@ -705,11 +711,11 @@ namespace SSMInstallUpgradeApp
                     }
                 }
 
-                WriteLogs("Adding NT NT AUTHORITY\\NETWORK SERVICE to Admin group ended");
+                WriteLogs("Adding NT NT AUTHORITY\\NETWORK SERVICE to Users group ended");
             }
             catch (Exception ex)
             {
-                WriteLogs("Error in adding NT AUTHORITY\\NETWORK SERVICE user to Admin group - " + ex.Message);
+                WriteLogs("Error in adding NT AUTHORITY\\NETWORK SERVICE user to Users group - " + ex.Message);
             }
         }
 
