@@ -5,6 +5,8 @@ namespace SimsServiceHost.AppDomainWorker.Workers
     using System.Linq;
     using System.Reflection;
 
+    using Mono.Security;
+
     using SimsService;
     using SimsService.Loaders;
     using SimsService.Utils;
@@ -32,7 +34,8 @@ namespace SimsServiceHost.AppDomainWorker.Workers
         {
             var byteArrayAsString = BitConverter.ToString(assembly.GetName().GetPublicKey());
 
-            return BitConverter.ToString(Assembly.GetAssembly(typeof(SnkValidationWorker)).GetName().GetPublicKey()) == byteArrayAsString;
+            return BitConverter.ToString(Assembly.GetAssembly(typeof(SnkValidationWorker)).GetName().GetPublicKey()) == byteArrayAsString
+                && (byteArrayAsString.Length == 0 || new StrongName(assembly.GetName().GetPublicKey()).Verify(assembly.Location));
         }
     }
 }
