@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
@@ -114,6 +115,7 @@ namespace SimsServiceHost.InternalServices.Implementaton
         private void MigrateSettings<T>(SchoolsConfigModel schoolsConfigModel, string configurationPath, 
             Func<SimsInstallation, T> createConfig, Action<SimsInstallation> settingsCleanup)
         {
+            var migrated = new List<SimsInstallation>();
             foreach (var install in _simsInstallationSettingsProvider.GetSimsInstallations()
                                                                      .Where(x => x.AdditionalSettings.Any())
                                                                      .Where(installation => schoolsConfigModel.GetByUid(installation.Uid) == null))
@@ -129,10 +131,11 @@ namespace SimsServiceHost.InternalServices.Implementaton
                         });
                 }
 
-                settingsCleanup(install);
+                migrated.Add(install);
             }
             File.WriteAllText(configurationPath,
                               JsonConvert.SerializeObject(schoolsConfigModel, Formatting.Indented));
+            migrated.ForEach(settingsCleanup);
         }
         
         private HrpclientServiceConfig CreateHrpClientServiceConfig(Guid uid)
