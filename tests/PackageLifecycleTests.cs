@@ -113,5 +113,22 @@ namespace SimsServicesManager.Tests
             Assert.False(File.Exists(Path.Combine(_host.DataStore, "Packages", "escaped.txt")));
             Assert.False(File.Exists(Path.Combine(_host.DataStore, "Packages", "Tools", "test.slip", "inside.txt")));
         }
+
+        [Fact]
+        public void AServicePackageThatCannotBeUnpackedFailsItsInstall()
+        {
+            // the zip's directory reads, but the data of one of its files is corrupt
+            var corrupt = _host.Serve("test.corrupt", "Service", string.Empty, Entry("service.txt", new string('a', 64)));
+            var zip = Path.Combine(_host.ServerFolder, corrupt + ".zip");
+            var bytes = File.ReadAllBytes(zip);
+            var name = Encoding.ASCII.GetString(bytes).IndexOf("service.txt", StringComparison.Ordinal);
+            bytes[name + "service.txt".Length + BitConverter.ToUInt16(bytes, name - 2)] ^= 0xFF;
+            File.WriteAllBytes(zip, bytes);
+
+            _host.Host.Install(corrupt);
+
+            Assert.Contains("Unrecoverable error occurred during upgrade process of package test.corrupt.1.0.0.0.", _host.Log);
+            Assert.DoesNotContain("Completed upgrade of test.corrupt.1.0.0.0.", _host.Log);
+        }
     }
 }

@@ -49,6 +49,7 @@ namespace SimsServiceHost.Packages.Unpackers
             catch (Exception ex)
             {
                 _logger.Error(string.Format("Error while loading and starting {0} as part of the installation.", fullyQualifiedName), ex);
+                throw;
             }
         }
 
