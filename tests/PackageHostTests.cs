@@ -25,8 +25,9 @@ namespace SimsServicesManager.Tests
     /// <summary>
     /// The service program, started as the README says in a process of its own (Mono 6.8 aborts building a Unity
     /// container in a new domain once a domain that built one was unloaded), on a data store whose Packages folder
-    /// holds a "Service" package and a configurable "SimsService" package with its configuration site; the one school,
-    /// on a SQL Server stand-in, licenses neither. A PackageServer stand-in serves the "Service" package again.
+    /// holds a "Service" package and a configurable "SimsService" package with its configuration site, and an empty Tools
+    /// folder (its tools removed by hand); the one school, on a SQL Server stand-in, licenses neither. A PackageServer
+    /// stand-in serves the "Service" package again.
     /// </summary>
     public class PackageHostFixture : IDisposable
     {
@@ -92,6 +93,7 @@ public class TestConfig : ConfigModel
             config.Save(hostConfig);
 
             var services = Path.Combine(DataStore, "Packages", "Services");
+            Directory.CreateDirectory(Path.Combine(DataStore, "Packages", "Tools"));
             LayPackage(Path.Combine(services, ServiceName), "Service", TestPackages.HostedService, "SimsService.Shared.dll");
             Directory.CreateDirectory(server.Folder);
             ZipFile.CreateFromDirectory(Path.Combine(services, ServiceName), Path.Combine(server.Folder, ServiceName + ".1.0.0.0.zip"));

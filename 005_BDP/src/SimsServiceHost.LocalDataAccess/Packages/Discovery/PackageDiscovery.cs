@@ -59,7 +59,7 @@ namespace SimsServiceHost.Packages.Discovery
                     IEnumerable<DirectoryInfo> installationFoldersForPackage = dir.EnumerateDirectories();
                     if (!installationFoldersForPackage.Any())
                     {
-                        return null;
+                        continue;
                     }
                     foreach (var directory in installationFoldersForPackage)
                     {
