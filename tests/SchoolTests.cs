@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Web.Mvc;
+using System.Xml.Linq;
 using SimsServiceHost.Common.FileSystem.Interfaces;
 using SimsServiceHost.Common.Services;
 using SimsServiceHost.Common.Services.Client;
@@ -60,9 +61,9 @@ namespace SimsServicesManager.Tests
             return data.GetType().GetProperty(name).GetValue(data);
         }
 
-        private ManageSchool UpdateSchool(string name, string login = SchoolLogin, string password = SchoolPassword, Guid uid = default(Guid))
+        private ManageSchool UpdateSchool(string name, string login = SchoolLogin, string password = SchoolPassword, Guid uid = default(Guid), string server = null)
         {
-            var school = new ManageSchool { Uid = uid, SchoolName = name, ServerName = _sql.Server, DatabaseName = "SIMS", Username = login, Password = password };
+            var school = new ManageSchool { Uid = uid, SchoolName = name, ServerName = server ?? _sql.Server, DatabaseName = "SIMS", Username = login, Password = password };
             return (ManageSchool)((JsonResult)_console.UpdateSchool(school)).Data;
         }
 
@@ -126,6 +127,20 @@ namespace SimsServicesManager.Tests
             Assert.Equal(1, Field(granted, "NumberOfSchoolsUpdated"));
             Assert.Contains("<Member name=\"sims_reader\" />", File.ReadAllText(_sql.DataFile));
             Assert.Equal(true, Field(_console.GetStatusOfEachSchool(uid), "Connection"));
+        }
+
+        [Fact]
+        public void SchoolWhoseDatabaseHasNoServicesManagerRoleConnectsThroughTheExternalServicesRole()
+        {
+            using (var sql = new SqlServerStandIn(data =>
+            {
+                var roles = data.Root.Element("Database").Elements("Role").ToList();
+                roles.Single(x => (string)x.Attribute("name") == "sims_services_manager").Remove();
+                roles.Single(x => (string)x.Attribute("name") == "sims_external_services_role").Add(new XElement("Member", new XAttribute("name", SchoolLogin)));
+            }))
+            {
+                Assert.Empty(UpdateSchool("Greenfield", server: sql.Server).ValidationErrors);
+            }
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Xml.Linq;
 
 namespace SimsServicesManager.Tests
 {
@@ -14,11 +15,18 @@ namespace SimsServicesManager.Tests
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "ssm-sql-" + Guid.NewGuid().ToString("N"));
         private readonly Process _process;
 
-        public SqlServerStandIn()
+        public SqlServerStandIn() : this(data => { })
+        {
+        }
+
+        /// <summary>Runs the stand-in on its sample data as changed by <paramref name="edit"/>.</summary>
+        internal SqlServerStandIn(Action<XDocument> edit)
         {
             Directory.CreateDirectory(_folder);
             DataFile = Path.Combine(_folder, "SqlServer.xml");
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlServer.xml"), DataFile);
+            var data = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlServer.xml"));
+            edit(data);
+            data.Save(DataFile);
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;

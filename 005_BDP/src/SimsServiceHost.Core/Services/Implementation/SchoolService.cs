@@ -253,7 +253,7 @@ namespace SimsServiceHost.Services.Implementation
                 using (var reader = sqlCommand.ExecuteReader())
                 {
                     reader.Read();
-                    if ((int)reader[0] == 1)
+                    if ((reader[0] as int?) == 1)
                     {
                         return true;
                     }
