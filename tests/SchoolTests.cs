@@ -8,7 +8,9 @@ using SimsServiceHost.Common.FileSystem.Interfaces;
 using SimsServiceHost.Common.Services;
 using SimsServiceHost.Common.Services.Client;
 using SimsServiceHost.Common.Services.Model;
+using SimsServiceHost.Common.Services.Model.Packages.AgoraFmsClient;
 using SimsServiceHost.Common.Services.Model.Packages.PartnerHrpClient;
+using SimsServiceHost.Common.Services.Packages.AgoraFmsClient;
 using SimsServiceHost.Common.Services.Packages.PartnerHrpClient;
 using SimsServiceHost.Common.Services.Packages.TeacherApp;
 using SimsServiceHost.Domain.Data;
@@ -167,6 +169,21 @@ namespace SimsServicesManager.Tests
             new SimsSettings { DataStoreLocation = _dataStore }.PopulateSchoolName();
 
             Assert.Equal("Greenfield Primary School", _schools.GetSingleSchool(uid).SchoolName);
+        }
+
+        [Fact]
+        public void FmsDatabasesAreDeletedAndSavedForASchoolWithNoAgoraSettingsYet()
+        {
+            var uid = AddSchool("Greenfield");
+            var agora = _container.Resolve<IAgoraFmsConfigurationService>();
+            var database = new FmsDatabase(Guid.NewGuid(), "FMS", _sql.Server, "fms_user", "StandIn-Fms1");
+
+            agora.DeleteFmsDatabase(uid, database.Id);
+            Assert.True(agora.SetFmsDatabase(uid, database).IsValid);
+
+            var saved = XDocument.Load(Path.Combine(_dataStore, "Settings.xml")).Descendants("FmsClientForAgora").Single();
+            Assert.NotNull(saved.Element("FmsDatabases"));
+            Assert.Equal(string.Empty, agora.GetCertificateThumbPrint(uid));
         }
 
         [Fact]

@@ -28,6 +28,11 @@ namespace SimsServiceHost.Services.Packages.AgoraFmsClient.Implementation
 
             var packageSectionElement = school.Element("FmsClientForAgora");
 
+            if (packageSectionElement == null)
+            {
+                school.Add(packageSectionElement = new XElement("FmsClientForAgora"));
+            }
+
             var fmsDatabasesNode = packageSectionElement.Element("FmsDatabases");
 
             if (fmsDatabasesNode == null)
@@ -53,7 +58,7 @@ namespace SimsServiceHost.Services.Packages.AgoraFmsClient.Implementation
                 .Single(x => Guid.Parse(x.Attribute("uid").Value) == schoolId);
 
             var packageSectionElement = school.Element("FmsClientForAgora");
-            var fmsDatabasesNode = packageSectionElement.Element("FmsDatabases");
+            var fmsDatabasesNode = packageSectionElement?.Element("FmsDatabases");
 
             if (fmsDatabasesNode != null)
             {
@@ -77,7 +82,7 @@ namespace SimsServiceHost.Services.Packages.AgoraFmsClient.Implementation
             if (packageSectionElement == null)
                 return string.Empty;
             
-            return packageSectionElement.Element("CertificateThumbprint").Value;
+            return packageSectionElement.Element("CertificateThumbprint")?.Value ?? string.Empty;
         }
 
         public void SetCertificateThumbprint(string certificateThumbprint, Guid schoolId)
