@@ -288,7 +288,7 @@ namespace SimsServiceHost.InternalServices.Implementaton
                 else
                 {
                     _logger.Error($"Failed to download package.zip from URL- {request.RequestUri} : {response.StatusCode}");
-                    throw new Exception(response.RequestMessage.Content.ToString());
+                    throw new Exception(response.StatusCode.ToString());
                 }
             }
             catch (Exception ex)
@@ -309,7 +309,7 @@ namespace SimsServiceHost.InternalServices.Implementaton
 
                 var task = SendAsync(req, zipFilePath);
 
-                return task.Result;
+                return task.GetAwaiter().GetResult();
             }
             catch (HttpRequestException ex)
             {
