@@ -56,7 +56,7 @@ namespace SimsServiceHost.InternalServices.Implementaton
         /// <param name="exception">Exception</param>
         public void Error(string message, Exception exception)
         {
-            Trace.TraceError(message);
+            Trace.TraceError(message + Environment.NewLine + exception);
         }
 
         /// <summary>
