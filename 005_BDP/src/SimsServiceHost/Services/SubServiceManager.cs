@@ -214,7 +214,7 @@ namespace SimsServiceHost.Services
                                      foreach (var fullyQualifiedName in packages.Select(service => service.FullyQualifiedName))
                                      {
                                          _host.Uninstall(fullyQualifiedName);
-                                         if (packages.All(x => x.FullyQualifiedName != fullyQualifiedName))
+                                         if (_packageDiscovery.GetInstalledPackage(fullyQualifiedName) != null)
                                          {
                                              errors.Add(new ValidationError(string.Format("Could not reset {0}", fullyQualifiedName)));
                                          }
