@@ -50,7 +50,7 @@ namespace SimsServiceHost.Services.Packages.TeacherAppServices.Implementation
 
             if (schoolElement == null)
             {
-                return;
+                throw new ArgumentException(string.Format("School {0} is not in the settings file.", schoolId), "schoolId");
             }
 
             var existingMaxMessageCountElement = schoolElement.Element("TeacherAppServicesActivationKey");
