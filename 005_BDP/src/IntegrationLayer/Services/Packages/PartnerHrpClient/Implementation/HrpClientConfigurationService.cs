@@ -56,8 +56,9 @@ namespace SimsServiceHost.Services.Packages.PartnerHrpClient.Implementation
                 {
                     _hrpSettingsProvider.SetHrpSettings(schoolId, hrpClientSetting);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    _logger.Error(ErrorSavingHrpClientSettings, ex);
                     return new ValidationResult(new List<ValidationError>(){ new ValidationError(ErrorSavingHrpClientSettings) });
                 }
 

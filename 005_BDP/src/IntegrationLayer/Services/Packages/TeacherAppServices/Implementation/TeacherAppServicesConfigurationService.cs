@@ -33,8 +33,9 @@ namespace SimsServiceHost.Services.Packages.TeacherAppServices.Implementation
                 {
                     _teacherAppConfigurationProvider.SaveActivationKey(schoolId, activationKey);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    _logger.Error(ErrorWritingActivationKeyMessage, ex);
                     return new ValidationResult(new List<ValidationError>() { new ValidationError(ErrorWritingActivationKeyMessage) });
                 }
 
