@@ -125,7 +125,7 @@ namespace SimsServiceHost.Services.Packages.Multiview
                 
                 var result = command.ExecuteScalar();
 
-                if (result != null)
+                if (result != null && result != DBNull.Value)
                 {
                     database.SchoolIdentifier = result.ToString();
                 }
