@@ -35,7 +35,7 @@ namespace SimsServiceHost.Patches.Model
 
         public static PatchDefinition Parse(string filename)
         {
-            using (var file = new FileStream(filename, FileMode.Open))
+            using (var file = new FileStream(filename, FileMode.Open, FileAccess.Read))
             {
                 return (PatchDefinition)Serializer.Deserialize(file);
             }
