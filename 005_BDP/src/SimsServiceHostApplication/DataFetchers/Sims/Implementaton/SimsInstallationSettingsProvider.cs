@@ -71,7 +71,7 @@ namespace SimsServiceHost.InternalServices.Implementaton
             }
 
             var settingsFileExists = DoesSettingsFileExist();
-            if (settingsFileExists.Equals(false))
+            if (document == null && settingsFileExists.Equals(false))
             {
                 return Enumerable.Empty<SimsInstallation>();
             }
