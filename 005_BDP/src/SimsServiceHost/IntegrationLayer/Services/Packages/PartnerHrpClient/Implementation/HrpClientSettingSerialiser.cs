@@ -85,7 +85,7 @@ namespace SimsServiceHost.Services.Packages.PartnerHrpClient.Implementation
             {
                 hourPart = hours;
             }
-            if(mins >= 0 && mins <= 60)
+            if(mins >= 0 && mins <= 59)
             {
                 minPart = mins;
             }
