@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Mvc;
+using System.Xml.Linq;
 using Microsoft.ApplicationInsights;
 using Microsoft.ApplicationInsights.Channel;
 using Microsoft.ApplicationInsights.DataContracts;
@@ -13,7 +14,9 @@ using SimsServiceHost.Common.FileSystem.Interfaces;
 using SimsServiceHost.Common.Services;
 using SimsServiceHost.Common.Services.Client;
 using SimsServiceHost.Common.Services.Model;
+using SimsServiceHost.Common.Services.Model.Packages.AgoraFmsClient;
 using SimsServiceHost.Common.Services.Model.Packages.PartnerHrpClient;
+using SimsServiceHost.Common.Services.Packages.AgoraFmsClient;
 using SimsServiceHost.Common.Services.Packages.PartnerHrpClient;
 using SimsServiceHost.Common.Services.Packages.TeacherApp;
 using SimsServiceHost.Domain.Data;
@@ -86,9 +89,9 @@ namespace SimsServicesManager.Tests
             return data.GetType().GetProperty(name).GetValue(data);
         }
 
-        private ManageSchool UpdateSchool(string name, string login = SchoolLogin, string password = SchoolPassword, Guid uid = default(Guid))
+        private ManageSchool UpdateSchool(string name, string login = SchoolLogin, string password = SchoolPassword, Guid uid = default(Guid), string server = null)
         {
-            var school = new ManageSchool { Uid = uid, SchoolName = name, ServerName = _sql.Server, DatabaseName = "SIMS", Username = login, Password = password };
+            var school = new ManageSchool { Uid = uid, SchoolName = name, ServerName = server ?? _sql.Server, DatabaseName = "SIMS", Username = login, Password = password };
             return (ManageSchool)((JsonResult)_console.UpdateSchool(school)).Data;
         }
 
@@ -171,6 +174,20 @@ namespace SimsServicesManager.Tests
         }
 
         [Fact]
+        public void SchoolWhoseDatabaseHasNoServicesManagerRoleConnectsThroughTheExternalServicesRole()
+        {
+            using (var sql = new SqlServerStandIn(data =>
+            {
+                var roles = data.Root.Element("Database").Elements("Role").ToList();
+                roles.Single(x => (string)x.Attribute("name") == "sims_services_manager").Remove();
+                roles.Single(x => (string)x.Attribute("name") == "sims_external_services_role").Add(new XElement("Member", new XAttribute("name", SchoolLogin)));
+            }))
+            {
+                Assert.Empty(UpdateSchool("Greenfield", server: sql.Server).ValidationErrors);
+            }
+        }
+
+        [Fact]
         public void ConnectedSchoolIsNotLicensedForAnyPackage()
         {
             var uid = AddSchool("Greenfield");
@@ -222,6 +239,21 @@ namespace SimsServicesManager.Tests
             new SimsSettings { DataStoreLocation = _dataStore }.PopulateSchoolName();
 
             Assert.Equal("Greenfield Primary School", _schools.GetSingleSchool(uid).SchoolName);
+        }
+
+        [Fact]
+        public void FmsDatabasesAreDeletedAndSavedForASchoolWithNoAgoraSettingsYet()
+        {
+            var uid = AddSchool("Greenfield");
+            var agora = _container.Resolve<IAgoraFmsConfigurationService>();
+            var database = new FmsDatabase(Guid.NewGuid(), "FMS", _sql.Server, "fms_user", "StandIn-Fms1");
+
+            agora.DeleteFmsDatabase(uid, database.Id);
+            Assert.True(agora.SetFmsDatabase(uid, database).IsValid);
+
+            var saved = XDocument.Load(Path.Combine(_dataStore, "Settings.xml")).Descendants("FmsClientForAgora").Single();
+            Assert.NotNull(saved.Element("FmsDatabases"));
+            Assert.Equal(string.Empty, agora.GetCertificateThumbPrint(uid));
         }
 
         [Fact]
