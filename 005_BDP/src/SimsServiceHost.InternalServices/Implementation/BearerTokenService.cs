@@ -66,20 +66,23 @@ namespace SimsServiceHost.InternalServices.Implementaton
                     { "scope", scopes }
                 };
 
-                HttpClient client = new HttpClient();
-                client.Timeout = TimeSpan.FromHours(1); //Set a timeout that is longer than the socket time out
-                ServicePointManager.Expect100Continue = true;
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+                using (HttpClient client = new HttpClient())
+                {
+                    client.Timeout = TimeSpan.FromHours(1); //Set a timeout that is longer than the socket time out
+                    ServicePointManager.Expect100Continue = true;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-                //Send request to STS
-                var httpResponse = await client.PostAsync(stsEndpoint, new FormUrlEncodedContent(formValues));
+                    //Send request to STS
+                    using (var httpResponse = await client.PostAsync(stsEndpoint, new FormUrlEncodedContent(formValues)))
+                    {
+                        //Parse the result and get the "access_token" and "expires_in" from the response content 
+                        JsonObject jsonToken = JsonSerializer.DeserializeFromString<JsonObject>(await httpResponse.Content.ReadAsStringAsync());
 
-                //Parse the result and get the "access_token" and "expires_in" from the response content 
-                JsonObject jsonToken = JsonSerializer.DeserializeFromString<JsonObject>(await httpResponse.Content.ReadAsStringAsync());
-
-                strToken = jsonToken["access_token"].ToString();
-                Convert.ToInt32(jsonToken["expires_in"]);
-                _logger.Information($"Received bearer token from STS at: {stsEndpoint.AbsoluteUri} : {httpResponse.StatusCode}");
+                        strToken = jsonToken["access_token"].ToString();
+                        Convert.ToInt32(jsonToken["expires_in"]);
+                        _logger.Information($"Received bearer token from STS at: {stsEndpoint.AbsoluteUri} : {httpResponse.StatusCode}");
+                    }
+                }
             }
             catch(Exception e)
             {

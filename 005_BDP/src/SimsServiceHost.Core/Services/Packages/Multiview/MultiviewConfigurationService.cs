@@ -117,17 +117,18 @@ namespace SimsServiceHost.Services.Packages.Multiview
             {
                 connection.Open();
 
-                var command = new SqlCommand("sims.tpa_pix_get_school_identifier")
+                using (var command = new SqlCommand("sims.tpa_pix_get_school_identifier")
                               {
                                   CommandType = CommandType.StoredProcedure,
                                   Connection = connection
-                              };
-                
-                var result = command.ExecuteScalar();
-
-                if (result != null && result != DBNull.Value)
+                              })
                 {
-                    database.SchoolIdentifier = result.ToString();
+                    var result = command.ExecuteScalar();
+
+                    if (result != null && result != DBNull.Value)
+                    {
+                        database.SchoolIdentifier = result.ToString();
+                    }
                 }
             }
         }

@@ -267,28 +267,30 @@ namespace SimsServiceHost.InternalServices.Implementaton
 
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
-                var client = new HttpClient
+                using (var client = new HttpClient
                 {
                     Timeout = TimeSpan.FromHours(1) // 1 hour timeout set to download the large file 
-                };
-
-                _logger.Information($"Request package.zip download from URL- {request.RequestUri}");
-                var response = await client.SendAsync(request);
-
-                if (response.IsSuccessStatusCode)
+                })
                 {
-                    string contentOb = response.Content.ReadAsStringAsync().Result.ToString();
-                    contentOb = Regex.Replace(contentOb, "\"", "");
+                    _logger.Information($"Request package.zip download from URL- {request.RequestUri}");
+                    using (var response = await client.SendAsync(request))
+                    {
+                        if (response.IsSuccessStatusCode)
+                        {
+                            string contentOb = response.Content.ReadAsStringAsync().Result.ToString();
+                            contentOb = Regex.Replace(contentOb, "\"", "");
 
-                    this._resourceDownloader.DownloadFile(contentOb, zipFilePath);
+                            this._resourceDownloader.DownloadFile(contentOb, zipFilePath);
 
-                    _logger.Information($"Package zip downloaded successfully at path - {zipFilePath} : {response.StatusCode}");
-                    return $"Successfully downloaded:{zipFilePath}";
-                }
-                else
-                {
-                    _logger.Error($"Failed to download package.zip from URL- {request.RequestUri} : {response.StatusCode}");
-                    throw new Exception(response.StatusCode.ToString());
+                            _logger.Information($"Package zip downloaded successfully at path - {zipFilePath} : {response.StatusCode}");
+                            return $"Successfully downloaded:{zipFilePath}";
+                        }
+                        else
+                        {
+                            _logger.Error($"Failed to download package.zip from URL- {request.RequestUri} : {response.StatusCode}");
+                            throw new Exception(response.StatusCode.ToString());
+                        }
+                    }
                 }
             }
             catch (Exception ex)
