@@ -60,28 +60,22 @@ namespace SimsService.Messaging
             try
             {
                 action();
+
+                if (waiter.Message == null)
+                {
+                    waiter.Signal.Wait(timeoutMs);
+                }
             }
-            catch
+            finally
             {
                 lock (_sync)
                 {
                     _waiters.Remove(waiter);
                     waiter.Signal.Dispose();
                 }
-                throw;
             }
 
-            if (waiter.Message == null)
-            {
-                waiter.Signal.Wait(timeoutMs);
-            }
-
-            lock (_sync)
-            {
-                _waiters.Remove(waiter);
-                waiter.Signal.Dispose();
-                return (T)waiter.Message;
-            }
+            return (T)waiter.Message;
         }
 
         /// <summary>
