@@ -25,7 +25,8 @@ namespace SimsServicesManager.Tests
     /// <summary>
     /// The service program, started as the README says in a process of its own (Mono 6.8 aborts building a Unity
     /// container in a new domain once a domain that built one was unloaded), on a data store whose Packages folder
-    /// holds a "Service" package and a configurable "SimsService" package with its configuration site, and an empty Tools
+    /// holds a "Service" package, a configurable "SimsService" package with its configuration site, that site again in a
+    /// package that cannot load, and an empty Tools
     /// folder (its tools removed by hand); the one school, on a SQL Server stand-in, licenses neither. A PackageServer
     /// stand-in serves the "Service" package again.
     /// </summary>
@@ -33,6 +34,7 @@ namespace SimsServicesManager.Tests
     {
         public const string ServiceName = "test.service";
         public const string SimsServiceName = "test.configuration.package";
+        public const string UnloadableName = "test.unloadable";
 
         private const string ConfigModel = @"
 using Newtonsoft.Json;
@@ -113,6 +115,15 @@ public class TestConfig : ConfigModel
             foreach (var view in Directory.GetFiles(Path.Combine(bin, "Views")))
             {
                 File.Copy(view, Path.Combine(site, "Views", Path.GetFileName(view)));
+            }
+
+            // the same site beside a service assembly that holds no loader: its load fails once the site has started
+            var unloadable = Path.Combine(services, UnloadableName);
+            LayPackage(unloadable, "SimsService", "[assembly: SimsService.Service] public class NoLoader { }", "SimsService.dll");
+            Directory.CreateDirectory(Path.Combine(unloadable, "SimsServiceConfiguration", "Views"));
+            foreach (var file in Directory.GetFiles(site, "*", SearchOption.AllDirectories))
+            {
+                File.Copy(file, file.Replace(simsService, unloadable));
             }
 
             using (var container = new UnityContainer())
@@ -218,15 +229,28 @@ public class TestConfig : ConfigModel
         public void PackagesAreLoadedButNotStartedWithoutALicence()
         {
             var notLicensed = new[] { PackageHostFixture.SimsServiceName, PackageHostFixture.ServiceName }.Select(x => x + " NotReadySchoolNotLicensedForPackage");
-            Assert.Equal(notLicensed, _host.Console.Services());
+            var listed = notLicensed.Concat(new[] { PackageHostFixture.UnloadableName + " Unloaded" });
+            Assert.Equal(listed, _host.Console.Services());
 
             Assert.True(_host.Console.Start(PackageHostFixture.ServiceName));
             Assert.True(_host.Console.Start(PackageHostFixture.SimsServiceName));
             Assert.True(_host.Console.SaveProxySettings());
-            Assert.Equal(notLicensed, _host.Console.Services());
+            Assert.Equal(listed, _host.Console.Services());
             Assert.DoesNotContain("Failed to pass proxy settings", _host.Log);
             Assert.DoesNotContain("checking the licence", _host.Log);
             Assert.DoesNotContain("does not support TDS", _host.Log);
+        }
+
+        [Fact]
+        public void APackageThatFailsToLoadClosesTheConfigurationSiteItStarted()
+        {
+            var site = $"http://localhost:{_host.HubPort}/Configuration/{PackageHostFixture.UnloadableName}/";
+            Assert.Contains($"Error loading service {PackageHostFixture.UnloadableName}.", _host.Log);
+            Assert.NotEqual(HttpStatusCode.OK, ConfigurationSiteFixture.Request(site).Item1);
+
+            // the dashboard's Start loads it again, and fails again
+            Assert.False(_host.Console.Start(PackageHostFixture.UnloadableName));
+            Assert.NotEqual(HttpStatusCode.OK, ConfigurationSiteFixture.Request(site).Item1);
         }
 
         [Fact]

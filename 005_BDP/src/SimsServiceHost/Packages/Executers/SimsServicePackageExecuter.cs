@@ -120,8 +120,16 @@ namespace SimsServiceHost.Packages.Executers
                                            PostStartAction = (ServiceRunner runner) => { runner.WaitForMessage<LoaderStarted>(() => { }, 50000); }
                                        };
 
-                _serviceRunner = new ServiceRunner(serviceParameter);               
-                _serviceRunner.Start();
+                try
+                {
+                    _serviceRunner = new ServiceRunner(serviceParameter);
+                    _serviceRunner.Start();
+                }
+                catch
+                {
+                    _webConfigRunner?.Dispose(); // the status goes back to Unloaded, which Unload does not dispose
+                    throw;
+                }
 
                 return _serviceStatus;
             }, _serviceStatus);
