@@ -174,7 +174,7 @@ public class TestConfig : ConfigModel
         }
 
         /// <summary>
-        /// The console's side: 007's client built by its Bootstrapper, with the host's address.
+        /// The console's side: SimsServiceHost.Common's client built by its Bootstrapper, with the host's address.
         /// </summary>
         public class ConsoleClient
         {

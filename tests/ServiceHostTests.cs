@@ -165,7 +165,7 @@ namespace SimsServicesManager.Tests
         }
 
         /// <summary>
-        /// The console's side: 007's clients built by its Bootstrapper, in a domain configured with the host's addresses.
+        /// The console's side: SimsServiceHost.Common's clients built by its Bootstrapper, in a domain configured with the host's addresses.
         /// </summary>
         public class ConsoleClient : MarshalByRefObject
         {

@@ -1,5 +1,5 @@
 // Stand-in for ClickOnce's System.Deployment.Application.DeploymentServiceCom (Mono's
-// System.Deployment is empty). Only what 010 reaches, by reflection as it does:
+// System.Deployment is empty). Only what SSMInstallUpgradeApp reaches, by reflection as it does:
 // GetSubscriptionState(id) -> SubscriptionState.SubscriptionStore -> UninstallSubscription(state).
 // A subscription is an application's entry under HKCU\Software\Microsoft\Windows\CurrentVersion\Uninstall
 // (Mono's registry) whose UninstallString names it; uninstalling it removes that entry.

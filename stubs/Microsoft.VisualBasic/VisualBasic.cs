@@ -1,5 +1,5 @@
 // Stand-in for the Visual Basic runtime (Microsoft.VisualBasic.dll), which Debian's Mono lacks.
-// Only the four members 010 calls: Information.IsNothing, Conversions.ToString, and
+// Only the four members SSMInstallUpgradeApp calls: Information.IsNothing, Conversions.ToString, and
 // ProjectData.SetProjectError / ClearProjectError, which keep the current error per thread.
 using System;
 using System.Globalization;

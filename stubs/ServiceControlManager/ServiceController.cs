@@ -1,5 +1,5 @@
 // Stand-in for the Windows service control manager, as System.ServiceProcess.ServiceController
-// shows it (Mono's throws NotImplementedException on Linux). 008 and 010 build against this in
+// shows it (Mono's throws NotImplementedException on Linux). SimsServiceHost.Installers.CustomAction and SSMInstallUpgradeApp build against this in
 // place of System.ServiceProcess; it holds only the members they call, plus Create/Delete for
 // the setup stand-in. The registered services are kept in services.txt (one line each: name,
 // display name, program path, tab-separated) in the folder named by SERVICE_CONTROL_FOLDER

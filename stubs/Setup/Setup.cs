@@ -2,7 +2,7 @@
 // which can't be had here. It plays the Windows Installer's part and no more: it lays the built
 // program into the install folder, records InstalledTo under HKLM\SOFTWARE\SIMS\SIMSServicesManager
 // (Mono's registry), registers the SIMSServicesManager service with the service control manager
-// stand-in, and runs the custom-action helpers of 008 in the order an install, an upgrade (the
+// stand-in, and runs the custom-action helpers (SimsServiceHost.Installers.CustomAction) in the order an install, an upgrade (the
 // installed product's uninstall, then the install) or an uninstall runs them.
 //   setup.exe [/uninstall] [/source:<program folder>] [/target:<install folder>] [/datastore:<folder>]
 // The program folder defaults to SETUP_SOURCE, else "SIMS Services Manager" beside setup.exe.

@@ -1,5 +1,5 @@
 // Stand-in for System.DirectoryServices.AccountManagement (absent in Mono), for the machine's
-// local groups only: the members 010 calls (PrincipalContext, GroupPrincipal.FindByIdentity,
+// local groups only: the members SSMInstallUpgradeApp calls (PrincipalContext, GroupPrincipal.FindByIdentity,
 // Members, Save). The groups are kept in groups.txt (one line each: name, SID, member SIDs
 // comma-separated) in the folder named by LOCAL_GROUPS_FOLDER (default
 // <CommonApplicationData>/LocalGroups); a new file holds the built-in Administrators and Users.

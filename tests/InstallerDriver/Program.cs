@@ -1,4 +1,4 @@
-// Test driver for the installer app (010): runs its install or its upgrade as the app's form does,
+// Test driver for the installer app (SSMInstallUpgradeApp): runs its install or its upgrade as the app's form does,
 // as the entry program of the test output folder, which holds the app's payload (SSM Setup Files).
 using System;
 using System.ComponentModel;
