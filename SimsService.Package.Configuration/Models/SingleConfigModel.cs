@@ -57,8 +57,7 @@ namespace SimsService.Package.Configuration.Models
                 throw new Exception("Config Model does not implement IConfigModel");
             }
 
-            var configValidationResult = ((IConfigModel) Config).Validate();
-            ValidationResult = configValidationResult;
+            ValidationResult = ((IConfigModel) Config).Validate();
 
             return ((IConfigModel) Config).Valid;
         }
