@@ -131,9 +131,9 @@ namespace SimsService.Package.Configuration.ObscureObject
                 // Nested object/class with IIdentifier interface
                 else if (typeof(IIdentifier).IsAssignableFrom(property.PropertyType))
                 {
-                    var propertiesForChecking =
+                    var unmodifiedProperty =
                         unmodifiedObject.GetType().GetProperty(property.Name);
-                    RestoreUnmodifiedObsecuredFields(propertiesForChecking.GetValue(unmodifiedObject),
+                    RestoreUnmodifiedObsecuredFields(unmodifiedProperty.GetValue(unmodifiedObject),
                         property.GetValue(updatedObsecureObject), maskedValue);
                 }
 
@@ -154,11 +154,11 @@ namespace SimsService.Package.Configuration.ObscureObject
                         if (updatedList != null && updatedList.Count > 0 &&
                             typeof(IIdentifier).IsAssignableFrom(updatedList.GetType().GetGenericArguments().FirstOrDefault()))
                         {
-                            var sourceIList = source.Cast<IIdentifier>();
+                            var sourceItems = source.Cast<IIdentifier>();
 
                             foreach (var secureItem in updatedList.Cast<IIdentifier>())
                             {
-                                var itemInSourceList = sourceIList.FirstOrDefault(d => d.Uid == secureItem.Uid);
+                                var itemInSourceList = sourceItems.FirstOrDefault(d => d.Uid == secureItem.Uid);
                                 if (itemInSourceList != null)
                                 {
                                     RestoreUnmodifiedObsecuredFields(itemInSourceList, secureItem, maskedValue);
