@@ -29,8 +29,8 @@ namespace SimsService.Package.Configuration.Host.Nancy
 
         protected override void ConfigureApplicationContainer(TinyIoCContainer container)
         {
-            var p = _packageConfigurationParameter;
-            container.Register(new Config(p.PackageName, p.ConfigLocation, p.PackageLocation, _configModelType));
+            var parameter = _packageConfigurationParameter;
+            container.Register(new Config(parameter.PackageName, parameter.ConfigLocation, parameter.PackageLocation, _configModelType));
         }
 
         protected override void ApplicationStartup(TinyIoCContainer container, IPipelines pipelines)
