@@ -42,8 +42,8 @@ namespace SimsServiceHost.Loader.AppDomain
 
         public AbstractHostedService CreateHostedService(IProxyProvider proxyProvider, string location, string dataStoreLocation)
         {
-            var assembly = typeof(AssemblyLoader);
-            var proxyInterface = (AssemblyLoader)_applicationDomain.CreateInstanceFromAndUnwrap(assembly.Assembly.Location, assembly.FullName);
+            var loaderType = typeof(AssemblyLoader);
+            var proxyInterface = (AssemblyLoader)_applicationDomain.CreateInstanceFromAndUnwrap(loaderType.Assembly.Location, loaderType.FullName);
 
             proxyInterface.RegisterDependenciesForService(dataStoreLocation);
             proxyInterface.LoadAssembliesFromFolder(location);

@@ -22,9 +22,9 @@ namespace SimsServiceHost.Loader.Certificates
             if (sectionElement == null)
                 throw new Exception("Xml Malformed");
 
-            var apiServerElement = sectionElement.Element("CertificateThumbprint");
+            var thumbprintElement = sectionElement.Element("CertificateThumbprint");
 
-            if (apiServerElement != null) return apiServerElement.Value;
+            if (thumbprintElement != null) return thumbprintElement.Value;
 
             throw new Exception("Certificate Element does not exist.");
         }

@@ -12,9 +12,9 @@ namespace SimsServiceHost.Loader.Logging
         private readonly ILog _logger;
         private static bool _hasFiredFirstTimeSetup;
 
-        public Log4NetAdapter(IFileSystemProvider fileSystemProviderFactory)
+        public Log4NetAdapter(IFileSystemProvider fileSystemProvider)
         {
-            _fileSystemProvider = fileSystemProviderFactory;
+            _fileSystemProvider = fileSystemProvider;
             _logger = LogManager.GetLogger(GetType());
 
             if (_hasFiredFirstTimeSetup.Equals(false))
