@@ -89,8 +89,8 @@ namespace SimsServiceHost.Packages.Discovery
                         if (packages.All(x => x.Manifest.FullyQualifiedName != "SimsServiceHost"))
                         {
                             //If debugging and no installations found get release installation
-                            DirectoryInfo dbg = new DirectoryInfo(@"C:\Program Files (x86)\SIMS\SIMS Services Manager\SimsServiceHost");
-                            packages.Add(GetInstalledPackageFromDirectory(dbg));
+                            DirectoryInfo releaseInstall = new DirectoryInfo(@"C:\Program Files (x86)\SIMS\SIMS Services Manager\SimsServiceHost");
+                            packages.Add(GetInstalledPackageFromDirectory(releaseInstall));
                         }
                     }
                 }
@@ -112,12 +112,12 @@ namespace SimsServiceHost.Packages.Discovery
             InstalledPackage installedPackage = null;
             DirectoryInfo root = new DirectoryInfo(_fileSystemProvider.PackageRootFolder);
 
-            foreach (var fullyQualifiedNameDirectory in root.GetDirectories())
+            foreach (var packageTypeDirectory in root.GetDirectories())
             {
-                DirectoryInfo versionDirectory = fullyQualifiedNameDirectory.GetDirectories().FirstOrDefault(d => d.Name == fullyQualifiedName);
-                if (versionDirectory != null)
+                DirectoryInfo packageDirectory = packageTypeDirectory.GetDirectories().FirstOrDefault(d => d.Name == fullyQualifiedName);
+                if (packageDirectory != null)
                 {
-                    installedPackage = GetInstalledPackageFromDirectory(versionDirectory);
+                    installedPackage = GetInstalledPackageFromDirectory(packageDirectory);
                 }
             }
 

@@ -46,10 +46,10 @@ namespace SimsServiceHost.Packages.Unpackers
 
             try
             {
-                var tempFolder = Path.Combine(_fileSystemProvider.PackageRootFolder, "HostService\\SimsServiceHost\\", version.ToString());
-                ExtractZipFileToServiceFolder(packagePath, tempFolder);
+                var hostFolder = Path.Combine(_fileSystemProvider.PackageRootFolder, "HostService\\SimsServiceHost\\", version.ToString());
+                ExtractZipFileToServiceFolder(packagePath, hostFolder);
                 _logger.Debug(string.Format("Unpacked zip for subservice :{0}.", fullyQualifiedName));
-                EventAggregator.SendMessage(new ServiceRestartRequired() { Location = tempFolder });
+                EventAggregator.SendMessage(new ServiceRestartRequired() { Location = hostFolder });
             }
             catch (Exception ex)
             {
@@ -64,15 +64,15 @@ namespace SimsServiceHost.Packages.Unpackers
             return PrerequisitesInstallationStatus.Success;
         }
 
-        private void ExtractZipFileToServiceFolder(string packagePath, string tempLocation)
+        private void ExtractZipFileToServiceFolder(string packagePath, string hostFolder)
         {
-            if (Directory.Exists(tempLocation))
-                Directory.Delete(tempLocation, true);
+            if (Directory.Exists(hostFolder))
+                Directory.Delete(hostFolder, true);
 
             using (var packageFile = _zipFileService.Read(packagePath))
             {
-                EnsureEntriesWithinFolder(packageFile, tempLocation);
-                packageFile.ExtractAll(tempLocation, ExtractExistingFileAction.OverwriteSilently);
+                EnsureEntriesWithinFolder(packageFile, hostFolder);
+                packageFile.ExtractAll(hostFolder, ExtractExistingFileAction.OverwriteSilently);
             }
         }
 
