@@ -197,14 +197,14 @@ namespace SimsServiceHost.Patches.Implementation
 
             foreach (var patchData in patchDatas)
             {
-                var @patchId = patchData.PatchDefinition.PatchId;
-                if (withdrawnPatches.Contains(@patchId))
+                var patchId = patchData.PatchDefinition.PatchId;
+                if (withdrawnPatches.Contains(patchId))
                 {
-                    _logger.Debug($"Patch {@patchId} from {versionQualifiedName} has been withdrawn at {installation.SchoolName}, skipping.");
+                    _logger.Debug($"Patch {patchId} from {versionQualifiedName} has been withdrawn at {installation.SchoolName}, skipping.");
                 }
-                else if (appliedPatches.Contains(@patchId))
+                else if (appliedPatches.Contains(patchId))
                 {
-                    _logger.Debug($"Patch {@patchId} from {versionQualifiedName} has already been applied to {installation.SchoolName}, skipping.");
+                    _logger.Debug($"Patch {patchId} from {versionQualifiedName} has already been applied to {installation.SchoolName}, skipping.");
                 }
                 else
                 {
@@ -218,13 +218,13 @@ namespace SimsServiceHost.Patches.Implementation
                             }
                             catch (Exception e)
                             {
-                                _logger.Error($"Error applying patch {@patchId} to {installation.SchoolName}.", e);
+                                _logger.Error($"Error applying patch {patchId} to {installation.SchoolName}.", e);
                                 return false;
                             }
                         }
                     }
 
-                    _logger.Debug($"Patch {@patchId} from {versionQualifiedName} applied to {installation.SchoolName}.");
+                    _logger.Debug($"Patch {patchId} from {versionQualifiedName} applied to {installation.SchoolName}.");
                 }
             }
 
