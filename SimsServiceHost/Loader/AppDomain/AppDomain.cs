@@ -48,9 +48,7 @@ namespace SimsServiceHost.Loader.AppDomain
             proxyInterface.RegisterDependenciesForService(dataStoreLocation);
             proxyInterface.LoadAssembliesFromFolder(location);
 
-            var hostedService = proxyInterface.CreateHostedService(proxyProvider.Get(), dataStoreLocation);
-
-            return hostedService;
+            return proxyInterface.CreateHostedService(proxyProvider.Get(), dataStoreLocation);
         }
     }
 }

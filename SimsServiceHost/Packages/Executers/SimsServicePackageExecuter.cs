@@ -317,8 +317,7 @@ namespace SimsServiceHost.Packages.Executers
                 return new SingleConfigModel();
             }
 
-            var configModel = JsonConvert.DeserializeObject<SingleConfigModel>(File.ReadAllText(configPath));
-            return configModel;
+            return JsonConvert.DeserializeObject<SingleConfigModel>(File.ReadAllText(configPath));
         }
 
         private SchoolsConfigModel GetConfiguration(IEnumerable<SimsInstallation> simsInstallations)
@@ -334,8 +333,7 @@ namespace SimsServiceHost.Packages.Executers
             if (File.Exists(configPath))
             {
                 _logger.Information("This is inside if file exists.");
-                var configModel = JsonConvert.DeserializeObject<SchoolsConfigModel>(File.ReadAllText(configPath));
-                return configModel;
+                return JsonConvert.DeserializeObject<SchoolsConfigModel>(File.ReadAllText(configPath));
             }
 
             return schoolsConfig;
