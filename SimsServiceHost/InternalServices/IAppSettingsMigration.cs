@@ -5,6 +5,6 @@ namespace SimsServiceHost.InternalServices
 {
     internal interface IAppSettingsMigration
     {
-        void MigrateSettings(PackageManifest fullyQualifiedName, SchoolsConfigModel schoolsConfigModel, string configurationPath);
+        void MigrateSettings(PackageManifest packageManifest, SchoolsConfigModel schoolsConfigModel, string configurationPath);
     }
 }

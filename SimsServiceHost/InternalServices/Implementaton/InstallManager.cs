@@ -215,9 +215,9 @@ namespace SimsServiceHost.InternalServices.Implementaton
             Condition.Requires(host, "host").IsNotNull();
             Condition.Requires(fullyQualifiedName, "fullyQualifiedNames").IsNotEmpty();
 
-            var currentInstalleAssetomPackage = host.GetServices().Single(x => x.FullyQualifiedName == fullyQualifiedName);
+            var currentInstalledPackage = host.GetServices().Single(x => x.FullyQualifiedName == fullyQualifiedName);
             
-            if (currentInstalleAssetomPackage.Status == Common.Enums.SubServiceStatus.Unloaded)
+            if (currentInstalledPackage.Status == Common.Enums.SubServiceStatus.Unloaded)
             {
                 try
                 {
@@ -277,10 +277,10 @@ namespace SimsServiceHost.InternalServices.Implementaton
                     {
                         if (response.IsSuccessStatusCode)
                         {
-                            string contentOb = response.Content.ReadAsStringAsync().Result.ToString();
-                            contentOb = Regex.Replace(contentOb, "\"", "");
+                            string downloadUrl = response.Content.ReadAsStringAsync().Result.ToString();
+                            downloadUrl = Regex.Replace(downloadUrl, "\"", "");
 
-                            this._resourceDownloader.DownloadFile(contentOb, zipFilePath);
+                            this._resourceDownloader.DownloadFile(downloadUrl, zipFilePath);
 
                             _logger.Information($"Package zip downloaded successfully at path - {zipFilePath} : {response.StatusCode}");
                             return $"Successfully downloaded:{zipFilePath}";

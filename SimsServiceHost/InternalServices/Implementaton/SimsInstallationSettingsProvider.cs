@@ -402,12 +402,12 @@ namespace SimsServiceHost.InternalServices.Implementaton
 
         private string GetValueOrEmpty(XElement siteElement, string elementName)
         {
-            var e = siteElement.Element(elementName);
-            if (e == null)
+            var element = siteElement.Element(elementName);
+            if (element == null)
             {
                 return string.Empty;
             }
-            return e.Value;
+            return element.Value;
         }
 
         private ValidationResult UniqueEntryCheck(School school)
