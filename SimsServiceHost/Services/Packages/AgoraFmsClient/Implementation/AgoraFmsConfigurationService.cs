@@ -82,9 +82,9 @@ namespace SimsServiceHost.Services.Packages.AgoraFmsClient.Implementation
                                                          .Take(pageSize)
                                                          .Select(x =>
                                                          {
-                                                             var numberOfFmsDatabases = GetFmsDatabasesFromInstallation(x);
+                                                             var fmsDatabases = GetFmsDatabasesFromInstallation(x);
                                                              return new FmsInstallation(x.SchoolName,
-                                                                                            numberOfFmsDatabases.Count());
+                                                                                            fmsDatabases.Count());
                                                          })
                                                          .ToList()
                                                          .AsReadOnly();
@@ -256,14 +256,14 @@ namespace SimsServiceHost.Services.Packages.AgoraFmsClient.Implementation
                 return Enumerable.Empty<FmsDatabase>();
             }
 
-            var containsFmsDatabases = XElement.Parse(installation.AdditionalSettings["FmsClientForAgora"]).Element("FmsDatabases");
-            if (containsFmsDatabases == null)
+            var fmsDatabasesElement = XElement.Parse(installation.AdditionalSettings["FmsClientForAgora"]).Element("FmsDatabases");
+            if (fmsDatabasesElement == null)
             {
                 _logger.Debug(NoFmsDatabasesNodeValidation);
                 return Enumerable.Empty<FmsDatabase>();
             }
 
-            var deserialisedFmsDatabases = _fmsClientForAgoraFmsDatabasesSerialiser.Deserialise(containsFmsDatabases);
+            var deserialisedFmsDatabases = _fmsClientForAgoraFmsDatabasesSerialiser.Deserialise(fmsDatabasesElement);
             return deserialisedFmsDatabases.OrderBy(x => x.Server).ThenBy(x => x.Name);
         }
 

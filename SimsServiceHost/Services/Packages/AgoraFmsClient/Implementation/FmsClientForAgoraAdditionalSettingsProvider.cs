@@ -101,10 +101,10 @@ namespace SimsServiceHost.Services.Packages.AgoraFmsClient.Implementation
             if (packageSectionElement == null)
             {
 
-                var editorConfigurationElement = new XElement("FmsClientForAgora",
+                var newPackageSectionElement = new XElement("FmsClientForAgora",
                     new XElement("CertificateThumbprint", certificateThumbprint));
 
-                school.Add(editorConfigurationElement);
+                school.Add(newPackageSectionElement);
             }
             else
             {

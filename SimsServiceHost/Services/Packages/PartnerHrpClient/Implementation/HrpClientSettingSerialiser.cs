@@ -134,7 +134,7 @@ namespace SimsServiceHost.Services.Packages.PartnerHrpClient.Implementation
             Condition.Requires(serialisedData, "serialisedData").IsNotNull();
 
             var hrpSchoolIdentifier = serialisedData.Element("HrpSchoolIdentifier");
-            var monthlyCronExpression = serialisedData.Element("CronExpression");
+            var cronExpression = serialisedData.Element("CronExpression");
             var runDataExchangeForSchool = serialisedData.Element("RunPayrollDataExchange");
             var collectPayrollDataFromFms = serialisedData.Element("CollectPayrollFromFms");
             var fmsServer = serialisedData.Element("FmsServer");
@@ -142,14 +142,14 @@ namespace SimsServiceHost.Services.Packages.PartnerHrpClient.Implementation
             var fmsUser = serialisedData.Element("FmsUser");
             var fmsPassword = serialisedData.Element("FmsPassword");
 
-            if (monthlyCronExpression == null || runDataExchangeForSchool == null || collectPayrollDataFromFms == null)
+            if (cronExpression == null || runDataExchangeForSchool == null || collectPayrollDataFromFms == null)
             {
                 throw new SerializationException(string.Format(BasicDeserializationExceptionMessage, "CronExpression", "RunPayrollDataExchange", "CollectPayrollFromFms", "HrpClientForPartner"));
             }
 
             var hrpSchoolIdentifierValue = (hrpSchoolIdentifier == null ) ? "" : hrpSchoolIdentifier.Value;
-            var runAtHour = ConvertToDailyHourPartFromCronExpression(monthlyCronExpression.Value);
-            var runAtMinute = ConvertToDailyMinutePartFromCronExpression(monthlyCronExpression.Value);
+            var runAtHour = ConvertToDailyHourPartFromCronExpression(cronExpression.Value);
+            var runAtMinute = ConvertToDailyMinutePartFromCronExpression(cronExpression.Value);
             var fmsDatabaseValue = (fmsDatabase == null) ? "" : fmsDatabase.Value;
             var fmsServerValue = (fmsServer == null) ? "" : fmsServer.Value;
             var fmsUsernameValue = (fmsUser == null) ? "" : Decrypt(fmsUser.Value);
