@@ -87,7 +87,7 @@ namespace SimsServiceHost.ServiceHosting
         private ServiceHost _partnerHrpClientConfigurationServiceHost;
         private ServiceHost _teacherAppServicesConfigurationServiceHost;
         private ServiceHost _schoolServiceHost;
-        private ServiceHost _multiviewConfigurationService;
+        private ServiceHost _multiviewConfigurationServiceHost;
 
         public ManagementServiceHost(IUnityContainer container, IConfigurationSettings configurationSettings, ILogger logger)
         {
@@ -104,23 +104,23 @@ namespace SimsServiceHost.ServiceHosting
             _partnerHrpClientConfigurationServiceHost = new UnityServiceHost(_container, typeof(HrpClientConfigurationService), new[] { new Uri(_configurationSettings["partnerHrpClientServiceBaseAddress"]) });
             _teacherAppServicesConfigurationServiceHost = new UnityServiceHost(_container, typeof(TeacherAppServicesConfigurationService), new[] { new Uri(_configurationSettings["teacherAppClientServiceBaseAddress"]) });
             _schoolServiceHost = new UnityServiceHost(_container, typeof(SchoolService), new[] { new Uri(_configurationSettings["schoolServiceBaseAddress"]) });
-            _multiviewConfigurationService = new UnityServiceHost(_container, typeof(MultiviewConfigurationService), new[] { new Uri(_configurationSettings["csrAgentServiceBaseAddress"]) });
+            _multiviewConfigurationServiceHost = new UnityServiceHost(_container, typeof(MultiviewConfigurationService), new[] { new Uri(_configurationSettings["csrAgentServiceBaseAddress"]) });
          
             Binding binding;
             string authorisedGroups = _configurationSettings["serviceAuthorisedGroups"];
             if (!string.IsNullOrWhiteSpace(authorisedGroups))
             {
                 var securedBinding = new AclSecuredNamedPipeBinding();
-                foreach (var g in authorisedGroups.Split(','))
+                foreach (var groupName in authorisedGroups.Split(','))
                 {
                     try
                     {
-                        var sid = (SecurityIdentifier)new NTAccount(g).Translate(typeof(SecurityIdentifier));
+                        var sid = (SecurityIdentifier)new NTAccount(groupName).Translate(typeof(SecurityIdentifier));
                         securedBinding.AddUserOrGroup(sid);
                     }
                     catch (IdentityNotMappedException)
                     {
-                        _logger.Warning(string.Format("Unable to resolve Windows group {0}, access rights not granted to service.", g));
+                        _logger.Warning(string.Format("Unable to resolve Windows group {0}, access rights not granted to service.", groupName));
                     }
                 }
                 binding = securedBinding;
@@ -136,14 +136,14 @@ namespace SimsServiceHost.ServiceHosting
             _partnerHrpClientConfigurationServiceHost.AddServiceEndpoint(typeof(IHrpClientConfigurationService), binding, string.Empty);
             _teacherAppServicesConfigurationServiceHost.AddServiceEndpoint(typeof(ITeacherAppServicesConfigurationService), binding, string.Empty);
             _schoolServiceHost.AddServiceEndpoint(typeof(ISchoolService), binding, string.Empty);
-            _multiviewConfigurationService.AddServiceEndpoint(typeof(IMultiviewConfigurationService), binding, string.Empty);
+            _multiviewConfigurationServiceHost.AddServiceEndpoint(typeof(IMultiviewConfigurationService), binding, string.Empty);
 
             _serviceHost.Open();
             _agoraFmsClientConfigurationServiceHost.Open();
             _teacherAppServicesConfigurationServiceHost.Open();
             _partnerHrpClientConfigurationServiceHost.Open();
             _schoolServiceHost.Open();
-            _multiviewConfigurationService.Open();
+            _multiviewConfigurationServiceHost.Open();
         }
 
         public void Stop()
@@ -172,9 +172,9 @@ namespace SimsServiceHost.ServiceHosting
             {
                 _schoolServiceHost.Close();
             }
-            if (_multiviewConfigurationService != null)
+            if (_multiviewConfigurationServiceHost != null)
             {
-                _multiviewConfigurationService.Close();
+                _multiviewConfigurationServiceHost.Close();
             }
         }
     }

@@ -11,9 +11,9 @@ namespace SimsServiceHost.ServiceHosting
         {
             Condition.Requires(container).IsNotNull();
 
-            foreach (var cd in ImplementedContracts.Values)
+            foreach (var contractDescription in ImplementedContracts.Values)
             {
-                cd.Behaviors.Add(new UnityInstanceProvider(container));
+                contractDescription.Behaviors.Add(new UnityInstanceProvider(container));
             }
         }
     }
