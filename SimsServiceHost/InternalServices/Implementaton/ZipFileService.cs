@@ -40,7 +40,7 @@ namespace SimsServiceHost.InternalServices.Implementaton
 
             Condition.Requires(fileName, "fileName").IsNotNullOrWhiteSpace();
 
-            var entry = zipFile.Entries.FirstOrDefault(entry1 => entry1.FileName.Equals(fileName, StringComparison.InvariantCultureIgnoreCase));
+            var entry = zipFile.Entries.FirstOrDefault(zipEntry => zipEntry.FileName.Equals(fileName, StringComparison.InvariantCultureIgnoreCase));
 
             if (entry == null)
             {
