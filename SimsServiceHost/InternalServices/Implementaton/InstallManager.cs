@@ -277,7 +277,7 @@ namespace SimsServiceHost.InternalServices.Implementaton
                     {
                         if (response.IsSuccessStatusCode)
                         {
-                            string downloadUrl = response.Content.ReadAsStringAsync().Result.ToString();
+                            string downloadUrl = response.Content.ReadAsStringAsync().Result;
                             downloadUrl = Regex.Replace(downloadUrl, "\"", "");
 
                             this._resourceDownloader.DownloadFile(downloadUrl, zipFilePath);

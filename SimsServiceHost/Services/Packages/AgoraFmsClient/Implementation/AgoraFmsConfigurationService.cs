@@ -237,8 +237,7 @@ namespace SimsServiceHost.Services.Packages.AgoraFmsClient.Implementation
 
         private SimsInstallation GetInstallationForSchool(Guid schoolId)
         {
-            var installation = GetLicensedinstallations().SingleOrDefault(x => x.Uid.Equals(schoolId));
-            return installation;
+            return GetLicensedinstallations().SingleOrDefault(x => x.Uid.Equals(schoolId));
         }
 
         private IEnumerable<FmsDatabase> GetFmsDatabasesFromInstallation(SimsInstallation installation)

@@ -155,9 +155,7 @@ namespace SimsServiceHost.Services.Packages.PartnerHrpClient.Implementation
             var fmsUsernameValue = (fmsUser == null) ? "" : Decrypt(fmsUser.Value);
             var fmsPasswordValue = (fmsPassword == null) ? "" :Decrypt(fmsPassword.Value);
 
-            var entity = new HrpClientSetting(hrpSchoolIdentifierValue, Convert.ToBoolean(runDataExchangeForSchool.Value), runAtHour, runAtMinute, Convert.ToBoolean(collectPayrollDataFromFms.Value), fmsDatabaseValue, fmsServerValue, fmsUsernameValue, fmsPasswordValue);
-
-            return entity;
+            return new HrpClientSetting(hrpSchoolIdentifierValue, Convert.ToBoolean(runDataExchangeForSchool.Value), runAtHour, runAtMinute, Convert.ToBoolean(collectPayrollDataFromFms.Value), fmsDatabaseValue, fmsServerValue, fmsUsernameValue, fmsPasswordValue);
         }
 
         private string Decrypt(string content)
