@@ -42,11 +42,11 @@ namespace SimsServiceHost.Common.Proxy
                     {
                         string proxyDomain;
                         string proxyUsername;
-                        var domain = proxySettings.ProxyUsername.IndexOf('\\');
-                        if (domain != -1)
+                        var domainSeparatorIndex = proxySettings.ProxyUsername.IndexOf('\\');
+                        if (domainSeparatorIndex != -1)
                         {
-                            proxyDomain = proxySettings.ProxyUsername.Substring(0, domain);
-                            proxyUsername = proxySettings.ProxyUsername.Substring(domain+1);
+                            proxyDomain = proxySettings.ProxyUsername.Substring(0, domainSeparatorIndex);
+                            proxyUsername = proxySettings.ProxyUsername.Substring(domainSeparatorIndex+1);
                         }
                         else
                         {

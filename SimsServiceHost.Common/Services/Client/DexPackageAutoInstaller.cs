@@ -151,14 +151,14 @@ namespace SimsServiceHost.Common.Services.Client
                 if (Directory.Exists(_hostFolder))
                 {
                     var dir = new DirectoryInfo(_hostFolder);
-                    var allDirs = dir.GetDirectories().OrderByDescending(x =>
+                    var latestDir = dir.GetDirectories().OrderByDescending(x =>
                     {
                         Version folderVersion;
                         return Version.TryParse(x.Name, out folderVersion) ? folderVersion : null;
                     }).FirstOrDefault();
-                    if (allDirs != null)
+                    if (latestDir != null)
                     {
-                        latestSubServiceVersion = new Version(allDirs.Name);
+                        latestSubServiceVersion = new Version(latestDir.Name);
                     }
                 }
             }
@@ -178,11 +178,11 @@ namespace SimsServiceHost.Common.Services.Client
                 WriteLogs("Checking if SSM is upgraded or not ");
                 if (IsSSMUpgraded == false)
                 {
-                    Version ssmVersionFromProgramData = GetSSMVersionFromProgramFiles();
+                    Version ssmVersionFromProgramFiles = GetSSMVersionFromProgramFiles();
                     if (Directory.Exists(_hostFolder) && new DirectoryInfo(_hostFolder).GetDirectories() != null)
                     {
-                        Version ssmVersionAfterUpgradeFromProgramFiles = GetLatestSSMVersion();
-                        isUpdated = ssmVersionAfterUpgradeFromProgramFiles.CompareTo(ssmVersionFromProgramData) == 1;
+                        Version ssmVersionAfterUpgradeFromProgramData = GetLatestSSMVersion();
+                        isUpdated = ssmVersionAfterUpgradeFromProgramData.CompareTo(ssmVersionFromProgramFiles) == 1;
                     }
                 }
             }

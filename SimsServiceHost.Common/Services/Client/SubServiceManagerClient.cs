@@ -164,10 +164,10 @@ namespace SimsServiceHost.Common.Services.Client
 
 		SettingsFileStatus ISubServiceManager.FileStatusCheck()
 		{
-			SettingsFileStatus doesMatch = SettingsFileStatus.FileMissing;
-			Action<ISubServiceManager> action = x => doesMatch = x.FileStatusCheck();
+			SettingsFileStatus fileStatus = SettingsFileStatus.FileMissing;
+			Action<ISubServiceManager> action = x => fileStatus = x.FileStatusCheck();
 			_serviceProxy.Execute(action);
-			return doesMatch;
+			return fileStatus;
 		}
 
 		bool ISubServiceManager.HasReadJsonFileSuccessfully()
