@@ -31,8 +31,7 @@ namespace SimsServiceHost.Common.Services.Client
 
         private WebClient GetWebClient()
         {
-            var webClient = new WebClient {Proxy = WebRequest.DefaultWebProxy};
-            return webClient;
+            return new WebClient {Proxy = WebRequest.DefaultWebProxy};
         }
     }
 }
