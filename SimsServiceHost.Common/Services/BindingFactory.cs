@@ -22,9 +22,9 @@ namespace SimsServiceHost.Common.Services
             {
                 return new NetTcpBinding(SecurityMode.None)
                 {
-                    MaxBufferPoolSize = 2147483647,
-                    MaxBufferSize = 2147483647,
-                    MaxReceivedMessageSize = 2147483647,
+                    MaxBufferPoolSize = Int32.MaxValue,
+                    MaxBufferSize = Int32.MaxValue,
+                    MaxReceivedMessageSize = Int32.MaxValue,
                     ReaderQuotas = quotas,
                     SendTimeout = TimeSpan.FromSeconds(120)
                 };
@@ -32,9 +32,9 @@ namespace SimsServiceHost.Common.Services
 
             return new NetNamedPipeBinding(NetNamedPipeSecurityMode.Transport)
             {
-                MaxBufferPoolSize = 2147483647,
-                MaxBufferSize = 2147483647,
-                MaxReceivedMessageSize = 2147483647,
+                MaxBufferPoolSize = Int32.MaxValue,
+                MaxBufferSize = Int32.MaxValue,
+                MaxReceivedMessageSize = Int32.MaxValue,
                 ReaderQuotas = quotas,
                 SendTimeout = TimeSpan.FromSeconds(120)
             };
