@@ -21,8 +21,8 @@ namespace SimsServiceHost.Installers.CustomAction
         {
 
              using (var hive = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, registryView))
-            using (var key2 = hive.OpenSubKey(@"SOFTWARE\SIMS\SIMSServicesManager"))
-                return key2 != null ? key2.GetValue(key) as string : null;
+            using (var subKey = hive.OpenSubKey(@"SOFTWARE\SIMS\SIMSServicesManager"))
+                return subKey != null ? subKey.GetValue(key) as string : null;
         }
 
 

@@ -145,16 +145,16 @@ namespace SimsServiceHost.Installers.CustomAction
 
         public static void DeleteDirectory(string dir)
         {
-            var fileInfo = Directory.GetFiles(dir);
-            var directoryInfo = Directory.GetDirectories(dir);
+            var files = Directory.GetFiles(dir);
+            var directories = Directory.GetDirectories(dir);
 
-            foreach (var file in fileInfo)
+            foreach (var file in files)
             {
                 File.SetAttributes(file, FileAttributes.Normal);
                 File.Delete(file);
             }
 
-            foreach (var d in directoryInfo)
+            foreach (var d in directories)
                 DeleteDirectory(d);
 
             for (var i = 1; i <= 10; i++)

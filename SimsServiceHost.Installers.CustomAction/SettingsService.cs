@@ -78,8 +78,8 @@ namespace SimsServiceHost.Installers.CustomAction
         public static void SetDataStoreConfigSetting()
         {
             string dataStorePath = "";
-            const string temporaryDirectory = "InstallDir.txt";
-            var txtPath = Path.Combine(Path.GetTempPath(), temporaryDirectory);
+            const string installDirFileName = "InstallDir.txt";
+            var txtPath = Path.Combine(Path.GetTempPath(), installDirFileName);
 
             try
             {

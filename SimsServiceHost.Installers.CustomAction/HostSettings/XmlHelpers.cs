@@ -16,9 +16,9 @@ namespace SimsServiceHost.Installers.CustomAction.HostSettings
             if (!Directory.Exists(dir))
                 Directory.CreateDirectory(dir);
 
-            using (var rider = new FileStream(path, FileMode.Create))
+            using (var fileStream = new FileStream(path, FileMode.Create))
             {
-                new XmlSerializer(typeof(T)).Serialize(rider, @object);
+                new XmlSerializer(typeof(T)).Serialize(fileStream, @object);
             }
         }
 
