@@ -54,8 +54,7 @@ namespace SSMInstallUpgradeApp
         /// <returns>returns boolean value</returns>
         public bool CheckSSMExists()
         {
-            bool found = ServiceController.GetServices().Any(serviceController => serviceController.ServiceName.Equals(this.SSMServiceName));
-            return found;
+            return ServiceController.GetServices().Any(serviceController => serviceController.ServiceName.Equals(this.SSMServiceName));
         }
 
         /// <summary>
@@ -481,10 +480,9 @@ namespace SSMInstallUpgradeApp
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception EX = ex;
 
                 WriteLogs(string.Format("Error uninstalling:{0} --  {1}{2}{3}---------{4}{5}{6}---------{7}",
-                applicationName, EX.InnerException, Environment.NewLine, Environment.NewLine, EX.Message, Environment.NewLine, Environment.NewLine, EX.StackTrace));
+                applicationName, ex.InnerException, Environment.NewLine, Environment.NewLine, ex.Message, Environment.NewLine, Environment.NewLine, ex.StackTrace));
                 Environment.Exit(1);
 
                 ProjectData.ClearProjectError();
@@ -607,9 +605,7 @@ namespace SSMInstallUpgradeApp
         {
             try
             {
-                string appDataPath1 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Apps", "2.0");
-
-                LocalAppDataTargetDirectory = appDataPath1;
+                LocalAppDataTargetDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Apps", "2.0");
                 WriteLogs("LocalAppDataTargetDirectory - " + LocalAppDataTargetDirectory);
              }
             catch (Exception ex)
