@@ -42,18 +42,18 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
         {
             base.Dispose(disposing);
 
-            var d = _subServiceManager as IDisposable;
+            var disposable = _subServiceManager as IDisposable;
 
-            d?.Dispose();
+            disposable?.Dispose();
         }
 
         public virtual ActionResult Index()
         {
-            var x = _subServiceManager.FileStatusCheck();
-            if (x != SettingsFileStatus.NoErrors)
+            var fileStatus = _subServiceManager.FileStatusCheck();
+            if (fileStatus != SettingsFileStatus.NoErrors)
             {
-                var udpate = new SettingsFileError { SettingFileError = x };
-                return View("SettingsFileErrorPage", udpate);
+                var settingsFileError = new SettingsFileError { SettingFileError = fileStatus };
+                return View("SettingsFileErrorPage", settingsFileError);
             }
 
             var schoolData = _schoolService.GetSchools();

@@ -37,10 +37,10 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
         [HttpGet]
         public virtual JsonResult GetLog(string logFileName, string logDate)
         {
-            var performanceProblem = _subServiceManager.GetLog(logFileName, logDate);
-            var fixedPerformanceProblem = performanceProblem.Select(x => Server.HtmlEncode(x));
+            var logLines = _subServiceManager.GetLog(logFileName, logDate);
+            var encodedLogLines = logLines.Select(x => Server.HtmlEncode(x));
 
-            return new MaxJsonResult {Data = fixedPerformanceProblem, MaxJsonLength = int.MaxValue, JsonRequestBehavior = JsonRequestBehavior.AllowGet};
+            return new MaxJsonResult {Data = encodedLogLines, MaxJsonLength = int.MaxValue, JsonRequestBehavior = JsonRequestBehavior.AllowGet};
         }
 
         [GeneratedCode("T4MVC", "2.0")]

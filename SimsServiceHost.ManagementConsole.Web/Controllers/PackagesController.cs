@@ -52,9 +52,9 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
                 if (item.Name.ToString().Trim().ToLower() == "sims service manager" || item.Name.ToString().Trim().ToLower() == "sims service host")
                 {
                     var v1 = item.Version;
-                    var version1 = new Version(assemblyResult.Data.ToString().Trim());
-                    var version2 = new Version(v1.ToString().Trim());
-                    var actualResult = version1.CompareTo(version2);
+                    var hostVersion = new Version(assemblyResult.Data.ToString().Trim());
+                    var packageVersion = new Version(v1.ToString().Trim());
+                    var actualResult = hostVersion.CompareTo(packageVersion);
                     if (actualResult > 0 || actualResult ==0)
                     {
                         resultlist.RemoveAt(index);

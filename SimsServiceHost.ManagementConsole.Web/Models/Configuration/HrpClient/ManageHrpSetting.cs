@@ -31,12 +31,12 @@ namespace SimsServiceHost.ManagementConsole.Web.Models.Configuration.HrpClient
         {
             if (!string.IsNullOrWhiteSpace(compoundTime))
             {
-                var tmp = compoundTime.Split(':');
-                if (tmp.Length == 2)
+                var timeParts = compoundTime.Split(':');
+                if (timeParts.Length == 2)
                 {
                     int hr;
                     int min;
-                    if (int.TryParse(tmp[0], out hr) && int.TryParse(tmp[1], out min) 
+                    if (int.TryParse(timeParts[0], out hr) && int.TryParse(timeParts[1], out min) 
                         && hr < 24 && hr >= 0 && min < 60 && min >= 0)
                     {
                         RunAtHour = hr;
