@@ -161,8 +161,7 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
                     { "Service Name " , Convert.ToString(fqn) }                    
                 });
             
-            var jsonResult = Json(errors);
-            return jsonResult;
+            return Json(errors);
         }
 
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
@@ -178,8 +177,7 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
                     { "Service Name " , Convert.ToString(fqn) }                    
                 });
 
-            var jsonResult = Json(errors);
-            return jsonResult;
+            return Json(errors);
         }
 
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]

@@ -51,9 +51,8 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
             {
                 if (item.Name.ToString().Trim().ToLower() == "sims service manager" || item.Name.ToString().Trim().ToLower() == "sims service host")
                 {
-                    var v1 = item.Version;
                     var hostVersion = new Version(assemblyResult.Data.ToString().Trim());
-                    var packageVersion = new Version(v1.ToString().Trim());
+                    var packageVersion = new Version(item.Version.ToString().Trim());
                     var actualResult = hostVersion.CompareTo(packageVersion);
                     if (actualResult > 0 || actualResult ==0)
                     {
