@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using System.Web.Mvc;
 using System.Xml;
 using CuttingEdge.Conditions;
+using SimsServiceHost.Common.Constants;
 using SimsServiceHost.Common.Models;
 using SimsServiceHost.Common.Services;
 using SimsServiceHost.Domain.Helpers;
@@ -178,7 +179,7 @@ namespace SimsServiceHost.ManagementConsole.Web.Controllers
                 if (System.IO.File.Exists(settingsPath))
                 {
                     xmldoc.Load(settingsPath);
-                    XmlNodeList schoolList = xmldoc.GetElementsByTagName(NameConst);
+                    XmlNodeList schoolList = xmldoc.GetElementsByTagName(SettingsXmlConstants.Schools.SchoolElement);
                     if (schoolList.Count == 1)
                     {
                         UpdatePackageForNewSchool(true);
