@@ -1,4 +1,4 @@
-// The T4MVC generated parts that the first commit's T4MVC.cs names but does not hold.
+// The T4MVC generated parts that Controllers/T4MVC.cs names but does not hold.
 using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.Web.Mvc;
