@@ -237,7 +237,8 @@ namespace SimsServiceHost.Services.Packages.AgoraFmsClient.Implementation
 
         private SimsInstallation GetInstallationForSchool(Guid schoolId)
         {
-            return GetLicensedinstallations().SingleOrDefault(x => x.Uid.Equals(schoolId));
+            var installation = GetLicensedinstallations().SingleOrDefault(x => x.Uid.Equals(schoolId));
+            return installation;
         }
 
         private IEnumerable<FmsDatabase> GetFmsDatabasesFromInstallation(SimsInstallation installation)
