@@ -31,7 +31,7 @@ using Xunit;
 namespace SimsServicesManager.Tests
 {
     /// <summary>
-    /// The school jobs through the console's School actions and the host's own services, as the host's container
+    /// What the console's School actions and the host's own services do for schools, as the host's container
     /// joins them, against the SQL Server stand-in.
     /// </summary>
     public class SchoolTests : IClassFixture<SqlServerStandIn>, IDisposable
