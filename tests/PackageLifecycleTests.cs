@@ -121,8 +121,8 @@ namespace SimsServicesManager.Tests
             var corrupt = _host.Serve("test.corrupt", "Service", string.Empty, Entry("service.txt", new string('a', 64)));
             var zip = Path.Combine(_host.ServerFolder, corrupt + ".zip");
             var bytes = File.ReadAllBytes(zip);
-            var name = Encoding.ASCII.GetString(bytes).IndexOf("service.txt", StringComparison.Ordinal);
-            bytes[name + "service.txt".Length + BitConverter.ToUInt16(bytes, name - 2)] ^= 0xFF;
+            var nameOffset = Encoding.ASCII.GetString(bytes).IndexOf("service.txt", StringComparison.Ordinal);
+            bytes[nameOffset + "service.txt".Length + BitConverter.ToUInt16(bytes, nameOffset - 2)] ^= 0xFF;
             File.WriteAllBytes(zip, bytes);
 
             _host.Host.Install(corrupt);
