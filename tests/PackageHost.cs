@@ -8,7 +8,6 @@ using System.Linq;
 using System.Threading;
 using Microsoft.CSharp;
 using SimsServiceHost;
-using SimsServiceHost.Common.Services;
 using SimsServiceHost.Services;
 using Unity;
 using PackageServerStandIn = PackageServer.PackageServer;
@@ -219,7 +218,7 @@ public static class Driver
             /// <summary>The console's Install action calls this through the WCF client.</summary>
             public void InstallThroughSubServiceManager(string versionQualifiedNames)
             {
-                ((ISubServiceManager)_container.Resolve<SubServiceManager>()).Install(versionQualifiedNames);
+                _container.Resolve<SubServiceManager>().Install(versionQualifiedNames);
             }
 
             public void Install(string versionQualifiedName)
@@ -230,12 +229,12 @@ public static class Driver
             /// <summary>The services the dashboard lists, as "fqn:Status".</summary>
             public string[] Services()
             {
-                return ((ISubServiceManager)_container.Resolve<SubServiceManager>()).GetServices().Select(x => x.FullyQualifiedName + ":" + x.Status).ToArray();
+                return _container.Resolve<SubServiceManager>().GetServices().Select(x => x.FullyQualifiedName + ":" + x.Status).ToArray();
             }
 
             public void Reset()
             {
-                ((ISubServiceManager)_container.Resolve<SubServiceManager>()).Reset();
+                _container.Resolve<SubServiceManager>().Reset();
             }
 
             public void Stop()
