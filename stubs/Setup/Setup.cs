@@ -44,9 +44,8 @@ namespace Setup
         {
             try
             {
-                var here = Here;
                 var source = Option(args, "source") ?? Environment.GetEnvironmentVariable("SETUP_SOURCE");
-                source = string.IsNullOrEmpty(source) ? Path.Combine(here, "SIMS Services Manager") : source;
+                source = string.IsNullOrEmpty(source) ? Path.Combine(Here, "SIMS Services Manager") : source;
 
                 var installed = !string.IsNullOrEmpty(Constants.InstallLocation);
                 if (args.Contains("/uninstall", StringComparer.OrdinalIgnoreCase))
@@ -63,7 +62,7 @@ namespace Setup
 
                 if (installed)
                     Uninstall(true);
-                Install(source, here);
+                Install(source, Here);
                 return 0;
             }
             catch (Exception e)
