@@ -59,9 +59,11 @@ namespace System.ServiceProcess
                 throw new InvalidOperationException($"Service {ServiceName} is already running.");
 
             File.Delete(LockFile);
-            var startInfo = new ProcessStartInfo("mono-service")
+            // Debian's mono-service script splits its arguments at spaces: sh runs its mono-service.exe in the background as it does, each argument whole.
+            var monoService = Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "mono-service.exe");
+            var startInfo = new ProcessStartInfo("sh")
             {
-                Arguments = $"-l:\"{LockFile}\" -d:\"{Path.GetDirectoryName(entry[2])}\" -n:{ServiceName} \"{entry[2]}\"",
+                Arguments = $"-c 'exec mono \"$0\" \"$@\" </dev/null >/dev/null 2>&1 &' \"{monoService}\" -l:\"{LockFile}\" -d:\"{Path.GetDirectoryName(entry[2])}\" -n:{ServiceName} \"{entry[2]}\"",
                 UseShellExecute = false
             };
             startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
